@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Diagnostics;
+
+namespace Callouts
+{
+    /// <summary>
+    /// Wrappers for outgoing HttpWebRequest calls. Each one times the real call, reports entry and
+    /// exit events and tags the request with the correlation headers.
+    /// </summary>
+    public static class HttpWebRequestCallout
+    {
+        private const String CalloutName = "HttpWebRequest";
+
+        /// <summary>
+        /// Wrapper for HttpWebRequest.GetResponse. It runs the real call even when the entry
+        /// reporting fails.
+        /// </summary>
+        public static Object GetResponse(Object HttpWebRequest, int opCode, int mdToken, int functionInfo)
+        {
+
+            ILRewriteProfilerHelper.NativeHelperBase.Log(2, "Inside wrapper for GetResponse.");
+
+            HttpWebRequest httpWebRequest = (HttpWebRequest)HttpWebRequest;
+            long isCallout = 0;
+            UInt64 functionId = 0x00;
+            long startTicks = 0;
+            DateTime utStartTime = new DateTime(1970, 1, 1, 0, 0, 0);
+
+            try
+            {
+                functionId = (UInt64)functionInfo;
+                isCallout = ILRewriteProfilerHelper.NativeMethods.isCallOut(functionId);
+                
+
+                IntPtr tlsData = ILRewriteProfilerHelper.HelperThreadLocal.getTlsData();
+                if (isCallout != 0)
+                {                    
+                    int configBackend =ILRewriteProfilerHelper.NativeHelperBase.get_configBackendName();
+                    // backendName is not used at entry, and the entry event sends an empty name.
+                    string backendName = ILRewriteProfilerHelper.NativeHelperBase.getBackendName(httpWebRequest,configBackend);// default it is null, NDC will generate a name
+
+                    // while writing - not taken care of forking model - fork should happen before these callouts
+                    startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
+                    
+                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
+                    ILRewriteProfilerHelper.NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, "", -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, out retEncFp, 0, 0);
+                }
+            }
+            catch (Exception ex )
+            {
+
+                if (ILRewriteProfilerHelper.NativeMethods.getLogLevel() >= 0)
+                {
+                    Int32 line = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
+
+                    ILRewriteProfilerHelper.NativeHelperBase.Log(0, "Exception in : " + ex.Message + "-----line no=" + line);
+                }
+
+            }
+
+            WebResponse response = null;
+
+            try
+            {
+                // A failure in the real call is logged and swallowed, so the caller receives null
+                // instead of the exception. A WebException for an HTTP error status is handled the
+                // same way.
+                response = httpWebRequest.GetResponse();
+            }
+            catch (Exception exc)
+            {
+                Int32 line = new StackTrace(exc, true).GetFrame(0).GetFileLineNumber();
+
+                ILRewriteProfilerHelper.NativeHelperBase.Log(0, "Exception in target method for getResponse: " + exc.Message + "------line no=" + line);
+            }
+
+            try
+            {
+
+                long duration = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond - startTicks;
+
+                IntPtr tlsData1 = ILRewriteProfilerHelper.HelperThreadLocal.getTlsData();
+                // With no TLS data there is no transaction to attach to, so the exit event is
+                // skipped and only the response is returned.
+                if (tlsData1 == IntPtr.Zero)
+                    return response;
+                if (isCallout != 0)
+                {
+                    int configBackend =ILRewriteProfilerHelper.NativeHelperBase.get_configBackendName();
+                    string backendName = ILRewriteProfilerHelper.NativeHelperBase.getBackendName(httpWebRequest,configBackend); // default it is null, NDC will generate a name
+
+                    int headerSentFlag = 0;
+                    //add a header here.
+                    if (String.IsNullOrEmpty(httpWebRequest.Headers.Get(ILRewriteProfilerHelper.NativeHelperBase.CALLOUTDONE_HEADER)))
+                    {
+                        headerSentFlag = 1;
+                        httpWebRequest.Headers.Add(ILRewriteProfilerHelper.NativeHelperBase.CALLOUTDONE_HEADER, "1");
+                    }
+
+                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
+                    ILRewriteProfilerHelper.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, backendName, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, out retEncFp, 0, 0);
+                }
+            }
+            catch (Exception ex)
+            {
+                Int32 line = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
+
+                ILRewriteProfilerHelper.NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + line);
+            }
+
+            return response;
+
+
+        }
+
+        /// <summary>
+        /// Wrapper for HttpWebRequest.GetRequestStream. The request is still unsent at this point,
+        /// so this is where the correlation header can reach the downstream service.
+        /// </summary>
+        public static Object GetRequestStream(Object httpWebRequest, int opCode, int mdToken, int functionInfo)
+        {
+            HttpWebRequest req = (HttpWebRequest)httpWebRequest;
+            long isCallout = 0;
+            UInt64 functionId = 0x00;
+            long startTicks = 0;
+            DateTime utStartTime = new DateTime(1970, 1, 1, 0, 0, 0);
+
+            try
+            {
+                functionId = (UInt64)functionInfo;
+                isCallout = ILRewriteProfilerHelper.NativeMethods.isCallOut(functionId);
+                
+                IntPtr tlsData = ILRewriteProfilerHelper.HelperThreadLocal.getTlsData(); // tlsData may be null at the first time, where there is no ND header.
+
+                if (isCallout != 0)
+                {
+                    int configBackend =ILRewriteProfilerHelper.NativeHelperBase.get_configBackendName();
+                    string backendName = ILRewriteProfilerHelper.NativeHelperBase.getBackendName(req,configBackend); // default it is null, NDC will generate a name
+                    // A correlation header that is already present, for example one set by an
+                    // earlier wrapped call on the same request, is kept as is.
+                    if (String.IsNullOrEmpty(req.Headers.Get(ILRewriteProfilerHelper.NativeHelperBase.NDFPINSTANCE_HEADER)))
+                    {
+                        IntPtr headerValue = ILRewriteProfilerHelper.NativeMethods.getCallOutInfoHeader(tlsData, backendName);
+                        if (headerValue != IntPtr.Zero)
+                        {
+                           string headerValueString = Marshal.PtrToStringAnsi(headerValue);
+                            if (!String.IsNullOrEmpty(headerValueString))
+                            {
+                                // The header is removed before it is added because Headers.Add
+                                // would append to an existing value instead of replacing it.
+                                req.Headers.Remove(ILRewriteProfilerHelper.NativeHelperBase.NDFPINSTANCE_HEADER);
+                                req.Headers.Add(ILRewriteProfilerHelper.NativeHelperBase.NDFPINSTANCE_HEADER, headerValueString);
+                            }
+
+                        }
+                    }
+
+                    // while writing - not taken care of forking model - fork should happen before these callouts
+                    startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
+
+                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
+                    ILRewriteProfilerHelper.NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, "", -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, out retEncFp, 0, 0);
+                }
+            }
+            catch (Exception ex)
+            {
+                if (ILRewriteProfilerHelper.NativeMethods.getLogLevel() >= 0)
+                {
+                    Int32 line = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
+
+                    ILRewriteProfilerHelper.NativeHelperBase.Log(0, "Exception in : " + ex.Message + "-----line no=" + line);
+
+                }
+
+            }
+
+            //do orig call
+            object o = null;
+            try
+            {
+                // Failures here are logged and swallowed, and null is returned in place of the
+                // stream.
+                o = req.GetRequestStream();
+            }
+            catch (Exception exc)
+            {
+                Int32 line = new StackTrace(exc, true).GetFrame(0).GetFileLineNumber();
+
+                ILRewriteProfilerHelper.NativeHelperBase.Log(0, "Exception in target method for GetRequestStream: " + exc.Message + "------line no=" + line);
+            }
+
+            try
+            {
+
+                // If the entry block did not set startTicks, this value measures from 1970 instead
+                // of from the call.
+                long duration = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond - startTicks;
+
+                IntPtr tlsData1 = ILRewriteProfilerHelper.HelperThreadLocal.getTlsData();
+                if (isCallout != 0)
+                {
+
+                    int configBackend =ILRewriteProfilerHelper.NativeHelperBase.get_configBackendName();
+                    string backendName = ILRewriteProfilerHelper.NativeHelperBase.getBackendName(req,configBackend); // default it is null, NDC will generate a name
+                    ILRewriteProfilerHelper.NativeHelperBase.Log(0, "After getting backendName in Wrapper of GetRequestStream.");
+                    //add a header here.
+                    if (String.IsNullOrEmpty(req.Headers.Get(ILRewriteProfilerHelper.NativeHelperBase.CALLOUTDONE_HEADER)))
+                    {
+                        // This adds the header only. The exit event always sends a header flag of
+                        // 0, unlike GetResponse.
+                        req.Headers.Add(ILRewriteProfilerHelper.NativeHelperBase.CALLOUTDONE_HEADER, "1");
+                    }
+
+                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
+                    ILRewriteProfilerHelper.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, "", -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, out retEncFp, 0, 0);
+                }
+            }
+            catch (Exception ex)
+            {
+                Int32 line = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
+
+                ILRewriteProfilerHelper.NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + line);
+            }
+
+            return o;
+
+        }
+
+    }
+}
