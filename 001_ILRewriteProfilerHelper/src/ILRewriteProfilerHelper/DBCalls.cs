@@ -21,11 +21,6 @@ namespace ILRewriteProfilerHelper
     public static class DBCalls
     {
         /// <summary>
-        /// Guards NativeHelperBase.async_op_hashmap. That map is shared between the thread that
-        /// queues a work item and the thread that later runs it.
-        /// </summary>
-        private static readonly object lockObject = new object();
-        /// <summary>
         /// Keys are RequestNotification flag values as produced by Enum.ToString("X"), which gives
         /// eight uppercase hex digits. For example, UpdateRequestCache (0x200) formats to
         /// "00000200". A value with no entry leaves the phase name unset.
@@ -47,16 +42,6 @@ namespace ILRewriteProfilerHelper
 			{ "20000000", "SendResponse" }
 		};
 
-        /// <summary>
-        /// Each thread keeps the last object it handed to the profiler and a kind code for it.
-        /// printExceptionMessage reads these to set a 503 status on that object. Every handler that
-        /// records a request or response must overwrite both fields, or the 503 path would act on
-        /// an object left by an earlier call on the same thread.
-        /// </summary>
-        private static ThreadLocal<MyThreadLocalData> threadLocalData = new ThreadLocal<MyThreadLocalData>(() =>
-        {
-            return new MyThreadLocalData();
-        });
 
 
 
@@ -3588,17 +3573,6 @@ namespace ILRewriteProfilerHelper
 						break;
 				}
 			}
-		}
-
-		/// <summary>
-		/// Per-thread pair of the last reported object and its kind code, as used by
-		/// printExceptionMessage.
-		/// </summary>
-		private class MyThreadLocalData
-		{
-			public object responseObject { get; set; }
-
-			public int responseType { get; set; }
 		}
 	}
 }

@@ -161,3 +161,92 @@ namespace ILRewriteProfilerHelper {
         public string                OTL_tracestate;
     }
 }
+
+namespace ILRewriteProfilerHelper
+{
+    /// <summary>
+    /// One filled send buffer: IntValue bytes of ByteArray make one datagram.
+    /// </summary>
+    public class DataItem
+    {
+        public int IntValue;
+        public byte[] ByteArray;
+
+        public DataItem(int intValue, ref byte[] byteArray)
+        {
+            IntValue = intValue;
+            ByteArray = byteArray;
+        }
+    }
+
+    /// <summary>
+    /// The settings the collector sends back, one member per key that parseJSON knows; each
+    /// starts empty until its key arrives.
+    /// </summary>
+    public class recvstructure
+    {
+        public AppId appId = new AppId();
+        public TierInfo tierInfo = new TierInfo();
+        public TestInfo testInfo = new TestInfo();
+        public NDCookie nDCookie = new NDCookie();
+        public NVCookie nVCookie = new NVCookie();
+        public CorelationHeader corelationHeader = new CorelationHeader();
+        public BackendNameRule backendNameRule = new BackendNameRule();
+        public otel otel = new otel();
+        public DBBackendName DBBackendName = new DBBackendName();
+    }
+
+    public class AppId
+    {
+        public int id;
+    }
+
+    public class TierInfo
+    {
+        public int tierID;
+        public int AppServerID;
+        public int appID;
+    }
+
+    public class TestInfo
+    {
+        public int TestNumber;
+        public int bciInstrSessionPct;
+        public int captureMethodForAllFP;
+    }
+
+    public class NDCookie
+    {
+        public int enableNDSession;
+        public string CookieName;
+        public int headerInResponse;
+        public int mpos;
+        public int maxFPCountInSession;
+        public int ndSessionIdleTimeOutSecs;
+    }
+
+    public class NVCookie
+    {
+        public string NVCookieName;
+    }
+
+    public class CorelationHeader
+    {
+        public string corelationheader;
+    }
+
+    public class BackendNameRule
+    {
+        public string BackendNameRuleValue;
+    }
+
+    public class otel
+    {
+        public string otelkeyword;
+    }
+
+    public class DBBackendName
+    {
+        public int enableDBBackendName;
+    }
+}

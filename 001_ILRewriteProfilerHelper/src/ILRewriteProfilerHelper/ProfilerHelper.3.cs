@@ -1,3 +1,4 @@
+using ProfilerHelper;
 using System;
 using System.Security;
 using System.Reflection;
@@ -17,9 +18,7 @@ using System.Data;
 using System.Net.Sockets;
 using System.Linq;
 using ILRewriteProfilerHelper.Transport;
-using ILRewriteProfilerHelper.Utils;
 using System.Net.NetworkInformation;
-using ILRewriteProfilerHelper.Sampling;
 using Microsoft.AspNetCore.Http;
 namespace ILRewriteProfilerHelper
 {

@@ -1,3 +1,4 @@
+using ProfilerHelper;
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -7,31 +7,31 @@ namespace ProfilerHelper
     /// </summary>
     class PerfCounter
     {
-        private static DateTime baseTime = DateTime.MinValue;
+        private static DateTime baseTime = new DateTime(1970, 1, 1, 0, 0, 0);
 
         /// <summary>
-        /// stime is the address of a long; the start time is written there.
+        /// Returns the start time, which the caller hands back to Duration.
         /// </summary>
-        public static unsafe void Start(long stime)
+        public static long Start()
         {
             if (baseTime == DateTime.MinValue)
             {
                 baseTime = new DateTime(1970, 1, 1, 0, 0, 0);
             }
             long time = (DateTime.UtcNow - baseTime).Ticks / 10L;
-            *((long*)stime) = time;
+            return time;
         }
 
         /// <summary>
-        /// Reads the start written by Start at the same address; 2500 µs elapsed returns 2500.
+        /// Takes the start returned by Start; 2500 µs elapsed returns 2500.
         /// </summary>
-        public static unsafe long Duration(long stime)
+        public static long Duration(long stime)
         {
             try
             {
                 TimeSpan ts = DateTime.UtcNow - baseTime;
                 long ctime = ts.Ticks / 10L;
-                long st = (*((long*)stime));
+                long st = stime;
                 long dur = ctime - st;
                 return dur;
             }

@@ -1,3 +1,4 @@
+using ProfilerHelper;
 using System;
 using System.Threading.Tasks;
 using ILRewriteProfilerHelper.Native;

@@ -7,6 +7,7 @@ using System.Security;
 using System.Security.Permissions;
 using System.Runtime.InteropServices;
 
+#if NETFRAMEWORK
 using System.Web;
 using System.Data;
 using System.Net.Http;
@@ -14,6 +15,10 @@ using System.Security.Principal;
 using System.Collections.Specialized;
 using System.Runtime.CompilerServices;
 using System.Runtime.Remoting.Messaging;
+#else
+using Microsoft.AspNetCore.Http;
+using ILRewriteProfilerHelper.Transport;
+#endif
 
 // --------------------------------------------------------------
 // Start Compatibility file for .NetCore agent build
@@ -151,7 +156,7 @@ namespace ILRewriteProfilerHelper
             catch (Exception e)
             {
                 int iLineNumber = new System.Diagnostics.StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-                NativeHelperBase.Log(NativeHelperBase.g_Log_LogLevels.LL_Error, "Exception Occurred: for thread id: [" + Thread.CurrentThread.ManagedThreadId.ToString() + "] " + p_MethodName + " " + e.Message + "---line no=" + iLineNumber);
+                ProfilerHelper.Log(ProfilerHelper.MSG_ERROR, "Exception Occurred: for thread id: [" + Thread.CurrentThread.ManagedThreadId.ToString() + "] " + p_MethodName + " " + e.Message + "---line no=" + iLineNumber);
             }
         }
 
@@ -169,12 +174,12 @@ namespace ILRewriteProfilerHelper
                 if (v_helperDepth <= 0)
                 {
                     Thread.SetData(helperDepthSlot, new IntPtr(0));
-                    NativeMethods.setTlsData_Bridge(IntPtr.Zero); // Setting tlsData in bridge to IntPtr.Zero, when helperDepth is <= 0.
+                    NativeMethodsWrapper.setTlsData_Bridge(IntPtr.Zero); // Setting tlsData in bridge to IntPtr.Zero, when helperDepth is <= 0.
                     // Read the handle back to confirm the native side accepted the reset; a
                     // failure is only logged.
-                    if (NativeMethods.getTlsData_Bridge() != IntPtr.Zero)
+                    if (NativeMethodsWrapper.getTlsData_Bridge() != IntPtr.Zero)
                     {
-                        NativeHelperBase.Log(NativeHelperBase.g_Log_LogLevels.LL_Error, "Failed to Set tlsData in Bridge to IntPtr.Zero, when helperDepth is <= 0.");
+                        ProfilerHelper.Log(ProfilerHelper.MSG_ERROR, "Failed to Set tlsData in Bridge to IntPtr.Zero, when helperDepth is <= 0.");
                     }
                 }
                 else
@@ -185,7 +190,7 @@ namespace ILRewriteProfilerHelper
             catch (Exception e)
             {
                 int iLineNumber = new System.Diagnostics.StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-                NativeHelperBase.Log(NativeHelperBase.g_Log_LogLevels.LL_Error, "Exception Occurred: for thread id: [" + Thread.CurrentThread.ManagedThreadId.ToString() + "] " + e.Message + "---line no=" + iLineNumber);
+                ProfilerHelper.Log(ProfilerHelper.MSG_ERROR, "Exception Occurred: for thread id: [" + Thread.CurrentThread.ManagedThreadId.ToString() + "] " + e.Message + "---line no=" + iLineNumber);
             }
         }
 
@@ -200,7 +205,7 @@ namespace ILRewriteProfilerHelper
             IntPtr v_tlsData = IntPtr.Zero;
             try
             {
-                v_tlsData = NativeHelperBase.getTlsData_from_Bridge_Context_Items("getTlsData");
+                v_tlsData = ProfilerHelper.getTlsData_from_Bridge_Context_Items("getTlsData");
                 if (helperDepthSlot == null)
                 {
                     helperDepthSlot = Thread.GetNamedDataSlot("helperDepth");
@@ -214,7 +219,7 @@ namespace ILRewriteProfilerHelper
                     catch (Exception e)
                     {
                         int iLineNumber = new System.Diagnostics.StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-                        NativeHelperBase.Log(NativeHelperBase.g_Log_LogLevels.LL_Error, "Exception Occurred: in getting helperDepthSlot: v_tlsData is: [" + v_tlsData.ToString("X") + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId.ToString() + "] " + e.Message + "---line no=" + iLineNumber);
+                        ProfilerHelper.Log(ProfilerHelper.MSG_ERROR, "Exception Occurred: in getting helperDepthSlot: v_tlsData is: [" + v_tlsData.ToString("X") + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId.ToString() + "] " + e.Message + "---line no=" + iLineNumber);
                     }
                     if (v_helperDepthObj == null)
                     {
@@ -227,13 +232,14 @@ namespace ILRewriteProfilerHelper
             catch (Exception e)
             {
                 int iLineNumber = new System.Diagnostics.StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-                NativeHelperBase.Log(NativeHelperBase.g_Log_LogLevels.LL_Error, "Exception Occurred: returning v_tlsData as: [" + v_tlsData.ToString("X") + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId.ToString() + "] " + e.Message + "---line no=" + iLineNumber);
+                ProfilerHelper.Log(ProfilerHelper.MSG_ERROR, "Exception Occurred: returning v_tlsData as: [" + v_tlsData.ToString("X") + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId.ToString() + "] " + e.Message + "---line no=" + iLineNumber);
                 return v_tlsData;
             }
             return v_tlsData;
         }
 
 
+#if NETFRAMEWORK
         /// <summary>
         /// Integrated-pipeline entry. The lookup order is bridge handle, then the handle cached in
         /// context.Items, and only when both are missing a new transaction is started natively. A
@@ -541,5 +547,132 @@ namespace ILRewriteProfilerHelper
             CallContext.LogicalSetData("TLSDATA", v_tlsData);
             return v_tlsData;
         }
+#else
+        /// <summary>
+        /// ASP.NET Core entry. The lookup order is bridge handle, then the handle cached in
+        /// context.Items, and only when both are missing a new transaction is started with the URL,
+        /// method, request headers and correlation id. obj is the hosting context, whose
+        /// StartTimestamp gives the time the request waited before this call.
+        /// </summary>
+        public static IntPtr getTlsData(HttpContext context, string hdrStr, string url, object obj)
+        {
+            string vCorrelationId = "";
+            IntPtr v_tlsData = IntPtr.Zero;
+            try
+            {
+                v_tlsData = NativeMethodsWrapper.getTlsData_Bridge();
+                if (v_tlsData == IntPtr.Zero)
+                {
+                    if (context.Items.ContainsKey(ProfilerHelper.ND_TX_DATA))
+                    {
+                        v_tlsData = (IntPtr)context.Items[ProfilerHelper.ND_TX_DATA];
+                        setTlsData(v_tlsData);
+                    }
+                    else
+                    {
+                        long tStamp = 0;
+                        object startTimestamp = obj?.GetType().GetProperty("StartTimestamp")?.GetValue(obj, null);
+                        if (startTimestamp is long ts && ts != 0)
+                        {
+                            tStamp = (long)System.Diagnostics.Stopwatch.GetElapsedTime(ts).TotalMilliseconds;
+                        }
+                        long tcStamp = (DateTime.UtcNow - baseTime).Ticks / 10; // to microseconds
+                        IntPtr v_correlationIdHeader = NativeMethodsWrapper.getCorrelationIdHeaderBridge();
+                        if (v_correlationIdHeader != IntPtr.Zero)
+                        {
+                            string correlationIdHeader = Marshal.PtrToStringAnsi(v_correlationIdHeader);
+                            if (!String.IsNullOrEmpty(correlationIdHeader))
+                            {
+                                vCorrelationId = context.Request.Headers[correlationIdHeader].ToString();
+                                int inCidAppIdx = vCorrelationId.IndexOf(", ");
+                                if (inCidAppIdx > 0)
+                                {
+                                    vCorrelationId = vCorrelationId.Substring(0, inCidAppIdx);
+                                }
+                            }
+                        }
+                        string reqAndMethodParam = url + "|" + context.Request.Method;
+                        reqAndMethodParam = new StringBuilder(reqAndMethodParam).Replace(",", "%27").Replace("\n", "%4A").Replace("'", "%39").Replace("\"", "%34").Replace("\\", "%5C").ToString();
+                        StringBuilder sbHdrData = new StringBuilder();
+                        foreach (var header in context.Request.Headers)
+                        {
+                            String headerVal = header.Value.ToString();
+                            if (Uri.IsWellFormedUriString(headerVal, UriKind.RelativeOrAbsolute))
+                            {
+                                headerVal = UrlDecoder(headerVal);
+                            }
+                            headerVal = (new StringBuilder(headerVal).Replace("=", "%3D").Replace("&", "%26").Replace("+", "%2B")).ToString();
+                            sbHdrData.Append(header.Key + "=" + headerVal + "&");
+                        }
+                        if (sbHdrData.Length > 0)
+                            sbHdrData.Length--;
+                        string hdrData = (new StringBuilder(sbHdrData.ToString()).Replace(",", "%2C").Replace("\n", "%A").Replace("\r", "%4D").Replace("'", "%39").Replace("\"", "%34").Replace("\\", "%5C").Replace("|", "%124").Replace(":", "%3A").Replace("^", "%5E").Replace(";", "%3B")).ToString();
+                        int inandout = 0;
+                        v_tlsData = NativeMethodsWrapper.startFP_BridgeCore(hdrStr, reqAndMethodParam, hdrData, "", "", vCorrelationId, tStamp, tcStamp, ref inandout);
+                        if (inandout != 0)
+                        {
+                            context.Response.StatusCode = 503; // Service Unavailable
+                        }
+                        setTlsData(v_tlsData);
+                        if (NativeMethodsWrapper.getHttpReqCaptureFlag() == 1)
+                        {
+                            NativeMethodsWrapper.CaptureHttpReqRespHeaders(v_tlsData, hdrData, "req", -1);
+                        }
+                        context.Items[ProfilerHelper.ND_TX_DATA] = v_tlsData;
+                        context.Items[ProfilerHelper.ND_ORIG_REQUEST] = 1;
+                        Thread.SetData(helperDepthSlot, new IntPtr(0));
+                        Thread.SetData(httpReqRespFlagSlot, 1);
+                    }
+                }
+                else if (((IntPtr)Thread.GetData(helperDepthSlot)).ToInt32() > 1 && !context.Items.ContainsKey(ProfilerHelper.ND_TX_DATA))
+                {
+                    context.Items.Add(ProfilerHelper.ND_TX_DATA, v_tlsData);
+                    setTlsData(v_tlsData);
+                }
+                return v_tlsData;
+            }
+            catch (Exception e)
+            {
+                ProfilerHelper.Log(ProfilerHelper.MSG_ERROR, "Exception Occurred: returning v_tlsData as: [" + v_tlsData.ToString("X") + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId.ToString() + "] " + e.Message);
+                return v_tlsData;
+            }
+        }
+
+        /// <summary>
+        /// Publishes the handle to the bridge and to the logical CallContext, which flows to async
+        /// continuations.
+        /// </summary>
+        public static void setTlsData(IntPtr tlsData)
+        {
+            NativeMethodsWrapper.setTlsData_Bridge(tlsData);
+            CallContext.LogicalSetData("TLSDATA", tlsData);
+        }
+#endif
     }
+
+#if !NETFRAMEWORK
+    /// <summary>
+    /// .NET Core has no remoting CallContext; logical data is kept per async flow, and GetData
+    /// reads the same store.
+    /// </summary>
+    public static class CallContext
+    {
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, AsyncLocal<object>> s_slots = new System.Collections.Concurrent.ConcurrentDictionary<string, AsyncLocal<object>>();
+
+        public static object LogicalGetData(string name)
+        {
+            return s_slots.TryGetValue(name, out AsyncLocal<object> slot) ? slot.Value : null;
+        }
+
+        public static void LogicalSetData(string name, object data)
+        {
+            s_slots.GetOrAdd(name, _ => new AsyncLocal<object>()).Value = data;
+        }
+
+        public static object GetData(string name)
+        {
+            return LogicalGetData(name);
+        }
+    }
+#endif
 }
