@@ -18,7 +18,7 @@ public static class Stub
 
     // Function ids of the table; names as the profiler reports them.
     public const long ProcessRequest = 1, DisposeContext = 2, HttpClientSendAsync = 3, FaultyMethod = 4, PlainMethod = 5,
-        HandlerSendAsync = 6;
+        HandlerSendAsync = 6, FaultyProcessRequest = 7;
 
     private static readonly string[] Table =
     {
@@ -28,6 +28,7 @@ public static class Stub
         "4\t3\tSystem.Net.Http.HttpClient.GetAsync(System.String)\t1",
         "5\t0\tTests.Plain.Work()",
         "6\t3\tSystem.Net.Http.SocketsHttpHandler.SendAsync(System.Net.Http.HttpRequestMessage,System.Threading.CancellationToken)",
+        "7\t35\tMicrosoft.AspNetCore.Hosting.HostingApplication.ProcessRequestAsync(Microsoft.AspNetCore.Hosting.HostingApplication+Context)\t1",
     };
 
     private static readonly string Folder = Path.Combine(Path.GetTempPath(), "ilrewrite-tests-" + Environment.ProcessId);
