@@ -29,10 +29,26 @@ public static class Stub
         "5\t0\tTests.Plain.Work()",
         "6\t3\tSystem.Net.Http.SocketsHttpHandler.SendAsync(System.Net.Http.HttpRequestMessage,System.Threading.CancellationToken)",
         "7\t35\tMicrosoft.AspNetCore.Hosting.HostingApplication.ProcessRequestAsync(Microsoft.AspNetCore.Hosting.HostingApplication+Context)\t1",
+        "10\t10\tMicrosoft.Data.SqlClient.SqlCommand.ExecuteReader(System.Data.CommandBehavior)",
+        "11\t10\tMicrosoft.Data.SqlClient.SqlCommand.ExecuteNonQueryAsync(System.Threading.CancellationToken)",
+        "12\t10\tSystem.Data.SqlClient.SqlCommand.InternalExecuteNonQuery(System.Threading.Tasks.TaskCompletionSource`1,System.String,System.Boolean,System.Int32)",
+        "13\t29\tMySqlConnector.MySqlCommand.ExecuteReader(System.Data.CommandBehavior)",
+        "14\t29\tMySql.Data.MySqlClient.MySqlCommand.ExecuteReaderAsync(System.Threading.CancellationToken)",
+        "15\t20\tNpgsql.NpgsqlCommand.ExecuteReader(System.Data.CommandBehavior)",
+        "16\t20\tNpgsql.NpgsqlCommand.ExecuteNonQueryAsync(System.Threading.CancellationToken)",
+        "17\t28\tOracle.ManagedDataAccess.Client.OracleCommand.ExecuteReader()",
+        "18\t28\tOracle.ManagedDataAccess.Client.OracleCommand.ExecuteNonQueryAsync(System.Threading.CancellationToken)",
+        "19\t16\tStackExchange.Redis.ConnectionMultiplexer.ExecuteAsyncImpl(StackExchange.Redis.Message,StackExchange.Redis.ResultProcessor`1,System.Object,StackExchange.Redis.ServerEndPoint)",
     };
 
     private static readonly string Folder = Path.Combine(Path.GetTempPath(), "ilrewrite-tests-" + Environment.ProcessId);
     private static int s_count;
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Initialize()
+    {
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Stub).TypeHandle);
+    }
 
     static Stub()
     {
@@ -64,6 +80,38 @@ public static class Stub
     {
         string events = Path.Combine(Folder, "events-" + s_count + ".txt");
         return File.Exists(events) ? File.ReadAllLines(events).ToList() : new List<string>();
+    }
+
+    /// <summary>
+    /// Starts a flow on this thread as an inbound request does and returns its hosting context.
+    /// </summary>
+    public static HostingContext StartFlow()
+    {
+        var hosting = new HostingContext(new Microsoft.AspNetCore.Http.DefaultHttpContext());
+        Enter(ProcessRequest, null, hosting);
+        return hosting;
+    }
+
+    public static void EndFlow(HostingContext hosting)
+    {
+        Enter(DisposeContext, null, hosting);
+        Exit(DisposeContext, null, hosting);
+    }
+
+    /// <summary>
+    /// The entry hook as the rewritten method calls it; returns what it filled in.
+    /// </summary>
+    public static (string BackendName, string Query, long Sequence, long Start) Enter(long finfo, object args0, object args1 = null, object args2 = null)
+    {
+        string backendName = null, query = null;
+        long sequence = 0, start = Now();
+        ILRewriteProfilerHelper.ProfilerHelper.MgdEnteredFunction64(0, finfo, start, args0, args1, args2, null, null, ref backendName, ref query, ref sequence);
+        return (backendName, query, sequence, start);
+    }
+
+    public static void Exit(long finfo, object args0, object args1 = null, object returnValue = null, (string BackendName, string Query, long Sequence, long Start) entry = default)
+    {
+        ILRewriteProfilerHelper.ProfilerHelper.MgdExitedFunction64(0, finfo, entry.Start == 0 ? Now() : entry.Start, args0, args1, null, null, null, entry.BackendName, returnValue, entry.Query, entry.Sequence);
     }
 
     public static long Now()
