@@ -38,6 +38,16 @@ public static class Stub
         "16\t20\tNpgsql.NpgsqlCommand.ExecuteNonQueryAsync(System.Threading.CancellationToken)",
         "17\t28\tOracle.ManagedDataAccess.Client.OracleCommand.ExecuteReader()",
         "18\t28\tOracle.ManagedDataAccess.Client.OracleCommand.ExecuteNonQueryAsync(System.Threading.CancellationToken)",
+        "20\t3\tSystem.Net.HttpWebRequest.GetResponse()",
+        "21\t5\tSystem.Net.HttpWebRequest.GetRequestStream()",
+        "22\t83\tTests.Audit.Write(System.String,System.String)\t0\t2",
+        "23\t5\tlog4net.ILog.Error(System.Object)",
+        "24\t5\tNLog.Logger.Error(System.String)",
+        "25\t5\tMicrosoft.Practices.EnterpriseLibrary.ExceptionHandling.ExceptionManager.HandleException(System.Exception,System.String)",
+        "26\t5\tSystem.Threading.ThreadPool.QueueUserWorkItemHelper(System.Threading.WaitCallback,System.Object,System.Threading.ExecutionContext&,System.Boolean)",
+        "27\t5\tSystem.Threading.IThreadPoolWorkItem.ExecuteWorkItem()",
+        "28\t6\tTests.Jobs.Nightly()",
+        "29\t0\tSystem.Net.Sockets.Socket.InitializeSockets()",
         "19\t16\tStackExchange.Redis.ConnectionMultiplexer.ExecuteAsyncImpl(StackExchange.Redis.Message,StackExchange.Redis.ResultProcessor`1,System.Object,StackExchange.Redis.ServerEndPoint)",
     };
 

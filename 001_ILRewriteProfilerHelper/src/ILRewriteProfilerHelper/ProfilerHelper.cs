@@ -270,14 +270,14 @@ namespace ILRewriteProfilerHelper
                     else if (args1.GetType().ToString() == "System.Net.HttpWebRequest" && j + 1 < part.Length)
                     {
                         System.Net.HttpWebRequest p_hr_mssg = (System.Net.HttpWebRequest)args1;
-                        if (string.IsNullOrEmpty(p_hr_mssg.Headers.Get(part[j])))
+                        if (!string.IsNullOrEmpty(p_hr_mssg.Headers.Get(part[j])))
                             p_hr_mssg.Headers.Remove(part[j]);
                         p_hr_mssg.Headers.Add(part[j], part[j + 1]);
                     }
                     else if (args1.GetType().ToString() == "System.Net.WebRequest" && j + 1 < part.Length)
                     {
                         System.Net.HttpWebRequest p_hr_mssg = (System.Net.HttpWebRequest)args1;
-                        if (string.IsNullOrEmpty(p_hr_mssg.Headers.Get(part[j])))
+                        if (!string.IsNullOrEmpty(p_hr_mssg.Headers.Get(part[j])))
                             p_hr_mssg.Headers.Remove(part[j]);
                         p_hr_mssg.Headers.Add(part[j], part[j + 1]);
                     }
