@@ -48,6 +48,10 @@ public static class Stub
         "27\t5\tSystem.Threading.IThreadPoolWorkItem.ExecuteWorkItem()",
         "28\t6\tTests.Jobs.Nightly()",
         "29\t0\tSystem.Net.Sockets.Socket.InitializeSockets()",
+        "40\t35\tMicrosoft.AspNetCore.Hosting.HostingApplication.ProcessRequestAsync",
+        "41\t4\tMicrosoft.AspNetCore.Hosting.HostingApplication.DisposeContext",
+        "42\t3\tSystem.Net.Http.HttpClient.SendAsync",
+        "43\t0\tTests.Plain.Work32",
         "19\t16\tStackExchange.Redis.ConnectionMultiplexer.ExecuteAsyncImpl(StackExchange.Redis.Message,StackExchange.Redis.ResultProcessor`1,System.Object,StackExchange.Redis.ServerEndPoint)",
     };
 
@@ -83,6 +87,13 @@ public static class Stub
         foreach (var (name, value) in settings)
         {
             setenv("ILREWRITE_STUB_" + name, value, 1);
+        }
+        // No flow of an earlier test stays current on this thread or in this async flow.
+        ILRewriteProfilerHelper.CallContext.LogicalSetData("TLSDATA", null);
+        ILRewriteProfilerHelper.Transport.NativeMethodsWrapper.setTlsData_Bridge(IntPtr.Zero);
+        if (ILRewriteProfilerHelper.HelperThreadLocal.helperDepthSlot != null)
+        {
+            System.Threading.Thread.SetData(ILRewriteProfilerHelper.HelperThreadLocal.helperDepthSlot, IntPtr.Zero);
         }
     }
 
