@@ -1614,6 +1614,8 @@ namespace ILRewriteProfilerHelper
                 ProfilerHelper.Log(global::LogLevel.DEBUG, "Receive thread stopped.");
             });
 
+            // The receiver must not keep the process alive.
+            receiveThread.IsBackground = true;
             receiveThread.Start();
         }
 
@@ -1875,6 +1877,8 @@ namespace ILRewriteProfilerHelper
 
                     // Loop to continuously check for byte arrays in the list and print them
                     Task.Run(() => CheckAndPrintByteArrayList());
+                    Task.Run(() => SendHeartbeatMessage());
+                    StartReceiving();
                     ProfilerHelper.Log(global::LogLevel.ERROR, "before send_Agent_Initialize_Msg.");
 
                     send_Agent_Initialize_Msg();
