@@ -19,19 +19,20 @@ public class UdpTransportTests
         collector.Client.ReceiveTimeout = 10000;
         var udp = new UDPclass("shop") { udpip = "127.0.0.1", udpport = ((IPEndPoint)collector.Client.LocalEndPoint).Port.ToString() };
         udp.startudpclient();
-        IPEndPoint from = null;
-        byte[] initialize = collector.Receive(ref from);
-        Assert.Equal((byte)'^', initialize[0]);
-        Assert.Equal(8, BitConverter.ToInt16(initialize, 23));
-        Assert.Contains("appName=shop;agentName=shop", Encoding.ASCII.GetString(initialize));
 
-        // The sender batches records and sends a buffer once it passes 53248 bytes.
+        // The sender batches records and sends a buffer once it passes 53248 bytes; the
+        // initialize message goes first.
         var flow = new IntPtr(77);
         udp.transactionstartfunction(null, "/orders?id=7|GET", "Host=x", "", "", "corr", 0, 1000, "startFP", flow);
         for (int i = 0; i < 400; i++)
         {
             udp.methodentryexitfunction(flow, 5, 0, "/orders?id=7", -1, 1000 + i, 1, 0, null, null, "Shop.Orders.Get(System.Int32)", 5, -1, 0, 0, 0);
         }
+        IPEndPoint from = null;
+        byte[] initialize = collector.Receive(ref from);
+        Assert.Equal((byte)'^', initialize[0]);
+        Assert.Equal(8, BitConverter.ToInt16(initialize, 23));
+        Assert.Contains("appName=shop;agentName=shop", Encoding.ASCII.GetString(initialize));
         byte[] batch = collector.Receive(ref from);
 
         string text = Encoding.ASCII.GetString(batch);
