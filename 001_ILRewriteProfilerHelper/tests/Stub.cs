@@ -52,6 +52,10 @@ public static class Stub
         "41\t4\tMicrosoft.AspNetCore.Hosting.HostingApplication.DisposeContext",
         "42\t3\tSystem.Net.Http.HttpClient.SendAsync",
         "43\t0\tTests.Plain.Work32",
+        "50\t10\tSystem.Data.IDbCommand.ExecuteReader()",
+        "51\t3\tSystem.Net.Http.HttpClient.SendAsync(System.Net.Http.HttpRequestMessage)",
+        "52\t5\tlog4net.ILog.Error(System.Object)",
+        "53\t10\tSystem.Data.SqlClient.SqlCommand.ExecuteReader(System.Data.CommandBehavior)",
         "19\t16\tStackExchange.Redis.ConnectionMultiplexer.ExecuteAsyncImpl(StackExchange.Redis.Message,StackExchange.Redis.ResultProcessor`1,System.Object,StackExchange.Redis.ServerEndPoint)",
     };
 

@@ -1,3 +1,5 @@
+using NativeHelperBase = ILRewriteProfilerHelper.ProfilerHelper;
+using ILRewriteProfilerHelper.Native;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,3 +1,5 @@
+using NativeHelperBase = ILRewriteProfilerHelper.ProfilerHelper;
+using ILRewriteProfilerHelper.Native;
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -21,7 +23,7 @@ namespace Callouts
         public static Object GetResponse(Object HttpWebRequest, int opCode, int mdToken, int functionInfo)
         {
 
-            ILRewriteProfilerHelper.NativeHelperBase.Log(2, "Inside wrapper for GetResponse.");
+            ILRewriteProfilerHelper.ProfilerHelper.Log(2, "Inside wrapper for GetResponse.");
 
             HttpWebRequest httpWebRequest = (HttpWebRequest)HttpWebRequest;
             long isCallout = 0;
@@ -32,31 +34,31 @@ namespace Callouts
             try
             {
                 functionId = (UInt64)functionInfo;
-                isCallout = ILRewriteProfilerHelper.NativeMethods.isCallOut(functionId);
+                isCallout = ILRewriteProfilerHelper.Native.NativeMethods.isCallOut(functionId);
                 
 
                 IntPtr tlsData = ILRewriteProfilerHelper.HelperThreadLocal.getTlsData();
                 if (isCallout != 0)
                 {                    
-                    int configBackend =ILRewriteProfilerHelper.NativeHelperBase.get_configBackendName();
+                    int configBackend =ILRewriteProfilerHelper.ProfilerHelper.get_configBackendName();
                     // backendName is not used at entry, and the entry event sends an empty name.
-                    string backendName = ILRewriteProfilerHelper.NativeHelperBase.getBackendName(httpWebRequest,configBackend);// default it is null, NDC will generate a name
+                    string backendName = ILRewriteProfilerHelper.ProfilerHelper.getBackendName(httpWebRequest,configBackend);// default it is null, NDC will generate a name
 
                     // while writing - not taken care of forking model - fork should happen before these callouts
                     startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
                     
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                    ILRewriteProfilerHelper.NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, "", -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, out retEncFp, 0, 0);
+                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, "", -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex )
             {
 
-                if (ILRewriteProfilerHelper.NativeMethods.getLogLevel() >= 0)
+                if (ILRewriteProfilerHelper.Native.NativeMethods.getLogLevel() >= 0)
                 {
                     Int32 line = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
 
-                    ILRewriteProfilerHelper.NativeHelperBase.Log(0, "Exception in : " + ex.Message + "-----line no=" + line);
+                    ILRewriteProfilerHelper.ProfilerHelper.Log(0, "Exception in : " + ex.Message + "-----line no=" + line);
                 }
 
             }
@@ -74,7 +76,7 @@ namespace Callouts
             {
                 Int32 line = new StackTrace(exc, true).GetFrame(0).GetFileLineNumber();
 
-                ILRewriteProfilerHelper.NativeHelperBase.Log(0, "Exception in target method for getResponse: " + exc.Message + "------line no=" + line);
+                ILRewriteProfilerHelper.ProfilerHelper.Log(0, "Exception in target method for getResponse: " + exc.Message + "------line no=" + line);
             }
 
             try
@@ -89,26 +91,26 @@ namespace Callouts
                     return response;
                 if (isCallout != 0)
                 {
-                    int configBackend =ILRewriteProfilerHelper.NativeHelperBase.get_configBackendName();
-                    string backendName = ILRewriteProfilerHelper.NativeHelperBase.getBackendName(httpWebRequest,configBackend); // default it is null, NDC will generate a name
+                    int configBackend =ILRewriteProfilerHelper.ProfilerHelper.get_configBackendName();
+                    string backendName = ILRewriteProfilerHelper.ProfilerHelper.getBackendName(httpWebRequest,configBackend); // default it is null, NDC will generate a name
 
                     int headerSentFlag = 0;
                     //add a header here.
-                    if (String.IsNullOrEmpty(httpWebRequest.Headers.Get(ILRewriteProfilerHelper.NativeHelperBase.CALLOUTDONE_HEADER)))
+                    if (String.IsNullOrEmpty(httpWebRequest.Headers.Get(ILRewriteProfilerHelper.ProfilerHelper.CALLOUTDONE_HEADER)))
                     {
                         headerSentFlag = 1;
-                        httpWebRequest.Headers.Add(ILRewriteProfilerHelper.NativeHelperBase.CALLOUTDONE_HEADER, "1");
+                        httpWebRequest.Headers.Add(ILRewriteProfilerHelper.ProfilerHelper.CALLOUTDONE_HEADER, "1");
                     }
 
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                    ILRewriteProfilerHelper.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, backendName, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, out retEncFp, 0, 0);
+                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, backendName, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex)
             {
                 Int32 line = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
 
-                ILRewriteProfilerHelper.NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + line);
+                ILRewriteProfilerHelper.ProfilerHelper.Log(0, "Exception in : " + ex.Message + "------line no=" + line);
             }
 
             return response;
@@ -131,19 +133,19 @@ namespace Callouts
             try
             {
                 functionId = (UInt64)functionInfo;
-                isCallout = ILRewriteProfilerHelper.NativeMethods.isCallOut(functionId);
+                isCallout = ILRewriteProfilerHelper.Native.NativeMethods.isCallOut(functionId);
                 
                 IntPtr tlsData = ILRewriteProfilerHelper.HelperThreadLocal.getTlsData(); // tlsData may be null at the first time, where there is no ND header.
 
                 if (isCallout != 0)
                 {
-                    int configBackend =ILRewriteProfilerHelper.NativeHelperBase.get_configBackendName();
-                    string backendName = ILRewriteProfilerHelper.NativeHelperBase.getBackendName(req,configBackend); // default it is null, NDC will generate a name
+                    int configBackend =ILRewriteProfilerHelper.ProfilerHelper.get_configBackendName();
+                    string backendName = ILRewriteProfilerHelper.ProfilerHelper.getBackendName(req,configBackend); // default it is null, NDC will generate a name
                     // A correlation header that is already present, for example one set by an
                     // earlier wrapped call on the same request, is kept as is.
-                    if (String.IsNullOrEmpty(req.Headers.Get(ILRewriteProfilerHelper.NativeHelperBase.NDFPINSTANCE_HEADER)))
+                    if (String.IsNullOrEmpty(req.Headers.Get(ILRewriteProfilerHelper.ProfilerHelper.NDFPINSTANCE_HEADER)))
                     {
-                        IntPtr headerValue = ILRewriteProfilerHelper.NativeMethods.getCallOutInfoHeader(tlsData, backendName);
+                        IntPtr headerValue = ILRewriteProfilerHelper.Native.NativeMethods.getCallOutInfoHeader(tlsData, backendName);
                         if (headerValue != IntPtr.Zero)
                         {
                            string headerValueString = Marshal.PtrToStringAnsi(headerValue);
@@ -151,8 +153,8 @@ namespace Callouts
                             {
                                 // The header is removed before it is added because Headers.Add
                                 // would append to an existing value instead of replacing it.
-                                req.Headers.Remove(ILRewriteProfilerHelper.NativeHelperBase.NDFPINSTANCE_HEADER);
-                                req.Headers.Add(ILRewriteProfilerHelper.NativeHelperBase.NDFPINSTANCE_HEADER, headerValueString);
+                                req.Headers.Remove(ILRewriteProfilerHelper.ProfilerHelper.NDFPINSTANCE_HEADER);
+                                req.Headers.Add(ILRewriteProfilerHelper.ProfilerHelper.NDFPINSTANCE_HEADER, headerValueString);
                             }
 
                         }
@@ -162,16 +164,16 @@ namespace Callouts
                     startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
 
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                    ILRewriteProfilerHelper.NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, "", -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, out retEncFp, 0, 0);
+                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, "", -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex)
             {
-                if (ILRewriteProfilerHelper.NativeMethods.getLogLevel() >= 0)
+                if (ILRewriteProfilerHelper.Native.NativeMethods.getLogLevel() >= 0)
                 {
                     Int32 line = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
 
-                    ILRewriteProfilerHelper.NativeHelperBase.Log(0, "Exception in : " + ex.Message + "-----line no=" + line);
+                    ILRewriteProfilerHelper.ProfilerHelper.Log(0, "Exception in : " + ex.Message + "-----line no=" + line);
 
                 }
 
@@ -189,7 +191,7 @@ namespace Callouts
             {
                 Int32 line = new StackTrace(exc, true).GetFrame(0).GetFileLineNumber();
 
-                ILRewriteProfilerHelper.NativeHelperBase.Log(0, "Exception in target method for GetRequestStream: " + exc.Message + "------line no=" + line);
+                ILRewriteProfilerHelper.ProfilerHelper.Log(0, "Exception in target method for GetRequestStream: " + exc.Message + "------line no=" + line);
             }
 
             try
@@ -203,26 +205,26 @@ namespace Callouts
                 if (isCallout != 0)
                 {
 
-                    int configBackend =ILRewriteProfilerHelper.NativeHelperBase.get_configBackendName();
-                    string backendName = ILRewriteProfilerHelper.NativeHelperBase.getBackendName(req,configBackend); // default it is null, NDC will generate a name
-                    ILRewriteProfilerHelper.NativeHelperBase.Log(0, "After getting backendName in Wrapper of GetRequestStream.");
+                    int configBackend =ILRewriteProfilerHelper.ProfilerHelper.get_configBackendName();
+                    string backendName = ILRewriteProfilerHelper.ProfilerHelper.getBackendName(req,configBackend); // default it is null, NDC will generate a name
+                    ILRewriteProfilerHelper.ProfilerHelper.Log(0, "After getting backendName in Wrapper of GetRequestStream.");
                     //add a header here.
-                    if (String.IsNullOrEmpty(req.Headers.Get(ILRewriteProfilerHelper.NativeHelperBase.CALLOUTDONE_HEADER)))
+                    if (String.IsNullOrEmpty(req.Headers.Get(ILRewriteProfilerHelper.ProfilerHelper.CALLOUTDONE_HEADER)))
                     {
                         // This adds the header only. The exit event always sends a header flag of
                         // 0, unlike GetResponse.
-                        req.Headers.Add(ILRewriteProfilerHelper.NativeHelperBase.CALLOUTDONE_HEADER, "1");
+                        req.Headers.Add(ILRewriteProfilerHelper.ProfilerHelper.CALLOUTDONE_HEADER, "1");
                     }
 
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                    ILRewriteProfilerHelper.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, "", -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, out retEncFp, 0, 0);
+                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, "", -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex)
             {
                 Int32 line = new StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
 
-                ILRewriteProfilerHelper.NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + line);
+                ILRewriteProfilerHelper.ProfilerHelper.Log(0, "Exception in : " + ex.Message + "------line no=" + line);
             }
 
             return o;

@@ -1,3 +1,5 @@
+using NativeHelperBase = ILRewriteProfilerHelper.ProfilerHelper;
+using ILRewriteProfilerHelper.Native;
 using System;
 using ILRewriteProfilerHelper;
 using System.Reflection;
@@ -53,7 +55,7 @@ namespace Callouts
                     startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
                     
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, stmt, -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, out retEncFp, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, stmt, -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex)
@@ -88,7 +90,7 @@ namespace Callouts
                 int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
                 // The exit event is sent whether or not this was a callout. When the entry was
                 // skipped, startTicks is 0 and the duration counts from 1970.
-                NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, out retEncFp, 0, 0);
+                NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
             }
             catch (Exception ex)
             {
@@ -135,7 +137,7 @@ namespace Callouts
                     startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
 
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, stmt, -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, out retEncFp, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, stmt, -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex)
@@ -166,7 +168,7 @@ namespace Callouts
                 int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
                 // The exit event is sent unconditionally, even when isCallout is 0 and the entry
                 // event was never sent.
-                NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, out retEncFp, 0, 0);
+                NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
             }
             catch (Exception ex)
             {

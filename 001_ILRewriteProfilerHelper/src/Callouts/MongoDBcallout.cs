@@ -1,3 +1,5 @@
+using NativeHelperBase = ILRewriteProfilerHelper.ProfilerHelper;
+using ILRewriteProfilerHelper.Native;
 using ILRewriteProfilerHelper;
 using System;
 using System.Threading;

@@ -68,6 +68,15 @@ namespace ILRewriteProfilerHelper.Native
         public static extern IntPtr getCallOutInfoHeader([In]IntPtr tlsData, [In]string backendName, ref long seq_number);
 
         /// <summary>
+        /// The call-site wrappers take the header without its sequence number.
+        /// </summary>
+        public static IntPtr getCallOutInfoHeader(IntPtr tlsData, string backendName)
+        {
+            long seq_number = 0;
+            return getCallOutInfoHeader(tlsData, backendName, ref seq_number);
+        }
+
+        /// <summary>
         /// inandout is passed by reference, so the native side can read the value passed in and
         /// return one through it. The returned IntPtr is per-request native data that later calls
         /// take as tlsData.

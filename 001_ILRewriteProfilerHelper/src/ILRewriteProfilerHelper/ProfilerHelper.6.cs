@@ -22,6 +22,16 @@ namespace ILRewriteProfilerHelper
         internal const int EXCLUDE_BT = 0;
         internal const int FLOW_IS_INSTRUMENTED = 1;
         internal const string CURRENT_FILE = "ProfilerHelper.cs";
+        // Levels and header names as the call-site wrappers in namespace Callouts use them.
+        internal const int LOG_ERROR = MSG_ERROR;
+        internal const string NDFPINSTANCE_HEADER = "QualatraNDFPInstance";
+        internal const string CALLOUTDONE_HEADER = "QualatraCallOutDone";
+
+        internal enum LogLevelEnum
+        {
+            ND_LOG_ERROR = MSG_ERROR,
+            ND_LOG_DEBUG = MSG_DEBUG
+        }
 
         /// <summary>
         /// The last text a native report returned; it is kept, not parsed.

@@ -184,10 +184,11 @@ namespace ILRewriteProfilerHelper
                     // never the reverse, so the two locks cannot deadlock.
                     lock (global_lockObject)
                     {
-                        // Monitor.Wait releases the lock until a producer calls Pulse. A Pulse
-                        // sent while this loop is busy sending is not remembered. Items added
-                        // during that time stay in PrintList and go out after the next Pulse.
-                        Monitor.Wait(global_lockObject); // Wait for notification
+                        // Monitor.Wait releases the lock until a producer calls Pulse. It waits
+                        // only while nothing is queued, so items added before this loop got the
+                        // lock (their Pulse found no waiter) go out at once.
+                        if (PrintList.Count == 0)
+                            Monitor.Wait(global_lockObject); // Wait for notification
 
                         foreach (var item in PrintList)
                         {
