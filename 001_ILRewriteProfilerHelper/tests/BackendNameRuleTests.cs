@@ -35,10 +35,7 @@ public class BackendNameRuleTests
     public void PropagationHeaderLinesBecomeRequestHeaders()
     {
         Stub.Reset();
-        var hosting = new HostingContext(new Microsoft.AspNetCore.Http.DefaultHttpContext());
-        string backendName = null, query = null;
-        long sequence = 0;
-        Hooks.MgdEnteredFunction64(0, Stub.ProcessRequest, Stub.Now(), null, hosting, null, null, null, ref backendName, ref query, ref sequence);
+        HostingContext hosting = Stub.StartFlow();
         IntPtr flow = ILRewriteProfilerHelper.HelperThreadLocal.getTlsData();
         var request = new HttpRequestMessage(HttpMethod.Get, "http://x.local/");
         request.Headers.Add("QualatraNDFPInstance", "old");
@@ -47,7 +44,6 @@ public class BackendNameRuleTests
         Hooks.getpropogationheader(request, flow);
 
         Assert.Equal(flow + "-2", request.Headers.GetValues("QualatraNDFPInstance").Single());
-        Hooks.MgdEnteredFunction64(0, Stub.DisposeContext, Stub.Now(), null, hosting, null, null, null, ref backendName, ref query, ref sequence);
-        Hooks.MgdExitedFunction64(0, Stub.DisposeContext, Stub.Now(), null, hosting, null, null, null, null, null, null, 0);
+        Stub.EndFlow(hosting);
     }
 }

@@ -8,29 +8,11 @@ using Hooks = ILRewriteProfilerHelper.ProfilerHelper;
 
 public class CallTargetTests
 {
-    // Starts a flow on this thread as an inbound request does and returns its hosting context.
-    private static HostingContext StartFlow()
-    {
-        var hosting = new HostingContext(new DefaultHttpContext());
-        string backendName = null, query = null;
-        long sequence = 0;
-        Hooks.MgdEnteredFunction64(0, Stub.ProcessRequest, Stub.Now(), null, hosting, null, null, null, ref backendName, ref query, ref sequence);
-        return hosting;
-    }
-
-    private static void EndFlow(HostingContext hosting)
-    {
-        string backendName = null, query = null;
-        long sequence = 0;
-        Hooks.MgdEnteredFunction64(0, Stub.DisposeContext, Stub.Now(), null, hosting, null, null, null, ref backendName, ref query, ref sequence);
-        Hooks.MgdExitedFunction64(0, Stub.DisposeContext, Stub.Now(), null, hosting, null, null, null, null, null, null, 0);
-    }
-
     [Fact]
     public void EveryBeginArityReportsTheEntryAndEndReportsTheExit()
     {
         Stub.Reset();
-        HostingContext hosting = StartFlow();
+        HostingContext hosting = Stub.StartFlow();
         object target = new object();
         int a = 1, b = 2, c = 3, d = 4, e = 5, f = 6, g = 7, h = 8, i = 9;
         var states = new[]
@@ -52,7 +34,7 @@ public class CallTargetTests
         Assert.Same(value, Hooks.PriteriaEndMethod<object, object, string>(target, value, null, in states[1]).GetReturnValue());
         Task<int> task = Task.FromResult(3);
         Assert.Same(task, Hooks.PriteriaEndMethod<object, object, Task<int>>(target, task, null, in states[2]).GetReturnValue());
-        EndFlow(hosting);
+        Stub.EndFlow(hosting);
 
         var events = Stub.Events();
         Assert.Equal(11, events.Count(x => x.StartsWith("SendToNDC ") && x.Contains("Tests.Plain.Work()") && x.Contains("event=0")));
