@@ -75,6 +75,14 @@ foreach (string path in new[] { "/orders", "/orders?id=7", "/call", "/reserve" }
     HttpResponseMessage response = await client.SendAsync(request);
     Console.WriteLine($"GET {path} -> {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
 }
+string serverless = Environment.GetEnvironmentVariable("QUALATRA_APP_AGENT_SERVERLESS_MODE");
+if (!string.IsNullOrEmpty(serverless) && serverless != "0")
+{
+    // In serverless mode the agent batches its records and sends them with its heartbeat, which
+    // goes out 120 s after the transport starts.
+    Console.WriteLine("serverless mode: waiting for the agent's heartbeat to send the records");
+    await Task.Delay(TimeSpan.FromSeconds(125));
+}
 await app.StopAsync();
 Console.WriteLine("--- events recorded by the native stand-in (" + events + ") ---");
 Console.Write(File.ReadAllText(events));

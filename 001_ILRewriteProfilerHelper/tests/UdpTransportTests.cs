@@ -52,6 +52,52 @@ public class UdpTransportTests
         Assert.Equal("/orders?id=7", text.Substring(entry + Int(batch, fields + 42), Int(batch, fields + 46)));
     }
 
+    // Runs the example in serverless mode against a collector on 127.0.0.1 and returns the
+    // initialize message and the batch its heartbeat sends.
+    private static System.Collections.Generic.List<byte[]> RunExample(string mode, UdpClient collector, int port)
+    {
+        string example = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("example", "bin")), "Example.dll");
+        var info = new System.Diagnostics.ProcessStartInfo("dotnet", $"\"{example}\" {port}") { RedirectStandardOutput = true };
+        info.Environment["QUALATRA_APP_AGENT_SERVERLESS_MODE"] = mode;
+        info.Environment["QUALATRA_APP_AGENT_PROXYIP"] = "127.0.0.1";
+        info.Environment["QUALATRA_APP_AGENT_PROXYPORT"] = ((IPEndPoint)collector.Client.LocalEndPoint).Port.ToString();
+        info.Environment["ILREWRITE_STUB_EVENTS"] = Path.GetTempFileName();
+        using var process = System.Diagnostics.Process.Start(info);
+        var datagrams = new System.Collections.Generic.List<byte[]>();
+        collector.Client.ReceiveTimeout = 150000;
+        IPEndPoint from = null;
+        datagrams.Add(collector.Receive(ref from));
+        datagrams.Add(collector.Receive(ref from));
+        process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return datagrams;
+    }
+
+    [Fact]
+    public void ExampleInServerlessModeSendsTheRecordsOfItsRequests()
+    {
+        using var first = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        using var second = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var both = System.Threading.Tasks.Task.Run(() => RunExample("tcp+udp", second, 5061));
+        var datagrams = RunExample("1", first, 5060);
+
+        Assert.Equal(8, BitConverter.ToInt16(datagrams[0], 23));
+        Assert.Equal(0, Int(datagrams[0], 37));
+        Assert.Equal(1, Int(both.Result[0], 37));
+        byte[] batch = datagrams.Last();
+        string text = Encoding.ASCII.GetString(batch);
+        int whLen = Int(datagrams[0], 1);
+        Assert.Equal(3, BitConverter.ToInt16(batch, batch.Length - 1 - whLen + 23));
+        Assert.Contains("/orders|GET", text);
+        Assert.Contains("/orders?id=7|GET", text);
+        // The entry record of the second request names its method and the flow of its wrap header.
+        int entry = text.IndexOf("Microsoft.AspNetCore.Hosting.HostingApplication.ProcessRequestAsync(Microsoft.AspNetCore.Hosting.HostingApplication+Context)/orders?id=7", StringComparison.Ordinal);
+        int fields = entry - 66;
+        Assert.Equal((byte)'^', batch[fields]);
+        Assert.Equal(Long(batch, fields - whLen + 25), Long(batch, fields + 18));
+        Assert.True(Long(batch, fields + 34) > 1700000000000000L);
+    }
+
     [Fact]
     public void SettingsComeFromTheEnvironmentBeforeTheFile()
     {
@@ -67,6 +113,10 @@ public class UdpTransportTests
             Environment.SetEnvironmentVariable("QUALATRA_APP_AGENT_PROXYIP", "127.0.0.1");
             Assert.Equal("127.0.0.1", udp.Getvariable("PROXYIP"));
             Assert.Null(udp.Getvariable("PROXYPORT"));
+            Environment.SetEnvironmentVariable("QUALATRA_APP_AGENT_PROXYIP", null);
+            Environment.SetEnvironmentVariable("NDHOME", Path.Combine(home, "none"));
+            udp.startudpclient();
+            Assert.Equal("127.0.0.1:443", udp.ep.ToString());
         }
         finally
         {
