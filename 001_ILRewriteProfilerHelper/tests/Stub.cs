@@ -56,6 +56,8 @@ public static class Stub
         "51\t3\tSystem.Net.Http.HttpClient.SendAsync(System.Net.Http.HttpRequestMessage)",
         "52\t5\tlog4net.ILog.Error(System.Object)",
         "53\t10\tSystem.Data.SqlClient.SqlCommand.ExecuteReader(System.Data.CommandBehavior)",
+        "60\t15\tMongoDB.Driver.Core.WireProtocol.CommandWireProtocol`1.ExecuteAsync(MongoDB.Driver.Core.Connections.IConnection,System.Threading.CancellationToken)",
+        "61\t36\tMicrosoft.Azure.Cosmos.ClientContextCore.ProcessResourceOperationStreamAsync(System.String,Microsoft.Azure.Documents.ResourceType,Microsoft.Azure.Documents.OperationType)",
         "19\t16\tStackExchange.Redis.ConnectionMultiplexer.ExecuteAsyncImpl(StackExchange.Redis.Message,StackExchange.Redis.ResultProcessor`1,System.Object,StackExchange.Redis.ServerEndPoint)",
     };
 
@@ -126,17 +128,17 @@ public static class Stub
     /// <summary>
     /// The entry hook as the rewritten method calls it; returns what it filled in.
     /// </summary>
-    public static (string BackendName, string Query, long Sequence, long Start) Enter(long finfo, object args0, object args1 = null, object args2 = null)
+    public static (string BackendName, string Query, long Sequence, long Start) Enter(long finfo, object args0, object args1 = null, object args2 = null, object args3 = null)
     {
         string backendName = null, query = null;
         long sequence = 0, start = Now();
-        ILRewriteProfilerHelper.ProfilerHelper.MgdEnteredFunction64(0, finfo, start, args0, args1, args2, null, null, ref backendName, ref query, ref sequence);
+        ILRewriteProfilerHelper.ProfilerHelper.MgdEnteredFunction64(0, finfo, start, args0, args1, args2, args3, null, ref backendName, ref query, ref sequence);
         return (backendName, query, sequence, start);
     }
 
-    public static void Exit(long finfo, object args0, object args1 = null, object returnValue = null, (string BackendName, string Query, long Sequence, long Start) entry = default)
+    public static void Exit(long finfo, object args0, object args1 = null, object returnValue = null, (string BackendName, string Query, long Sequence, long Start) entry = default, object args3 = null)
     {
-        ILRewriteProfilerHelper.ProfilerHelper.MgdExitedFunction64(0, finfo, entry.Start == 0 ? Now() : entry.Start, args0, args1, null, null, null, entry.BackendName, returnValue, entry.Query, entry.Sequence);
+        ILRewriteProfilerHelper.ProfilerHelper.MgdExitedFunction64(0, finfo, entry.Start == 0 ? Now() : entry.Start, args0, args1, null, args3, null, entry.BackendName, returnValue, entry.Query, entry.Sequence);
     }
 
     public static long Now()

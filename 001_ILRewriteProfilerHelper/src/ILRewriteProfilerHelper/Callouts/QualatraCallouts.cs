@@ -1,7 +1,7 @@
 using ProfilerHelper;
 using System;
 using System.Threading.Tasks;
-using ILRewriteProfilerHelper.Native;
+using ILRewriteProfilerHelper.Transport;
 
 namespace ILRewriteProfilerHelper.Callouts
 {
@@ -98,23 +98,26 @@ namespace ILRewriteProfilerHelper.Callouts
                 }
             };
 
+            // The completion reports from a copy taken at the exit, so a later call that reuses
+            // this instance before the task finishes does not change what it sends.
+            QualatraCallouts call = this;
             Action completeAction = () =>
             {
                 // On completion, an entry event (0) and then an exit event (1) are sent, both
                 // marked async-complete (2). The entry event carries the method's query argument,
                 // while backendName temporarily holds the stored query, which is then restored for
                 // the exit event.
-                this.eventType = 0;
-                this.backendName = this.query;
-                this.query = query;
-                this.methodWallTime = 0;
-                sendToNDCAsyncComplete();
+                call.eventType = 0;
+                call.backendName = call.query;
+                call.query = query;
+                call.methodWallTime = 0;
+                call.sendToNDCAsyncComplete();
 
-                this.query = this.backendName;
-                this.eventType = 1;
-                this.methodWallTime = PerfCounter.Duration(this.methodStartTime);
-                sendToNDCAsyncComplete();
-                Reset();
+                call.query = call.backendName;
+                call.eventType = 1;
+                call.methodWallTime = PerfCounter.Duration(call.methodStartTime);
+                call.sendToNDCAsyncComplete();
+                call.Reset();
             };
 
             if (endCalloutImp(args0, args1, args2, args3, args4, methodName))
@@ -128,6 +131,7 @@ namespace ILRewriteProfilerHelper.Callouts
                 // attached only if that second call also succeeds.
                 if (endCalloutImp(args0, args1, args2, args3, args4, methodName))
                 {
+                    call = (QualatraCallouts)MemberwiseClone();
                     TaskCompletionHandler.Handle(task, null, null, completeAction);
                 }
             }
@@ -141,11 +145,11 @@ namespace ILRewriteProfilerHelper.Callouts
             {
                 // The entry event is the only place where the native side can set isHavocFault.
                 // The literal 1 marks the event as a callout.
-                NativeMethods.SendToNDC_Bridge(tlsData, finfo, eventType, this.query, statuscode, methodWallTime, threadId, isCallOutDone, RequestNotificationPhase, DBQueryParam, methodStartTime, backendName, ref isHavocFault, 1, hashCode);
+                NativeMethodsWrapper.SendToNDC_Bridge(tlsData, finfo, eventType, this.query, statuscode, methodWallTime, threadId, isCallOutDone, RequestNotificationPhase, DBQueryParam, methodStartTime, backendName, ref isHavocFault, 1, hashCode);
             }
             else if (eventType == 1)
             {
-                NativeMethods.SendToNDC_BridgeCore(tlsData, finfo, eventType, this.query, statuscode, methodWallTime, threadId, isCallOutDone, RequestNotificationPhase, DBQueryParam, methodStartTime, hashCode, isAsynCall);
+                NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, finfo, eventType, this.query, statuscode, methodWallTime, threadId, isCallOutDone, RequestNotificationPhase, DBQueryParam, methodStartTime, hashCode, isAsynCall);
             }
 
             // When a fault is injected, send the exit event with a failure status and throw an exception to simulate the call failure.
@@ -158,7 +162,7 @@ namespace ILRewriteProfilerHelper.Callouts
                 this.eventType = 1;
                 this.methodWallTime = PerfCounter.Duration(this.methodStartTime);
                 this.statuscode = 503; // Use 503 to simulate a callout failure
-                NativeMethods.SendToNDC_BridgeCore(tlsData, finfo, eventType, this.query, statuscode, methodWallTime, threadId, isCallOutDone, RequestNotificationPhase, DBQueryParam, methodStartTime, hashCode, 0);
+                NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, finfo, eventType, this.query, statuscode, methodWallTime, threadId, isCallOutDone, RequestNotificationPhase, DBQueryParam, methodStartTime, hashCode, 0);
                 throw new HavocException("The outbound call was terminated by a deliberate fault introduced by the agent.");
             }
 
@@ -167,7 +171,7 @@ namespace ILRewriteProfilerHelper.Callouts
 
         private IntPtr sendToNDCAsyncComplete()
         {
-            return NativeMethods.SendToNDC_BridgeCore(tlsData, finfo, eventType, this.query, statuscode, methodWallTime, threadId, isCallOutDone, RequestNotificationPhase, DBQueryParam, methodStartTime, hashCode, 2);
+            return NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, finfo, eventType, this.query, statuscode, methodWallTime, threadId, isCallOutDone, RequestNotificationPhase, DBQueryParam, methodStartTime, hashCode, 2);
         }
     }
 }
