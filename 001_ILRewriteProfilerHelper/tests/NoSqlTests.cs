@@ -6,6 +6,7 @@ using MongoDB.Bson;
 using MongoDB.Bson.Serialization.Serializers;
 using MongoDB.Driver;
 using MongoDB.Driver.Core.WireProtocol.Messages.Encoders;
+using RabbitMQ.Client;
 using Xunit;
 
 public class NoSqlTests
@@ -77,5 +78,34 @@ public class NoSqlTests
         Assert.Contains(events, e => e.StartsWith("SendToNDCCore") && e.Contains("event=1") && e.Contains("ClientContextCore"));
         Assert.Contains(events, e => e.StartsWith("SendToNDC ") && e.Contains("event=0 url=people_UPSERT ") && e.Contains("|crm|CosmosDB"));
         Assert.Equal(2, events.Count(e => e.StartsWith("SendToNDC ") && e.Contains("ClientContextCore")));
+    }
+
+    [Fact]
+    public void RabbitMqPublishAndConsumeReportTheBroker()
+    {
+        // A broker on this machine (.ci/run starts one); the hooked ModelBase is the channel itself.
+        var factory = new RabbitMQ.Client.ConnectionFactory { HostName = "127.0.0.1", AutomaticRecoveryEnabled = false };
+        using var connection = factory.CreateConnection();
+        using var channel = connection.CreateModel();
+        string queue = channel.QueueDeclare().QueueName;
+        Stub.Reset();
+        HostingContext flow = Stub.StartFlow();
+
+        var publish = Stub.Enter(70, channel, "", queue);
+        channel.BasicPublish("", queue, null, System.Text.Encoding.UTF8.GetBytes("order 7"));
+        Stub.Exit(70, channel, "", null, publish, null, queue);
+        var consume = Stub.Enter(71, channel, queue);
+        string tag = channel.BasicConsume(queue, true, new RabbitMQ.Client.Events.EventingBasicConsumer(channel));
+        Stub.Exit(71, channel, queue, tag, consume);
+        Stub.Enter(70, null, "", queue);
+        Stub.EndFlow(flow);
+
+        var events = Stub.Events();
+        Assert.Equal("amqp|127.0.0.1|5672|NA|NA|NA|NA|NA|NA|NA|NA", publish.BackendName);
+        Assert.Equal(2, events.Count(e => e.StartsWith("getCallOutInfoHeader") && e.Contains("backend=amqp|127.0.0.1|5672|")));
+        Assert.Contains(events, e => e.StartsWith("SendToNDC ") && e.Contains("ModelBase.BasicPublish") && e.Contains("backend=amqp|127.0.0.1|5672|"));
+        Assert.Contains(events, e => e.StartsWith("SendToNDCCore") && e.Contains("ModelBase.BasicPublish") && e.Contains("event=1 url=amqp|127.0.0.1|5672|"));
+        Assert.Contains(events, e => e.StartsWith("SendToNDCCore") && e.Contains("ModelBase.BasicConsume") && e.Contains("event=1 url=amqp|127.0.0.1|5672|"));
+        Assert.Contains(events, e => e.StartsWith("Log level=0") && e.Contains("Object reference not set"));
     }
 }

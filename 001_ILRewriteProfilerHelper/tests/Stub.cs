@@ -58,6 +58,8 @@ public static class Stub
         "53\t10\tSystem.Data.SqlClient.SqlCommand.ExecuteReader(System.Data.CommandBehavior)",
         "60\t15\tMongoDB.Driver.Core.WireProtocol.CommandWireProtocol`1.ExecuteAsync(MongoDB.Driver.Core.Connections.IConnection,System.Threading.CancellationToken)",
         "61\t36\tMicrosoft.Azure.Cosmos.ClientContextCore.ProcessResourceOperationStreamAsync(System.String,Microsoft.Azure.Documents.ResourceType,Microsoft.Azure.Documents.OperationType)",
+        "70\t13\tRabbitMQ.Client.Impl.ModelBase.BasicPublish(System.String,System.String,System.Boolean,RabbitMQ.Client.IBasicProperties,System.ReadOnlyMemory`1)",
+        "71\t13\tRabbitMQ.Client.Impl.ModelBase.BasicConsume(System.String,System.Boolean,System.String,System.Boolean,System.Boolean,System.Collections.Generic.IDictionary`2,RabbitMQ.Client.IBasicConsumer)",
         "19\t16\tStackExchange.Redis.ConnectionMultiplexer.ExecuteAsyncImpl(StackExchange.Redis.Message,StackExchange.Redis.ResultProcessor`1,System.Object,StackExchange.Redis.ServerEndPoint)",
     };
 
@@ -136,9 +138,9 @@ public static class Stub
         return (backendName, query, sequence, start);
     }
 
-    public static void Exit(long finfo, object args0, object args1 = null, object returnValue = null, (string BackendName, string Query, long Sequence, long Start) entry = default, object args3 = null)
+    public static void Exit(long finfo, object args0, object args1 = null, object returnValue = null, (string BackendName, string Query, long Sequence, long Start) entry = default, object args3 = null, object args2 = null)
     {
-        ILRewriteProfilerHelper.ProfilerHelper.MgdExitedFunction64(0, finfo, entry.Start == 0 ? Now() : entry.Start, args0, args1, null, args3, null, entry.BackendName, returnValue, entry.Query, entry.Sequence);
+        ILRewriteProfilerHelper.ProfilerHelper.MgdExitedFunction64(0, finfo, entry.Start == 0 ? Now() : entry.Start, args0, args1, args2, args3, null, entry.BackendName, returnValue, entry.Query, entry.Sequence);
     }
 
     public static long Now()

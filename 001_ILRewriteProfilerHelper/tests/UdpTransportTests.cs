@@ -74,7 +74,7 @@ public class UdpTransportTests
     }
 
     [Fact]
-    public void ExampleInServerlessModeSendsTheRecordsOfItsRequests()
+    public async System.Threading.Tasks.Task ExampleInServerlessModeSendsTheRecordsOfItsRequests()
     {
         using var first = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         using var second = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
@@ -83,7 +83,7 @@ public class UdpTransportTests
 
         Assert.Equal(8, BitConverter.ToInt16(datagrams[0], 23));
         Assert.Equal(0, Int(datagrams[0], 37));
-        Assert.Equal(1, Int(both.Result[0], 37));
+        Assert.Equal(1, Int((await both)[0], 37));
         byte[] batch = datagrams.Last();
         string text = Encoding.ASCII.GetString(batch);
         int whLen = Int(datagrams[0], 1);
