@@ -60,6 +60,10 @@ public static class Stub
         "61\t36\tMicrosoft.Azure.Cosmos.ClientContextCore.ProcessResourceOperationStreamAsync(System.String,Microsoft.Azure.Documents.ResourceType,Microsoft.Azure.Documents.OperationType)",
         "70\t13\tRabbitMQ.Client.Impl.ModelBase.BasicPublish(System.String,System.String,System.Boolean,RabbitMQ.Client.IBasicProperties,System.ReadOnlyMemory`1)",
         "71\t13\tRabbitMQ.Client.Impl.ModelBase.BasicConsume(System.String,System.Boolean,System.String,System.Boolean,System.Boolean,System.Collections.Generic.IDictionary`2,RabbitMQ.Client.IBasicConsumer)",
+        "80\t111\tMicrosoft.Azure.Functions.Worker.FunctionsApplication.InvokeFunctionAsync(Microsoft.Azure.Functions.Worker.FunctionContext)",
+        "81\t111\tMicrosoft.Azure.Functions.Worker.Extensions.Http.AspNetCore.FunctionsHttpProxyingMiddleware.AddHttpContextToFunctionContext(Microsoft.Azure.Functions.Worker.FunctionContext,Microsoft.AspNetCore.Http.HttpContext)",
+        "82\t111\tMicrosoft.Azure.WebJobs.Host.Executors.FunctionExecutor.ExecuteWithWatchersAsync(Microsoft.Azure.WebJobs.Host.Executors.IFunctionInstanceEx,Microsoft.Azure.WebJobs.Host.Executors.ParameterHelper,Microsoft.Extensions.Logging.ILogger,System.Threading.CancellationTokenSource)",
+        "83\t111\tMicrosoft.Azure.WebJobs.Host.Executors.FunctionInvoker`2.InvokeAsync(System.Object,System.Object[])",
         "19\t16\tStackExchange.Redis.ConnectionMultiplexer.ExecuteAsyncImpl(StackExchange.Redis.Message,StackExchange.Redis.ResultProcessor`1,System.Object,StackExchange.Redis.ServerEndPoint)",
     };
 
