@@ -25,11 +25,14 @@ public class CalloutWrapperTests
             Assert.True(reader.Read());
             Assert.Equal(42L, reader.GetInt64(0));
         }
+        command.CommandText = "select 'a' || 'b'";
+        Assert.Equal("ab", DbCommandCallout.ExecuteScalar(command, 0, 0, 50));
         Stub.EndFlow(flow);
 
         var events = Stub.Events();
         Assert.Contains(events, e => e.StartsWith("SendToNDC ") && e.Contains("IDbCommand.ExecuteReader()") && e.Contains("event=0 url=select 40 + 2 "));
         Assert.Contains(events, e => e.StartsWith("SendToNDC ") && e.Contains("IDbCommand.ExecuteReader()") && e.Contains("event=1"));
+        Assert.Contains(events, e => e.StartsWith("SendToNDC ") && e.Contains("event=0 url=select 'a' || 'b' "));
     }
 
     [Fact]
