@@ -12,23 +12,7 @@ public class MethodJobTests
     [Fact]
     public void HttpWebRequestCallsCarryThePropagationHeaderAndReportTheirStatus()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        string received = null;
-        var server = new Thread(() =>
-        {
-            using TcpClient connection = listener.AcceptTcpClient();
-            var stream = connection.GetStream();
-            var reader = new StreamReader(stream);
-            for (string line; !string.IsNullOrEmpty(line = reader.ReadLine());)
-            {
-                if (line.StartsWith("QualatraNDFPInstance:")) received = line.Substring(21).Trim();
-            }
-            byte[] answer = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 204 No Content\r\nConnection: close\r\n\r\n");
-            stream.Write(answer, 0, answer.Length);
-        });
-        server.Start();
+        var (port, server, headers) = Stub.ServeOnce(204);
         Stub.Reset();
         HostingContext flow = Stub.StartFlow();
 #pragma warning disable SYSLIB0014
@@ -42,7 +26,7 @@ public class MethodJobTests
         }
         Stub.Exit(20, request, null, null, entry);
         server.Join();
-        listener.Stop();
+        string received = headers.Single(h => h.StartsWith("QualatraNDFPInstance:")).Substring(21).Trim();
         Stub.EndFlow(flow);
 
         var events = Stub.Events();

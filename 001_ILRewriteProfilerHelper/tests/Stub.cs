@@ -64,6 +64,9 @@ public static class Stub
         "81\t111\tMicrosoft.Azure.Functions.Worker.Extensions.Http.AspNetCore.FunctionsHttpProxyingMiddleware.AddHttpContextToFunctionContext(Microsoft.Azure.Functions.Worker.FunctionContext,Microsoft.AspNetCore.Http.HttpContext)",
         "82\t111\tMicrosoft.Azure.WebJobs.Host.Executors.FunctionExecutor.ExecuteWithWatchersAsync(Microsoft.Azure.WebJobs.Host.Executors.IFunctionInstanceEx,Microsoft.Azure.WebJobs.Host.Executors.ParameterHelper,Microsoft.Extensions.Logging.ILogger,System.Threading.CancellationTokenSource)",
         "83\t111\tMicrosoft.Azure.WebJobs.Host.Executors.FunctionInvoker`2.InvokeAsync(System.Object,System.Object[])",
+        "54\t3\tSystem.Net.WebRequest.GetResponse()",
+        "55\t20\tNpgsql.NpgsqlCommand.ExecuteReader()",
+        "56\t13\tRabbitMQ.Client.IModel.QueueDeclare(System.String,System.Boolean,System.Boolean,System.Boolean,System.Collections.Generic.IDictionary`2)",
         "19\t16\tStackExchange.Redis.ConnectionMultiplexer.ExecuteAsyncImpl(StackExchange.Redis.Message,StackExchange.Redis.ResultProcessor`1,System.Object,StackExchange.Redis.ServerEndPoint)",
     };
 
@@ -145,6 +148,34 @@ public static class Stub
     public static void Exit(long finfo, object args0, object args1 = null, object returnValue = null, (string BackendName, string Query, long Sequence, long Start) entry = default, object args3 = null, object args2 = null)
     {
         ILRewriteProfilerHelper.ProfilerHelper.MgdExitedFunction64(0, finfo, entry.Start == 0 ? Now() : entry.Start, args0, args1, args2, args3, null, entry.BackendName, returnValue, entry.Query, entry.Sequence);
+    }
+
+    /// <summary>
+    /// Answers one HTTP request on 127.0.0.1 with the status and keeps the request's header lines;
+    /// Join the thread before reading them.
+    /// </summary>
+    public static (int Port, System.Threading.Thread Server, List<string> Headers) ServeOnce(int status)
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var headers = new List<string>();
+        var server = new System.Threading.Thread(() =>
+        {
+            using (var connection = listener.AcceptTcpClient())
+            {
+                var stream = connection.GetStream();
+                var reader = new StreamReader(stream);
+                for (string line; !string.IsNullOrEmpty(line = reader.ReadLine());)
+                {
+                    headers.Add(line);
+                }
+                byte[] answer = System.Text.Encoding.ASCII.GetBytes($"HTTP/1.1 {status} X\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                stream.Write(answer, 0, answer.Length);
+            }
+            listener.Stop();
+        });
+        server.Start();
+        return (((System.Net.IPEndPoint)listener.LocalEndpoint).Port, server, headers);
     }
 
     public static long Now()
