@@ -17,11 +17,16 @@ public class DatabaseTests
     }
 
     // Entry and exit of a synchronous command, then of an asynchronous one whose task completes
-    // after the exit hook; returns the events.
-    private static System.Collections.Generic.List<string> Run(long syncId, IDbCommand syncCommand, long asyncId, IDbCommand asyncCommand)
+    // after the exit hook; a command of the same provider whose connection string is empty gets
+    // the given backend name. Returns the events.
+    private static System.Collections.Generic.List<string> Run(long syncId, IDbCommand syncCommand, long asyncId, IDbCommand asyncCommand, string emptyBackend = "NA|NA|NA|NA|NA|NA|NA|NA|NA|NA|NA")
     {
+        var empty = (IDbCommand)Activator.CreateInstance(syncCommand.GetType());
+        empty.CommandText = "select 0";
+        empty.Connection = (IDbConnection)Activator.CreateInstance(syncCommand.Connection.GetType());
         Stub.Reset();
         HostingContext flow = Stub.StartFlow();
+        Assert.Equal(emptyBackend, Stub.Enter(syncId, empty).BackendName);
         var entry = Stub.Enter(syncId, syncCommand);
         Stub.Exit(syncId, syncCommand, null, null, entry);
         var completion = new TaskCompletionSource<int>();
@@ -102,7 +107,7 @@ public class DatabaseTests
         var reader = Command(new Oracle.ManagedDataAccess.Client.OracleCommand("select * from emp where id = :id", new Oracle.ManagedDataAccess.Client.OracleConnection(descriptor)), "id", 9);
         var nonQuery = new Oracle.ManagedDataAccess.Client.OracleCommand("commit", new Oracle.ManagedDataAccess.Client.OracleConnection("Data Source=orahost:1521/XE"));
 
-        var events = Run(17, reader, 18, nonQuery);
+        var events = Run(17, reader, 18, nonQuery, "NA|NA|NA|NA||NA|NA|NA|NA||");
 
         Assert.Contains(events, e => e.StartsWith("SendToNDC ") && e.Contains("OracleCommand.ExecuteReader") && e.Contains("param=id=9 ") && e.Contains("backend=TCP|ORA&#46;DB|1521|NA|") && e.Contains("|ORCL "));
         Assert.Contains(events, e => e.StartsWith("SendToNDCCore") && e.Contains("OracleCommand.ExecuteReader") && e.Contains("event=1"));

@@ -45,12 +45,14 @@ public class MethodJobTests
 #pragma warning restore SYSLIB0014
         var entry = Stub.Enter(21, request);
         Stub.Exit(21, request, null, null, entry);
+        Stub.Enter(21, null);
         Stub.EndFlow(flow);
 
         var events = Stub.Events();
         Assert.Equal(events.Single(e => e.StartsWith("getCallOutInfoHeader")).Split("header=")[1], request.Headers["QualatraNDFPInstance"]);
         Assert.Contains(events, e => e.StartsWith("SendToNDC ") && e.Contains("GetRequestStream") && e.Contains("backend=http|orders.local|NA|orders.local:8081/upload "));
         Assert.Contains(events, e => e.StartsWith("SendToNDCCore") && e.Contains("GetRequestStream") && e.Contains("event=1"));
+        Assert.Single(events, e => e.StartsWith("SendToNDC ") && e.Contains("GetRequestStream"));
     }
 
     [Fact]
@@ -100,6 +102,7 @@ public class MethodJobTests
             Stub.Enter(Stub.PlainMethod, null);
             Stub.Exit(27, workItem);
             Stub.Enter(27, workItem);
+            Stub.Enter(27, null);
         });
         worker.Start();
         worker.Join();
@@ -108,6 +111,7 @@ public class MethodJobTests
         var events = Stub.Events();
         Assert.Contains(events, e => e.StartsWith($"SendToNDC flow={flowId} method=Tests.Plain.Work()"));
         Assert.Single(events, e => e.Contains("Tests.Plain.Work()"));
+        Assert.Contains(events, e => e.StartsWith("Log level=0") && e.Contains("AsyncOP ExecuteWorkItem- 0th argument passed null"));
     }
 
     [Fact]
