@@ -28,10 +28,13 @@ public class AzureFunctionTests
     public class WorkerContext { public Definition FunctionDefinition { get; set; } public string InvocationId { get; set; } public Binding BindingContext { get; set; } = new Binding(); }
     public class Descriptor { public string FullName { get; set; } }
     public class Instance { public Guid Id { get; set; } public Descriptor FunctionDescriptor { get; set; } public IServiceProvider InstanceServices { get; set; } }
-    public class Invoker { public System.Reflection.MethodInfo _method = typeof(AzureFunctionTests).GetMethod(nameof(Checkout)); }
+    public class Invoker { public System.Reflection.MethodInfo _method = typeof(Functions).GetMethod(nameof(Functions.Checkout)); }
 
-    [FunctionName("checkout")]
-    public static void Checkout([HttpTrigger] HttpRequest request) { }
+    public static class Functions
+    {
+        [FunctionName("checkout")]
+        public static void Checkout([HttpTrigger] HttpRequest request) { }
+    }
 
     private static WorkerContext Worker(string name, Attribute trigger)
     {
@@ -97,7 +100,7 @@ public class AzureFunctionTests
     public async Task InProcessInvocationsStartAndEndTheirFlows()
     {
         var services = new ServiceCollection().AddSingleton<IHttpContextAccessor>(new HttpContextAccessor { HttpContext = Http("/api/checkout", 200) }).BuildServiceProvider();
-        var instance = new Instance { Id = Guid.NewGuid(), InstanceServices = services, FunctionDescriptor = new Descriptor { FullName = "AzureFunctionTests.Checkout" } };
+        var instance = new Instance { Id = Guid.NewGuid(), InstanceServices = services, FunctionDescriptor = new Descriptor { FullName = "AzureFunctionTests+Functions.Checkout" } };
         var request = new HttpRequestMessage(HttpMethod.Get, "https://fn.local/api/orders/7");
         Stub.Reset();
 
@@ -107,7 +110,7 @@ public class AzureFunctionTests
         var events = Stub.Events();
         Assert.Contains(events, e => e.StartsWith($"startFP {flow} fp=(null) url=checkout "));
         Assert.Contains(events, e => e.StartsWith($"SendToNDC {flow}") && e.Contains("url=https://fn.local/api/checkout?q=1 "));
-        Assert.Equal("AzureFunctionTests.Checkout", data.FunctionName);
+        Assert.Equal("AzureFunctionTests+Functions.Checkout", data.FunctionName);
         Assert.Equal("http", data.Trigger);
         Assert.Contains(events, e => e.StartsWith($"SendToNDC {invokerFlow}") && e.Contains("url=https://fn.local/api/orders/7 "));
         Assert.Contains(events, e => e.StartsWith($"endFP {invokerFlow}"));
