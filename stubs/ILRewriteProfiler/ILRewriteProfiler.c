@@ -19,6 +19,7 @@
  * inandout on its report, and on startFP when the flow is started under its name.
  */
 #include <pthread.h>
+#include <stdarg.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -127,7 +128,7 @@ static Flow *flowOf(intptr_t tls)
 static void event(const char *fmt, ...)
 {
     const char *path = getenv("ILREWRITE_STUB_EVENTS");
-    __builtin_va_list ap;
+    va_list ap;
     FILE *f;
     if (!path)
         return;
@@ -135,7 +136,7 @@ static void event(const char *fmt, ...)
     f = fopen(path, "a");
     if (f)
     {
-        __builtin_va_start(ap, fmt);
+        va_start(ap, fmt);
         for (const char *p = fmt; *p; p++)
         {
             if (*p != '%')
@@ -147,7 +148,7 @@ static void event(const char *fmt, ...)
             {
             case 'S':
             {
-                const char *s = __builtin_va_arg(ap, const char *);
+                const char *s = va_arg(ap, const char *);
                 if (!s)
                     s = "(null)";
                 for (; *s; s++)
@@ -160,17 +161,17 @@ static void event(const char *fmt, ...)
                 break;
             }
             case 'd':
-                fprintf(f, "%d", __builtin_va_arg(ap, int));
+                fprintf(f, "%d", va_arg(ap, int));
                 break;
             case 'l':
-                fprintf(f, "%lld", (long long)__builtin_va_arg(ap, long long));
+                fprintf(f, "%lld", (long long)va_arg(ap, long long));
                 break;
             case 'u':
-                fprintf(f, "%llu", (unsigned long long)__builtin_va_arg(ap, unsigned long long));
+                fprintf(f, "%llu", (unsigned long long)va_arg(ap, unsigned long long));
                 break;
             }
         }
-        __builtin_va_end(ap);
+        va_end(ap);
         fputc('\n', f);
         fclose(f);
     }
