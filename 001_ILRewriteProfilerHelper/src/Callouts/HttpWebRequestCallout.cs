@@ -1,5 +1,3 @@
-using NativeHelperBase = ILRewriteProfilerHelper.ProfilerHelper;
-using ILRewriteProfilerHelper.Native;
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -5,8 +5,8 @@ using System.Diagnostics;
 
 namespace ILRewriteProfilerHelper
 {
-    // Define LogLevel enum
-    public enum LogLevel
+    // Define FileLogLevel enum; the global LogLevel is the one the UDP transport logs with
+    public enum FileLogLevel
     {
         ERROR = 0,
         WARNING = 1,
@@ -24,7 +24,7 @@ namespace ILRewriteProfilerHelper
         }
 
         // Log method to write messages to the file
-        public void Log(LogLevel logLevel, string message)
+        public void Log(FileLogLevel logLevel, string message)
         {
             // DateTime.Now with no format string uses the current culture's layout, unlike the
             // fixed format in the other logger.

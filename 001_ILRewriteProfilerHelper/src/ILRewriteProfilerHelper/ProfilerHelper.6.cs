@@ -86,7 +86,7 @@ namespace ILRewriteProfilerHelper
         /// <summary>
         /// Log with a level of the global LogLevel, as the UDP transport writes them.
         /// </summary>
-        internal static void Log(global::LogLevel level, string logStr, [CallerFilePath] string file = "", [CallerLineNumber] int line = 0, [CallerMemberName] string funcName = "")
+        internal static void Log(LogLevel level, string logStr, [CallerFilePath] string file = "", [CallerLineNumber] int line = 0, [CallerMemberName] string funcName = "")
         {
             Log((int)level, logStr, file, line, funcName);
         }

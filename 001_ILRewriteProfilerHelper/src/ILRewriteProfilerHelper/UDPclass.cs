@@ -117,7 +117,7 @@ namespace ILRewriteProfilerHelper
             }
             catch (Exception ex)
             {
-                ProfilerHelper.Log(global::LogLevel.ERROR, "An error occurred in Getvariable: " + ex.Message);
+                ProfilerHelper.Log(LogLevel.ERROR, "An error occurred in Getvariable: " + ex.Message);
                 return null;
             }
         }
@@ -154,7 +154,7 @@ namespace ILRewriteProfilerHelper
             catch (IOException e)
             {
                 // Log any IO exceptions
-                ProfilerHelper.Log(global::LogLevel.ERROR, "Error: " + e.Message);
+                ProfilerHelper.Log(LogLevel.ERROR, "Error: " + e.Message);
                 // A missing or unreadable file gives null, the same as an absent key, so callers
                 // fall back to their defaults.
                 return null;
@@ -195,7 +195,7 @@ namespace ILRewriteProfilerHelper
                             // Each DataItem is sent as one datagram of item.IntValue bytes. With
                             // the 53248-byte threshold, that is at most one buffer of 55296 bytes.
                             SendChunk(s, ep, item.ByteArray, 0, item.IntValue);
-                            ProfilerHelper.Log(global::LogLevel.DEBUG, "Message sent to UDP server: " + item.IntValue);
+                            ProfilerHelper.Log(LogLevel.DEBUG, "Message sent to UDP server: " + item.IntValue);
                             // Return the byte array to the pool
                             bytearray55kb.Release(item.ByteArray);
                         }
@@ -205,7 +205,7 @@ namespace ILRewriteProfilerHelper
                 }
                 catch (Exception ex)
                 {
-                    ProfilerHelper.Log(global::LogLevel.ERROR, "EXCEPTION: " + ex.Message);
+                    ProfilerHelper.Log(LogLevel.ERROR, "EXCEPTION: " + ex.Message);
                 }
             }
         }
@@ -220,7 +220,7 @@ namespace ILRewriteProfilerHelper
                     }
                     catch (Exception ex)
                     {
-                        ProfilerHelper.Log(global::LogLevel.ERROR, "Error: " + ex.Message);
+                        ProfilerHelper.Log(LogLevel.ERROR, "Error: " + ex.Message);
                     }
                 }, null);
         }
@@ -280,7 +280,7 @@ namespace ILRewriteProfilerHelper
             }
             catch (Exception ex)
             {
-                ProfilerHelper.Log(global::LogLevel.ERROR, $"Error retrieving machine name: {ex.Message}");
+                ProfilerHelper.Log(LogLevel.ERROR, $"Error retrieving machine name: {ex.Message}");
             }
             // Returns an empty string, never null, when the host name lookup throws.
             return machineName;
@@ -468,7 +468,7 @@ namespace ILRewriteProfilerHelper
                 try
                 {
                     // Enter method body
-                    ProfilerHelper.Log(global::LogLevel.DEBUG, "methodentryfunction tlsdata " + tlsData + " for methodname " + methodName + " methodWallTime " + methodWallTime);
+                    ProfilerHelper.Log(LogLevel.DEBUG, "methodentryfunction tlsdata " + tlsData + " for methodname " + methodName + " methodWallTime " + methodWallTime);
                     lock (bytearray_lockObject)
                     {
                         // OldUrlStr is always null and its length 0, so the old-URL slot is
@@ -619,13 +619,13 @@ namespace ILRewriteProfilerHelper
                             len = 0;
                         }
                     }
-                    ProfilerHelper.Log(global::LogLevel.ERROR, "An error occurred in methodexitfunction: " + ex.Message);
+                    ProfilerHelper.Log(LogLevel.ERROR, "An error occurred in methodexitfunction: " + ex.Message);
                     StackTrace st1 = new StackTrace(ex, true);
                     StackFrame frame = st1.GetFrame(0);
                     int line = frame.GetFileLineNumber();
-                    ProfilerHelper.Log(global::LogLevel.ERROR, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + ex.Message + "---line no=" + line);
+                    ProfilerHelper.Log(LogLevel.ERROR, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + ex.Message + "---line no=" + line);
                     string stackTrace = Environment.StackTrace;
-                    ProfilerHelper.Log(global::LogLevel.ERROR, "StackTrace:\n" + stackTrace);
+                    ProfilerHelper.Log(LogLevel.ERROR, "StackTrace:\n" + stackTrace);
                 }
             }
             else if (eventType == 1)// it will be for exit event
@@ -633,7 +633,7 @@ namespace ILRewriteProfilerHelper
                 try
                 {
                     // Enter method body
-                    ProfilerHelper.Log(global::LogLevel.DEBUG, "methodexitfunction tlsdata " + tlsData + " for methodname " + methodName + "%%%%%%%%%%methodWallTime: " + methodWallTime);
+                    ProfilerHelper.Log(LogLevel.DEBUG, "methodexitfunction tlsdata " + tlsData + " for methodname " + methodName + "%%%%%%%%%%methodWallTime: " + methodWallTime);
                     lock (bytearray_lockObject)
                     {
                         int direction1 = 1;
@@ -785,17 +785,17 @@ namespace ILRewriteProfilerHelper
                             len = 0;
                         }
                     }
-                    ProfilerHelper.Log(global::LogLevel.ERROR, "An error occurred in methodexitfunction: " + ex.Message);
+                    ProfilerHelper.Log(LogLevel.ERROR, "An error occurred in methodexitfunction: " + ex.Message);
                     StackTrace st1 = new StackTrace(ex, true);
                     StackFrame frame = st1.GetFrame(0);
                     int line = frame.GetFileLineNumber();
-                    ProfilerHelper.Log(global::LogLevel.ERROR, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + ex.Message + "---line no=" + line);
+                    ProfilerHelper.Log(LogLevel.ERROR, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + ex.Message + "---line no=" + line);
                     string stackTrace = Environment.StackTrace;
-                    ProfilerHelper.Log(global::LogLevel.ERROR, "StackTrace:\n" + stackTrace);
+                    ProfilerHelper.Log(LogLevel.ERROR, "StackTrace:\n" + stackTrace);
                 }
             }
             else
-                ProfilerHelper.Log(global::LogLevel.ERROR, "Wrong eventType for method: " + methodName);
+                ProfilerHelper.Log(LogLevel.ERROR, "Wrong eventType for method: " + methodName);
         }
 
         // Method for inside the transaction START
@@ -815,7 +815,7 @@ namespace ILRewriteProfilerHelper
             try
             {
                 // Enter method body
-                ProfilerHelper.Log(global::LogLevel.ERROR, "transactionstartfunction tlsdata " + tlsData + " for methodname " + methodName + " KORVINNNNN " + corrId + "fpStr: " + fpStr);
+                ProfilerHelper.Log(LogLevel.ERROR, "transactionstartfunction tlsdata " + tlsData + " for methodname " + methodName + " KORVINNNNN " + corrId + "fpStr: " + fpStr);
                 int len2 = 0;
                 byte[] refByteArray = null;
 
@@ -971,13 +971,13 @@ namespace ILRewriteProfilerHelper
                         len = 0;
                     }
                 }
-                ProfilerHelper.Log(global::LogLevel.ERROR, "An error occurred in transactionstartfunction: " + ex.Message);
+                ProfilerHelper.Log(LogLevel.ERROR, "An error occurred in transactionstartfunction: " + ex.Message);
                 StackTrace st1 = new StackTrace(ex, true);
                 StackFrame frame = st1.GetFrame(0);
                 int line = frame.GetFileLineNumber();
-                ProfilerHelper.Log(global::LogLevel.ERROR, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + ex.Message + "---line no=" + line);
+                ProfilerHelper.Log(LogLevel.ERROR, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + ex.Message + "---line no=" + line);
                 string stackTrace = Environment.StackTrace;
-                ProfilerHelper.Log(global::LogLevel.ERROR, "StackTrace:\n" + stackTrace);
+                ProfilerHelper.Log(LogLevel.ERROR, "StackTrace:\n" + stackTrace);
             }
         }
         /// <summary>
@@ -993,7 +993,7 @@ namespace ILRewriteProfilerHelper
             try
             {
                 // Enter method body
-                ProfilerHelper.Log(global::LogLevel.ERROR, "transactionendfunction tlsdata " + tlsData + " for methodname " + methodName);
+                ProfilerHelper.Log(LogLevel.ERROR, "transactionendfunction tlsdata " + tlsData + " for methodname " + methodName);
                 int len2 = 0;
                 byte[] refByteArray = null;
                 lock (bytearray_lockObject)
@@ -1084,13 +1084,13 @@ namespace ILRewriteProfilerHelper
                         len = 0;
                     }
                 }
-                ProfilerHelper.Log(global::LogLevel.ERROR, "An error occurred in transactionendfunction: " + ex.Message);
+                ProfilerHelper.Log(LogLevel.ERROR, "An error occurred in transactionendfunction: " + ex.Message);
                 StackTrace st1 = new StackTrace(ex, true);
                 StackFrame frame = st1.GetFrame(0);
                 int line = frame.GetFileLineNumber();
-                ProfilerHelper.Log(global::LogLevel.ERROR, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + ex.Message + "---line no=" + line);
+                ProfilerHelper.Log(LogLevel.ERROR, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + ex.Message + "---line no=" + line);
                 string stackTrace = Environment.StackTrace;
-                ProfilerHelper.Log(global::LogLevel.ERROR, "StackTrace:\n" + stackTrace);
+                ProfilerHelper.Log(LogLevel.ERROR, "StackTrace:\n" + stackTrace);
             }
         }
 
@@ -1114,7 +1114,7 @@ namespace ILRewriteProfilerHelper
             try
             {
                 // Enter method body
-                ProfilerHelper.Log(global::LogLevel.DEBUG, "capturehttpreqresp tlsdata " + tlsData + " for methodname " + methodName + " otl_traceid " + otl_traceid + ":" + otl_traceid?.Length + "otl_parentid " + otl_parentid + ":" + otl_parentid?.Length + " otl_tracestate " + otl_tracestate + ":" + otl_tracestate?.Length + " otl_version " + otl_version + " otl_traceflag " + otl_traceflag);
+                ProfilerHelper.Log(LogLevel.DEBUG, "capturehttpreqresp tlsdata " + tlsData + " for methodname " + methodName + " otl_traceid " + otl_traceid + ":" + otl_traceid?.Length + "otl_parentid " + otl_parentid + ":" + otl_parentid?.Length + " otl_tracestate " + otl_tracestate + ":" + otl_tracestate?.Length + " otl_version " + otl_version + " otl_traceflag " + otl_traceflag);
                 int len2 = 0;
                 byte[] refByteArray = null;
                 lock (bytearray_lockObject)
@@ -1122,7 +1122,7 @@ namespace ILRewriteProfilerHelper
                     if (Reqrespheadervarlen == 0)
                     {
                         Reqrespheadervarlen = Marshal.SizeOf<Reqrespheadervar_t>();
-                        ProfilerHelper.Log(global::LogLevel.DEBUG, "Reqrespheadervarlen " + Reqrespheadervarlen);
+                        ProfilerHelper.Log(LogLevel.DEBUG, "Reqrespheadervarlen " + Reqrespheadervarlen);
                     }
 
                     int Reqrespheaderlen = Reqrespheadervarlen;
@@ -1132,7 +1132,7 @@ namespace ILRewriteProfilerHelper
                     int OTLparentIDlen = otl_parentid?.Length ?? 0;
                     int OTLtracestatelen = otl_tracestate?.Length ?? 0;
 
-                    ProfilerHelper.Log(global::LogLevel.DEBUG, "OTL_traceIDlen " + OTLtraceIDlen + " OTL_parentIDlen " + OTLparentIDlen + " OTL_tracestatelen " + OTLtracestatelen);
+                    ProfilerHelper.Log(LogLevel.DEBUG, "OTL_traceIDlen " + OTLtraceIDlen + " OTL_parentIDlen " + OTLparentIDlen + " OTL_tracestatelen " + OTLtracestatelen);
 
                     // Check if MsgHdrlen is already calculated
                     if (MsgHdrlen == 0)
@@ -1226,7 +1226,7 @@ namespace ILRewriteProfilerHelper
                     globalbyte1[len] = (byte)'\n';
                     len += 1;
 
-                    ProfilerHelper.Log(global::LogLevel.DEBUG, "capturehttpreqresp finished");
+                    ProfilerHelper.Log(LogLevel.DEBUG, "capturehttpreqresp finished");
 
                     if (len >= 53248)
                     {
@@ -1260,13 +1260,13 @@ namespace ILRewriteProfilerHelper
                         len = 0;
                     }
                 }
-                ProfilerHelper.Log(global::LogLevel.ERROR, "An error occurred in capturereqrespfunction: " + ex.Message);
+                ProfilerHelper.Log(LogLevel.ERROR, "An error occurred in capturereqrespfunction: " + ex.Message);
                 StackTrace st1 = new StackTrace(ex, true);
                 StackFrame frame = st1.GetFrame(0);
                 int line = frame.GetFileLineNumber();
-                ProfilerHelper.Log(global::LogLevel.ERROR, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + ex.Message + "---line no=" + line);
+                ProfilerHelper.Log(LogLevel.ERROR, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + ex.Message + "---line no=" + line);
                 string stackTrace = Environment.StackTrace;
-                ProfilerHelper.Log(global::LogLevel.ERROR, "StackTrace:\n" + stackTrace);
+                ProfilerHelper.Log(LogLevel.ERROR, "StackTrace:\n" + stackTrace);
             }
         }
         /// <summary>
@@ -1280,7 +1280,7 @@ namespace ILRewriteProfilerHelper
             // Ensure that the input string is at least as long as the specified length
             if (inputString.Length < len)
             {
-                ProfilerHelper.Log(global::LogLevel.DEBUG, "Input string is shorter than the specified length.");
+                ProfilerHelper.Log(LogLevel.DEBUG, "Input string is shorter than the specified length.");
                 // Handle the case where the input string is shorter than the specified length
                 return;
             }
@@ -1288,7 +1288,7 @@ namespace ILRewriteProfilerHelper
             // Ensure that the offset plus the length is within the bounds of the globalbyte1 array
             if (offset + len > globalbyte1.Length)
             {
-                ProfilerHelper.Log(global::LogLevel.DEBUG, "Specified offset + length exceeds the buffer size.");
+                ProfilerHelper.Log(LogLevel.DEBUG, "Specified offset + length exceeds the buffer size.");
                 // Handle the case where the offset plus the length exceeds the bounds of the array
                 return;
             }
@@ -1300,7 +1300,7 @@ namespace ILRewriteProfilerHelper
             }
             catch (Exception ex)
             {
-                ProfilerHelper.Log(global::LogLevel.ERROR, "An exception occurred: " + ex.Message);
+                ProfilerHelper.Log(LogLevel.ERROR, "An exception occurred: " + ex.Message);
             }
         }
         /// <summary>
@@ -1335,7 +1335,7 @@ namespace ILRewriteProfilerHelper
 
                     if (key == "AppId")
                     {
-                        ProfilerHelper.Log(global::LogLevel.DEBUG, $"key: {key}");
+                        ProfilerHelper.Log(LogLevel.DEBUG, $"key: {key}");
                         // Extract values from the value string
                         var match = Regex.Match(value, @"""id"":\s*(\d+)");
 
@@ -1347,21 +1347,21 @@ namespace ILRewriteProfilerHelper
                                 {
                                     id = id
                                 };
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "id: " + recvstructure1.appId);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "id: " + recvstructure1.appId);
                             }
                             else
                             {
-                                ProfilerHelper.Log(global::LogLevel.ERROR, "Unable to parse 'id' value as an integer.");
+                                ProfilerHelper.Log(LogLevel.ERROR, "Unable to parse 'id' value as an integer.");
                             }
                         }
                         else
                         {
-                            ProfilerHelper.Log(global::LogLevel.ERROR, "Unable to find 'id' in the input string.");
+                            ProfilerHelper.Log(LogLevel.ERROR, "Unable to find 'id' in the input string.");
                         }
                     }
                     else if (key == "TierInfo")
                     {
-                        ProfilerHelper.Log(global::LogLevel.DEBUG, $"\nkey: {key}");
+                        ProfilerHelper.Log(LogLevel.DEBUG, $"\nkey: {key}");
                         // Extract values from the value string
                         var matchTierID = Regex.Match(value, @"""tierID"":\s*(\d+)");
                         var matchAppServerID = Regex.Match(value, @"""AppServerID"":\s*(\d+)");
@@ -1382,23 +1382,23 @@ namespace ILRewriteProfilerHelper
                                     appID = appID
                                 };
 
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "tierID: " + recvstructure1.tierInfo.tierID);
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "AppServerID: " + recvstructure1.tierInfo.AppServerID);
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "appID: " + recvstructure1.tierInfo.appID);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "tierID: " + recvstructure1.tierInfo.tierID);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "AppServerID: " + recvstructure1.tierInfo.AppServerID);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "appID: " + recvstructure1.tierInfo.appID);
                             }
                             else
                             {
-                                ProfilerHelper.Log(global::LogLevel.ERROR, "Unable to parse one or more values as integers.");
+                                ProfilerHelper.Log(LogLevel.ERROR, "Unable to parse one or more values as integers.");
                             }
                         }
                         else
                         {
-                            ProfilerHelper.Log(global::LogLevel.ERROR, "Unable to find one or more expected values in the input string.");
+                            ProfilerHelper.Log(LogLevel.ERROR, "Unable to find one or more expected values in the input string.");
                         }
                     }
                     else if (key == "TestInfo")
                     {
-                        ProfilerHelper.Log(global::LogLevel.DEBUG, $"\nkey: {key}");
+                        ProfilerHelper.Log(LogLevel.DEBUG, $"\nkey: {key}");
                         // Extract values from the value string
                         var matchTestNumber = Regex.Match(value, @"""TestNumber"":\s*(\d+)");
                         var matchBciInstrSessionPct = Regex.Match(value, @"""bciInstrSessionPct"":\s*(\d+)");
@@ -1417,23 +1417,23 @@ namespace ILRewriteProfilerHelper
                                     captureMethodForAllFP = captureMethodForAllFP
                                 };
 
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "TestNumber: " + recvstructure1.testInfo.TestNumber);
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "bciInstrSessionPct: " + recvstructure1.testInfo.bciInstrSessionPct);
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "captureMethodForAllFP: " + recvstructure1.testInfo.captureMethodForAllFP);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "TestNumber: " + recvstructure1.testInfo.TestNumber);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "bciInstrSessionPct: " + recvstructure1.testInfo.bciInstrSessionPct);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "captureMethodForAllFP: " + recvstructure1.testInfo.captureMethodForAllFP);
                             }
                             else
                             {
-                                ProfilerHelper.Log(global::LogLevel.ERROR, "Unable to parse one or more values as integers.");
+                                ProfilerHelper.Log(LogLevel.ERROR, "Unable to parse one or more values as integers.");
                             }
                         }
                         else
                         {
-                            ProfilerHelper.Log(global::LogLevel.ERROR, "Unable to find one or more expected values in the input string.");
+                            ProfilerHelper.Log(LogLevel.ERROR, "Unable to find one or more expected values in the input string.");
                         }
                     }
                     else if (key == "NDCookie")
                     {
-                        ProfilerHelper.Log(global::LogLevel.DEBUG, $"\nkey: {key}");
+                        ProfilerHelper.Log(LogLevel.DEBUG, $"\nkey: {key}");
                         // Extract values from the value string
                         var matchEnableNDSession = Regex.Match(value, @"""enableNDSession"":\s*(\d+)");
                         // The lazy .*? stops at the first quote, so a cookie name containing an
@@ -1466,26 +1466,26 @@ namespace ILRewriteProfilerHelper
                                     ndSessionIdleTimeOutSecs = ndSessionIdleTimeOutSecs
                                 };
 
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "enableNDSession: " + recvstructure1.nDCookie.enableNDSession);
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "CookieName: " + recvstructure1.nDCookie.CookieName);
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "headerInResponse: " + recvstructure1.nDCookie.headerInResponse);
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "mpos: " + recvstructure1.nDCookie.mpos);
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "maxFPCountInSession: " + recvstructure1.nDCookie.maxFPCountInSession);
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "ndSessionIdleTimeOutSecs: " + recvstructure1.nDCookie.ndSessionIdleTimeOutSecs);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "enableNDSession: " + recvstructure1.nDCookie.enableNDSession);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "CookieName: " + recvstructure1.nDCookie.CookieName);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "headerInResponse: " + recvstructure1.nDCookie.headerInResponse);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "mpos: " + recvstructure1.nDCookie.mpos);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "maxFPCountInSession: " + recvstructure1.nDCookie.maxFPCountInSession);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "ndSessionIdleTimeOutSecs: " + recvstructure1.nDCookie.ndSessionIdleTimeOutSecs);
                             }
                             else
                             {
-                                ProfilerHelper.Log(global::LogLevel.ERROR, "Unable to parse one or more values as integers.");
+                                ProfilerHelper.Log(LogLevel.ERROR, "Unable to parse one or more values as integers.");
                             }
                         }
                         else
                         {
-                            ProfilerHelper.Log(global::LogLevel.ERROR, "Unable to find one or more expected values in the input string.");
+                            ProfilerHelper.Log(LogLevel.ERROR, "Unable to find one or more expected values in the input string.");
                         }
                     }
                     else if (key == "NVCookie")
                     {
-                        ProfilerHelper.Log(global::LogLevel.DEBUG, $"\nkey: {key}");
+                        ProfilerHelper.Log(LogLevel.DEBUG, $"\nkey: {key}");
                         // Extract values from the value string
                         var matchNVCookieName = Regex.Match(value, @"""NVCookieName"":\s*""(.*?)""");
                         if (matchNVCookieName.Success)
@@ -1495,16 +1495,16 @@ namespace ILRewriteProfilerHelper
                             {
                                 NVCookieName = NVCookieName
                             };
-                            ProfilerHelper.Log(global::LogLevel.DEBUG, "NVCookieName: " + recvstructure1.nVCookie.NVCookieName);
+                            ProfilerHelper.Log(LogLevel.DEBUG, "NVCookieName: " + recvstructure1.nVCookie.NVCookieName);
                         }
                         else
                         {
-                            ProfilerHelper.Log(global::LogLevel.ERROR, "Unable to find the expected value in the input string.");
+                            ProfilerHelper.Log(LogLevel.ERROR, "Unable to find the expected value in the input string.");
                         }
                     }
                     else if (key == "CorelationHeader")
                     {
-                        ProfilerHelper.Log(global::LogLevel.DEBUG, $"\nkey: {key}");
+                        ProfilerHelper.Log(LogLevel.DEBUG, $"\nkey: {key}");
                         // Extract values from the value string
                         var matchCorelationHeader = Regex.Match(value, @"""corelationheader"":\s*""(.*?)""");
                         if (matchCorelationHeader.Success)
@@ -1514,16 +1514,16 @@ namespace ILRewriteProfilerHelper
                             {
                                 corelationheader = CorelationHeader
                             };
-                            ProfilerHelper.Log(global::LogLevel.DEBUG, "corelationheader: " + recvstructure1.corelationHeader.corelationheader);
+                            ProfilerHelper.Log(LogLevel.DEBUG, "corelationheader: " + recvstructure1.corelationHeader.corelationheader);
                         }
                         else
                         {
-                            ProfilerHelper.Log(global::LogLevel.ERROR, "Unable to find the expected value in the input string.");
+                            ProfilerHelper.Log(LogLevel.ERROR, "Unable to find the expected value in the input string.");
                         }
                     }
                     else if (key == "BackendNameRule")
                     {
-                        ProfilerHelper.Log(global::LogLevel.DEBUG, $"\nkey: {key}");
+                        ProfilerHelper.Log(LogLevel.DEBUG, $"\nkey: {key}");
                         // Extract values from the value string
                         var matchBackendNameRuleValue = Regex.Match(value, @"""BackendNameRuleValue"":\s*""(.*?)""");
 
@@ -1536,12 +1536,12 @@ namespace ILRewriteProfilerHelper
                             {
                                 BackendNameRuleValue = BackendNameRuleValue
                             };
-                            ProfilerHelper.Log(global::LogLevel.DEBUG, "BackendNameRuleValue: " + recvstructure1.backendNameRule.BackendNameRuleValue);
+                            ProfilerHelper.Log(LogLevel.DEBUG, "BackendNameRuleValue: " + recvstructure1.backendNameRule.BackendNameRuleValue);
                         }
                     }
                     else if (key == "otel")
                     {
-                        ProfilerHelper.Log(global::LogLevel.DEBUG, $"\nkey: {key}");
+                        ProfilerHelper.Log(LogLevel.DEBUG, $"\nkey: {key}");
                         // Extract values from the value string
                         var match = Regex.Match(value, @"""otelkeyword"":\s*""(.*?)""");
                         if (match.Success)
@@ -1551,12 +1551,12 @@ namespace ILRewriteProfilerHelper
                             {
                                 otelkeyword = otelkeyword
                             };
-                            ProfilerHelper.Log(global::LogLevel.DEBUG, "otelkeyword: " + recvstructure1.otel.otelkeyword);
+                            ProfilerHelper.Log(LogLevel.DEBUG, "otelkeyword: " + recvstructure1.otel.otelkeyword);
                         }
                     }
                     else if (key == "enableDBBackendName")
                     {
-                        ProfilerHelper.Log(global::LogLevel.DEBUG, $"\nkey: {key}");
+                        ProfilerHelper.Log(LogLevel.DEBUG, $"\nkey: {key}");
 
                         var match = Regex.Match(value, @"""enableDBBackendName"":\s*(\d+)");
 
@@ -1569,29 +1569,29 @@ namespace ILRewriteProfilerHelper
                                 {
                                     enableDBBackendName = enableDBBackendName
                                 };
-                                ProfilerHelper.Log(global::LogLevel.DEBUG, "enableDBBackendName: " + recvstructure1.DBBackendName.enableDBBackendName);
+                                ProfilerHelper.Log(LogLevel.DEBUG, "enableDBBackendName: " + recvstructure1.DBBackendName.enableDBBackendName);
                             }
                             else
                             {
-                                ProfilerHelper.Log(global::LogLevel.ERROR, "Unable to parse");
+                                ProfilerHelper.Log(LogLevel.ERROR, "Unable to parse");
                             }
                         }
                     }
                     else
                     {
-                        ProfilerHelper.Log(global::LogLevel.ERROR, "ERROR: No matching key " + key + " defined");
+                        ProfilerHelper.Log(LogLevel.ERROR, "ERROR: No matching key " + key + " defined");
 
                     }
                 }
             }
             catch (Exception ex)
             {
-                ProfilerHelper.Log(global::LogLevel.ERROR, "EXCEPTION: " + ex.Message);
+                ProfilerHelper.Log(LogLevel.ERROR, "EXCEPTION: " + ex.Message);
             }
         }
         public void StartReceiving()
         {
-            ProfilerHelper.Log(global::LogLevel.DEBUG, "StartReceiving");
+            ProfilerHelper.Log(LogLevel.DEBUG, "StartReceiving");
             isReceiving = true;
             receiveThread = new Thread(() =>
             {
@@ -1607,12 +1607,12 @@ namespace ILRewriteProfilerHelper
                     }
                     else
                     {
-                        ProfilerHelper.Log(global::LogLevel.DEBUG, "Retry after a delay"); // Add a delay before retrying
+                        ProfilerHelper.Log(LogLevel.DEBUG, "Retry after a delay"); // Add a delay before retrying
                         Thread.Sleep(1000); // Adjust the delay time (in milliseconds) as needed
                         retryCount--;
                     }
                 }
-                ProfilerHelper.Log(global::LogLevel.DEBUG, "Receive thread stopped.");
+                ProfilerHelper.Log(LogLevel.DEBUG, "Receive thread stopped.");
             });
 
             // The receiver must not keep the process alive.
@@ -1628,14 +1628,14 @@ namespace ILRewriteProfilerHelper
                 // Replies are expected to fit in 1024 bytes. A larger datagram is treated as a
                 // failed receive and counts against the retry limit.
                 byte[] buffer = new byte[1024];
-                ProfilerHelper.Log(global::LogLevel.DEBUG, "s.ReceiveFrom");
+                ProfilerHelper.Log(LogLevel.DEBUG, "s.ReceiveFrom");
 
                 // Receive message from the server on the dynamically assigned port
                 int bytesReceived = s.ReceiveFrom(buffer, ref remoteEndpoint);
 
                 // Print the received message
                 string receivedMessage = Encoding.ASCII.GetString(buffer, 0, bytesReceived);
-                ProfilerHelper.Log(global::LogLevel.ERROR, "Received data: " + receivedMessage);
+                ProfilerHelper.Log(LogLevel.ERROR, "Received data: " + receivedMessage);
 
                 parseJSON(ref receivedMessage);
 
@@ -1647,7 +1647,7 @@ namespace ILRewriteProfilerHelper
                 // is not logged. It still counts as a failure.
                 if (se.SocketErrorCode != SocketError.Interrupted)
                 {
-                    ProfilerHelper.Log(global::LogLevel.ERROR, $"SocketException: {se.SocketErrorCode}");
+                    ProfilerHelper.Log(LogLevel.ERROR, $"SocketException: {se.SocketErrorCode}");
                 }
                 return false;
             }
@@ -1668,7 +1668,7 @@ namespace ILRewriteProfilerHelper
                         int WhLen = preparewrapheader();
                         //  3: NS_AGENT_HEARTBEAT_MSG
                         populatewrapheader(0, WhLen, 3);
-                        ProfilerHelper.Log(global::LogLevel.DEBUG, $"Sending Heartbeat Message on {ep.Address} : {ep.Port}");
+                        ProfilerHelper.Log(LogLevel.DEBUG, $"Sending Heartbeat Message on {ep.Address} : {ep.Port}");
                         globalbyte1[len] = (byte)'\n';
                         len += 1;
 
@@ -1705,7 +1705,7 @@ namespace ILRewriteProfilerHelper
                             len = 0;
                         }
                     }
-                    ProfilerHelper.Log(global::LogLevel.ERROR, "Exception: " + ex.Message);
+                    ProfilerHelper.Log(LogLevel.ERROR, "Exception: " + ex.Message);
                 }
             }
 
@@ -1728,7 +1728,7 @@ namespace ILRewriteProfilerHelper
                     // zero parent id and is flushed at once.
                     populatewrapheader(0, WhLen, 8);
 
-                    ProfilerHelper.Log(global::LogLevel.DEBUG, $"Sending agent Initialize Message on {ep.Address} : {ep.Port}");
+                    ProfilerHelper.Log(LogLevel.DEBUG, $"Sending agent Initialize Message on {ep.Address} : {ep.Port}");
 
                     globalbyte1[len] = (byte)'\n';
                     len += 1;
@@ -1754,7 +1754,7 @@ namespace ILRewriteProfilerHelper
             }
             catch (Exception ex)
             {
-                ProfilerHelper.Log(global::LogLevel.ERROR, "Error: " + ex.Message);
+                ProfilerHelper.Log(LogLevel.ERROR, "Error: " + ex.Message);
             }
         }
         public class ByteArrayPool
@@ -1828,7 +1828,7 @@ namespace ILRewriteProfilerHelper
                     if (udpip == null)
                     {
                         udpip = "127.0.0.1";
-                        ProfilerHelper.Log(global::LogLevel.ERROR, "Unable to find PROXYIP");
+                        ProfilerHelper.Log(LogLevel.ERROR, "Unable to find PROXYIP");
                     }
                     if (udpport == null)
                     {
@@ -1837,7 +1837,7 @@ namespace ILRewriteProfilerHelper
                     if (udpport == null)
                     {
                         udpport = "443";
-                        ProfilerHelper.Log(global::LogLevel.ERROR, "Unable to find PROXYPORT");
+                        ProfilerHelper.Log(LogLevel.ERROR, "Unable to find PROXYPORT");
                     }
 
                     // Create a byte array pool with a pool size of 15 and byte array size of 55296
@@ -1847,11 +1847,11 @@ namespace ILRewriteProfilerHelper
 
                     if (s == null)
                     {
-                        ProfilerHelper.Log(global::LogLevel.ERROR, "Socket creation failed.");
+                        ProfilerHelper.Log(LogLevel.ERROR, "Socket creation failed.");
                     }
                     else
                     {
-                        ProfilerHelper.Log(global::LogLevel.ERROR, "Socket created successfully.");
+                        ProfilerHelper.Log(LogLevel.ERROR, "Socket created successfully.");
                     }
 
                     if (udpip != null && udpport != null)
@@ -1873,14 +1873,14 @@ namespace ILRewriteProfilerHelper
                     }
                     else
                     {
-                        ProfilerHelper.Log(global::LogLevel.ERROR, "udp ip null or udpport null.");
+                        ProfilerHelper.Log(LogLevel.ERROR, "udp ip null or udpport null.");
                     }
 
                     // Loop to continuously check for byte arrays in the list and print them
                     Task.Run(() => CheckAndPrintByteArrayList());
                     Task.Run(() => SendHeartbeatMessage());
                     StartReceiving();
-                    ProfilerHelper.Log(global::LogLevel.ERROR, "before send_Agent_Initialize_Msg.");
+                    ProfilerHelper.Log(LogLevel.ERROR, "before send_Agent_Initialize_Msg.");
 
                     send_Agent_Initialize_Msg();
 
@@ -1889,7 +1889,7 @@ namespace ILRewriteProfilerHelper
             }
             catch (Exception ex)
             {
-                ProfilerHelper.Log(global::LogLevel.DEBUG, "Error: " + ex.Message);
+                ProfilerHelper.Log(LogLevel.DEBUG, "Error: " + ex.Message);
             }
         }
 
