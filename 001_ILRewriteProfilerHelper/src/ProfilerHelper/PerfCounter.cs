@@ -14,10 +14,6 @@ namespace ProfilerHelper
         /// </summary>
         public static long Start()
         {
-            if (baseTime == DateTime.MinValue)
-            {
-                baseTime = new DateTime(1970, 1, 1, 0, 0, 0);
-            }
             long time = (DateTime.UtcNow - baseTime).Ticks / 10L;
             return time;
         }
