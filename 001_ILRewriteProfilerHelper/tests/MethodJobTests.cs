@@ -30,7 +30,7 @@ public class MethodJobTests
         Stub.EndFlow(flow);
 
         var events = Stub.Events();
-        Assert.Equal(events.Last(e => e.StartsWith("getpropogationheader")).Split("header=")[1], received);
+        Assert.Equal(events.Single(e => e.StartsWith("getCallOutInfoHeader") && e.Contains(" seq=1 ")).Split("header=")[1], received);
         Assert.Contains(events, e => e.StartsWith("SendToNDC ") && e.Contains("GetResponse") && e.Contains($"backend=http|127.0.0.1|NA|127.0.0.1:{port}/inventory/items "));
         Assert.Contains(events, e => e.StartsWith("SendToNDCHttp") && e.Contains("GetResponse") && e.Contains("status=200") && e.Contains("seq=1"));
     }

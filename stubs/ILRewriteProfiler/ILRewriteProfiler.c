@@ -272,14 +272,15 @@ EXPORT void freeTLSData(intptr_t tls)
     event("freeTLSData flow=%l known=%d", (long long)tls, flow != NULL);
 }
 
-/* Header value "<flow>-<seq>" with the next sequence number of the flow; NULL without a flow. */
-static const char *nextHeader(intptr_t tls, long long *seq)
+/* Header value "<flow>-<seq>" with the next sequence number of the flow, or with its current one
+   when next is 0 and the flow has had a callout; NULL without a flow. */
+static const char *nextHeader(intptr_t tls, long long *seq, int next)
 {
     pthread_mutex_lock(&lock);
     Flow *flow = flowOf(tls);
     if (flow)
     {
-        *seq = ++flow->seq;
+        *seq = next || flow->seq == 0 ? ++flow->seq : flow->seq;
         snprintf(threadHeader, sizeof threadHeader, "%ld-%lld", flow->id, *seq);
     }
     pthread_mutex_unlock(&lock);
@@ -288,7 +289,7 @@ static const char *nextHeader(intptr_t tls, long long *seq)
 
 EXPORT const char *getCallOutInfoHeader(intptr_t tls, const char *backendName, long long *seq)
 {
-    const char *header = nextHeader(tls, seq);
+    const char *header = nextHeader(tls, seq, 1);
     event("getCallOutInfoHeader flow=%l backend=%S seq=%l header=%S", (long long)tls, backendName, *seq, header);
     return header;
 }
@@ -296,7 +297,7 @@ EXPORT const char *getCallOutInfoHeader(intptr_t tls, const char *backendName, l
 EXPORT const char *getpropogationheader_Bridge(intptr_t tls)
 {
     long long seq = 0;
-    const char *header = nextHeader(tls, &seq);
+    const char *header = nextHeader(tls, &seq, 0);
     snprintf(headerBuf, sizeof headerBuf, "%s%s%s", header ? "QualatraNDFPInstance:" : "", header ? header : "", header ? "\n" : "");
     event("getpropogationheader flow=%l header=%S", (long long)tls, header);
     return headerBuf;
