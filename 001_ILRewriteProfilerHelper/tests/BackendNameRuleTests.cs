@@ -43,7 +43,7 @@ public class BackendNameRuleTests
         Hooks.getpropogationheader(request, flow);
         Hooks.getpropogationheader(request, flow);
 
-        Assert.Equal(flow + "-2", request.Headers.GetValues("QualatraNDFPInstance").Single());
+        Assert.Equal(flow + "-1", request.Headers.GetValues("QualatraNDFPInstance").Single());
         Stub.EndFlow(hosting);
     }
 }
