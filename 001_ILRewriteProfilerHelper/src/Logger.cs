@@ -3,6 +3,7 @@ using System.IO;
 
 public class Logger
 {
+    private static readonly object fileLock = new object();
     private readonly string logFilePath;
     private readonly int loggerLevel; // Store the loggerlevel
     /// <summary>
@@ -107,10 +108,13 @@ public class Logger
 
             // The size check runs before every write, so a cleared file starts with the header and
             // the version line, then the new entry.
-            CheckAndResetLogFile(1);
-            // Every call opens and closes the file, and nothing here locks across threads, so
-            // concurrent writers rely on the file system alone.
-            File.AppendAllText(logFilePath, logMessage + Environment.NewLine);
+            // Every call opens and closes the file; the lock keeps the size check, a reset and the
+            // write of one thread apart from those of another.
+            lock (fileLock)
+            {
+                CheckAndResetLogFile(1);
+                File.AppendAllText(logFilePath, logMessage + Environment.NewLine);
+            }
         }
         catch (Exception ex)
         {

@@ -16,6 +16,7 @@ public class AzureFunctionTests
 {
     public class HttpTriggerAttribute : Attribute { }
     public class TimerTriggerAttribute : Attribute { }
+    public class QueueTriggerAttribute : Attribute { }
     public class FunctionNameAttribute : Attribute
     {
         public FunctionNameAttribute(string name) { Name = name; }
@@ -123,6 +124,7 @@ public class AzureFunctionTests
         var timer = AzureIsolatedFullDetailsHandler.Extract(Worker("Nightly", new TimerTriggerAttribute()));
         Assert.Equal("timer", timer.Trigger);
         Assert.False(timer.IsWebTrigger);
+        Assert.Equal("pubsub", AzureIsolatedFullDetailsHandler.Extract(Worker("Restock", new QueueTriggerAttribute())).Trigger);
         Assert.Null(AzureIsolatedFullDetailsHandler.Extract(null).FunctionName);
     }
 }

@@ -74,5 +74,9 @@ public class CallTargetTests
         Assert.Contains(events, x => x.StartsWith("SendToNDCCore") && x.Contains("event=4") && x.Contains("status=503"));
         Assert.Contains(events, x => x.StartsWith("endFP") && x.Contains("status=503"));
         Assert.StartsWith("freeTLSData", events.Last());
+
+        // A fault injected at the end of a request reaches the application too.
+        HostingContext flow = Stub.StartFlow();
+        Assert.Throws<HavocException>(() => Stub.Enter(8, null, flow));
     }
 }

@@ -145,6 +145,7 @@ public class DatabaseTests
         Assert.Equal("NA|" + Environment.MachineName + "|NA|NA|NA|NA|NA|NA|NA|NA|NA", Hooks.getBackendNameForSql(@"Server=\\.\pipe\sql\query"));
         Assert.Equal("NA|(local)|NA|NA|NA|NA|NA|NA|NA|NA|NA", Hooks.getBackendNameForSql("Server=(local)"));
         Assert.Equal("NA|" + Environment.MachineName + "|NA|NA|.|NA|NA|NA|NA|NA|NA", Hooks.getBackendNameForSql("Data Source=."));
+        Assert.Equal("NA|NA|NA|NA|db1.corp|NA|NA|NA|NA|NA|NA", Hooks.getBackendNameForSql("Data Source=db1.corp"));
         Assert.Equal("UnknownBackEnd", Hooks.getBackendNameForSql(null));
     }
 

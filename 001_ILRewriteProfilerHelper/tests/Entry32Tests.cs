@@ -23,6 +23,8 @@ public class Entry32Tests
         Enter32(40, null, hosting);
         long flowId = (long)HelperThreadLocal.getTlsData();
         Enter32(42, new HttpClient(), request);
+        var cache = new Microsoft.Extensions.Caching.Distributed.MemoryDistributedCache(Microsoft.Extensions.Options.Options.Create(new Microsoft.Extensions.Caching.Memory.MemoryDistributedCacheOptions()));
+        Enter32(30, cache, "cart:7");
         context.Response.StatusCode = 202;
         context.Response.Headers["X-Served-By"] = "a";
         Enter32(41, null, hosting);
@@ -31,8 +33,9 @@ public class Entry32Tests
         Assert.Contains(events, e => e.StartsWith($"startFP flow={flowId}") && e.Contains("url=/checkout|"));
         Assert.Contains(events, e => e.StartsWith($"SendToNDCCore flow={flowId} method=Microsoft.AspNetCore.Hosting.HostingApplication.ProcessRequestAsync event=0 url=/checkout "));
         Assert.Equal(events.Single(e => e.StartsWith("getCallOutInfoHeader")).Split("header=")[1], request.Headers.GetValues("QualatraNDFPInstance").Single());
-        Assert.Contains(events, e => e.StartsWith($"getCallOutInfoHeader flow={flowId} backend=http|pay.local|NA|http://pay.local:9000/charge"));
+        Assert.Contains(events, e => e.StartsWith($"getCallOutInfoHeader flow={flowId} backend=http|pay.local|9000|http://pay.local:9000/charge"));
         Assert.Contains(events, e => e.StartsWith($"SendToNDCCore flow={flowId} method=System.Net.Http.HttpClient.SendAsync event=0") && e.Contains("status=200"));
+        Assert.Contains(events, e => e.StartsWith($"SendToNDCCore flow={flowId} method=Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.GetString event=1") && e.Contains($"hash={"cart:7".GetHashCode()} "));
         Assert.Contains(events, e => e.StartsWith("CaptureHeaders") && e.Contains("type=resp status=202 headers=X-Served-By=a"));
         Assert.Contains(events, e => e.StartsWith($"endFP flow={flowId}") && e.Contains("status=202"));
         ILRewriteProfilerHelper.Transport.NativeMethodsWrapper.freeTLSData((System.IntPtr)flowId);

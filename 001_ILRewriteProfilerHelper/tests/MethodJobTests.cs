@@ -75,16 +75,18 @@ public class MethodJobTests
         Stub.Enter(23, null, "log4net message");
         Stub.Exit(24, null, "nlog message");
         Stub.Enter(25, null, thrown);
+        Stub.Enter(25, null, new InvalidOperationException("never thrown"));
         Stub.EndFlow(flow);
 
         var events = Stub.Events();
         Assert.Single(events, e => e.StartsWith("dumpLogMessage") && e.EndsWith("message=order 7 shipped"));
         Assert.Contains(events, e => e.StartsWith("SendToNDC ") && e.Contains("log4net.ILog.Error"));
         Assert.Contains(events, e => e.StartsWith("SendToNDCCore") && e.Contains("NLog.Logger.Error") && e.Contains("event=1"));
-        string details = events.Single(e => e.StartsWith("sendStackTraceDetails"));
+        string details = events.Single(e => e.StartsWith("sendStackTraceDetails") && e.Contains("payment declined"));
         Assert.Contains("class=System.InvalidOperationException throwingClass=MethodJobTests message=payment declined", details);
         Assert.Contains("cause=System.TimeoutException: gateway", details);
-        Assert.Contains(events, e => e.StartsWith("SendToNDC ") && e.Contains("HandleException"));
+        Assert.Contains("throwingMethod=MethodJobTests.LogsAndExceptionsAreReported ", details);
+        Assert.Equal(2, events.Count(e => e.StartsWith("SendToNDC ") && e.Contains("HandleException")));
     }
 
     [Fact]
@@ -131,6 +133,13 @@ public class MethodJobTests
         Assert.Contains(events, e => e.StartsWith($"SendToNDCCore flow={flowId} method=Tests.Jobs.Nightly() event=1"));
         Assert.StartsWith($"endFP flow={flowId} method=Tests.Jobs.Nightly()", events.Last());
         ILRewriteProfilerHelper.Transport.NativeMethodsWrapper.freeTLSData((IntPtr)flowId);
+
+        // A fault injected into the new flow is recorded on that flow and ends it.
+        Stub.Reset();
+        Assert.Throws<HavocException>(() => Stub.Enter(31, null));
+        long faultyFlow = (long)HelperThreadLocal.getTlsData();
+        Assert.Contains(Stub.Events(), e => e.StartsWith($"SendToNDCCore flow={faultyFlow} method=Tests.Jobs.Weekly() event=4"));
+        Assert.StartsWith($"endFP flow={faultyFlow} method=Tests.Jobs.Weekly()", Stub.Events().Last());
     }
 
     [Fact]

@@ -50,6 +50,14 @@ public class UdpTransportTests
         Assert.Equal(1000, Long(batch, fields + 34));
         Assert.Equal("Shop.Orders.Get(System.Int32)".Length, Int(batch, fields + 42));
         Assert.Equal("/orders?id=7", text.Substring(entry + Int(batch, fields + 42), Int(batch, fields + 46)));
+
+        // A captured body that does not fit behind the batched records sends them first.
+        while (udp.len < 52000)
+        {
+            udp.methodentryexitfunction(flow, 5, 0, "/orders?id=8", -1, 2000, 1, 0, null, null, "Shop.Orders.Get(System.Int32)", 5, -1, 0, 0, 0);
+        }
+        udp.capturereqrespfunction(flow, new string('b', 4000), "resp", 200, "Shop.Orders.Get(System.Int32)", null, null, null, 0, 0);
+        Assert.Contains("/orders?id=8", Encoding.ASCII.GetString(collector.Receive(ref from)));
     }
 
     // Runs the example in serverless mode against a collector on 127.0.0.1 and returns the

@@ -2,6 +2,8 @@ using NativeHelperBase = ILRewriteProfilerHelper.ProfilerHelper;
 using ILRewriteProfilerHelper.Native;
 using System;
 using System.Diagnostics;
+using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading;
@@ -26,6 +28,7 @@ namespace Callouts
             // sent.
             Type type = @this.GetType(); // Elasticsearch.Net.ConnectionConfiguration
             var qualatraFunId = 0UL;
+            long ndEnabled = 0;
             long stimestamp = 0;
             // Epoch base, so timestamps are milliseconds since 1970-01-01 UTC.
             DateTime startTime = new DateTime(1970, 1, 1, 0, 0, 0);
@@ -35,7 +38,7 @@ namespace Callouts
                 // functionInfo identifies this callout to the bridge and is reused for the finish
                 // event.
                 qualatraFunId = (ulong)functionInfo;
-                long ndEnabled = NativeMethods.isCallOut(qualatraFunId);
+                ndEnabled = NativeMethods.isCallOut(qualatraFunId);
                 var threadLocalData = HelperThreadLocal.getTlsData();
                 // The start event is sent only when the bridge enables this function. If not,
                 // stimestamp stays 0.
@@ -63,16 +66,18 @@ namespace Callouts
 
             // call actual method
             Object retVal = null;
+            ExceptionDispatchInfo failure = null;
             MethodInfo currMethod = null;
             try
             {
-                // Only the public instance overload taking four Object parameters is matched.
-                currMethod = type.GetMethod("Create", BindingFlags.Public | BindingFlags.Instance, null,
-                                     new Type[] { typeof(Object), typeof(Object), typeof(Object), typeof(Object) }, null);
+                // The public instance Create taking four parameters is matched, whatever their
+                // declared types.
+                currMethod = type.GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                                     .FirstOrDefault(m => m.Name == "Create" && m.GetParameters().Length == 4);
                 
 
                 if (currMethod != null)
-                    retVal = currMethod.Invoke(@this, new Object[] { configurationValues, dateTimeProvider, memoryStreamFactory, requestParametersint });
+                    retVal = currMethod.Invoke(@this, BindingFlags.DoNotWrapExceptions, null, new Object[] { configurationValues, dateTimeProvider, memoryStreamFactory, requestParametersint }, null);
                 else
                 {
                     NativeHelperBase.Log((int)NativeHelperBase.LogLevelEnum.ND_LOG_ERROR, "currMethod is definitely null.");
@@ -83,26 +88,28 @@ namespace Callouts
             catch (Exception e)
             {
                 NativeHelperBase.Log((int)NativeHelperBase.LogLevelEnum.ND_LOG_ERROR, "Exception in Create : " + e.Message);
+                failure = ExceptionDispatchInfo.Capture(e);
             }
 
             NativeHelperBase.Log((int)NativeHelperBase.LogLevelEnum.ND_LOG_DEBUG, "After Invoking method");
 
             try
             {
-                // The finish event is sent even when the start event was skipped or the call
-                // failed.
+                // The finish event is sent when the start event was, even if the call failed.
                 long etimestamp = (DateTime.UtcNow - startTime).Ticks / TimeSpan.TicksPerMillisecond;
                 long duration = etimestamp - stimestamp;
                 var threadLocalData = HelperThreadLocal.getTlsData();
                 int rtType = 0;
                 // The finish event carries the start time and the duration in milliseconds.
-                NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, stimestamp, null, ref rtType, 0, 0);
+                if (ndEnabled != 0)
+                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, stimestamp, null, ref rtType, 0, 0);
             }
             catch (Exception e)
             {
                 var lineNum = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
                 NativeHelperBase.Log((int)NativeHelperBase.LogLevelEnum.ND_LOG_ERROR, "Exception in : " + e.Message + "------line no=" + lineNum);
             }
+            failure?.Throw();
             return retVal;
         }
 

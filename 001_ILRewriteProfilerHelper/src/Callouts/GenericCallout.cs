@@ -2,9 +2,12 @@ using NativeHelperBase = ILRewriteProfilerHelper.ProfilerHelper;
 using ILRewriteProfilerHelper.Native;
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Data;
 using System.Diagnostics;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using ILRewriteProfilerHelper;
 
@@ -17,9 +20,10 @@ namespace Callouts
     public static class GenericCallout
     {
         /// <summary>
-        /// Keyed by mdToken, so the wrapper for a method is built once and then reused.
+        /// Keyed by mdToken, so the wrapper for a method is built once and then reused. Threads
+        /// making their first call at once may read and write it together.
         /// </summary>
-        public static Dictionary<int, Delegate> hashMap = new Dictionary<int, Delegate>();
+        public static ConcurrentDictionary<int, Delegate> hashMap = new ConcurrentDictionary<int, Delegate>();
 
         /// <summary>
         /// Builds the DynamicMethod signature. An instance method gets a leading Object slot for
@@ -93,7 +97,7 @@ namespace Callouts
         }
 
         private delegate int helperDelegateOne(Object p0);
-        public delegate Object helperDelegateToo(Object p0 /*SqlConnection*/, int commandbehavior);
+        public delegate Object helperDelegateToo(Object p0 /*SqlConnection*/, CommandBehavior commandbehavior);
 
         /// <summary>
         /// Reports start and finish events for the wrapped reader call and returns its result.
@@ -102,6 +106,7 @@ namespace Callouts
         {
             NativeHelperBase.Log((int)NativeHelperBase.LogLevelEnum.ND_LOG_ERROR, "Inside wrapper for ExecuteReaderWithBehavior.");
             var qualatraFunId = 0UL;
+            long ndEnabled = 0;
             long stimestamp = 0;
             // Epoch base, so timestamps are milliseconds since 1970-01-01 UTC.
             DateTime startTime = new DateTime(1970, 1, 1, 0, 0, 0);
@@ -109,7 +114,7 @@ namespace Callouts
             try
             {
                 qualatraFunId = (ulong)functionInfo;
-                long ndEnabled = NativeMethods.isCallOut(qualatraFunId);
+                ndEnabled = NativeMethods.isCallOut(qualatraFunId);
                 var threadLocalData = HelperThreadLocal.getTlsData();
                 if (ndEnabled != 0)
                 {
@@ -138,6 +143,7 @@ namespace Callouts
             NativeHelperBase.Log((int)NativeHelperBase.LogLevelEnum.ND_LOG_ERROR, "Before method call of ExecuteReaderWithBehavior.");
 
             Object retVal = null;
+            ExceptionDispatchInfo failure = null;
             // Looks up a wrapper already cached for this mdToken.
             Delegate deleg = hashMap.ContainsKey(mdToken) ? hashMap[mdToken] : null;
 
@@ -175,7 +181,8 @@ namespace Callouts
 
             try
             {
-                // Exceptions from the call are logged and not rethrown, so retVal stays null.
+                // Exceptions from the call are logged and thrown again, unwrapped, after the
+                // finish event.
                 retVal = deleg.DynamicInvoke(new object[0]);
 
 
@@ -184,16 +191,18 @@ namespace Callouts
             catch (Exception e)
             {
                 NativeHelperBase.Log((int)NativeHelperBase.LogLevelEnum.ND_LOG_ERROR, "Exception in ExecuteReader" + e.Message);
+                failure = ExceptionDispatchInfo.Capture(e is TargetInvocationException && e.InnerException != null ? e.InnerException : e);
             }
             try
             {
-                // The finish event is sent even if the start event was skipped, carrying
-                // stimestamp and the duration in milliseconds.
+                // The finish event pairs the start event, carrying stimestamp and the duration in
+                // milliseconds.
                 long etimestamp = (DateTime.UtcNow - startTime).Ticks / TimeSpan.TicksPerMillisecond;
                 long duration = etimestamp - stimestamp;
                 var threadLocalData = HelperThreadLocal.getTlsData();
                 int rtType = 0;
-                NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, stimestamp, null, ref rtType, 0, 0);
+                if (ndEnabled != 0)
+                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, stimestamp, null, ref rtType, 0, 0);
 
                 NativeHelperBase.Log((int)NativeHelperBase.LogLevelEnum.ND_LOG_ERROR, "Before return");
 
@@ -212,6 +221,7 @@ namespace Callouts
             // Null casts to a null SqlDataReader without throwing.
             SqlDataReader retVal2 = (SqlDataReader)retVal;
             NativeHelperBase.Log((int)NativeHelperBase.LogLevelEnum.ND_LOG_ERROR, "Reader value " + retVal2);
+            failure?.Throw();
             return retVal;
 
         }

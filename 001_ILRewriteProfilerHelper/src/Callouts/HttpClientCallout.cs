@@ -4,6 +4,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 
 using System.Net.Http;
 using ILRewriteProfilerHelper;
@@ -31,8 +32,8 @@ namespace Callouts
         }
 
         /// <summary>
-        /// Exceptions from the wrapped GetAsync are logged and swallowed, so the task then
-        /// completes with a null response instead of faulting.
+        /// Exceptions from the wrapped GetAsync are logged and, after the end event, fault the
+        /// returned task with the original exception.
         /// </summary>
         public static async Task<HttpResponseMessage> GetAsyncInternal(Object @this, Object requestUri, Int32 opCode, Int32 mdToken, Int32 functionInfo)
         {
@@ -47,6 +48,10 @@ namespace Callouts
             DateTime baseTime = new DateTime(1970, 1, 1, 0, 0, 0);
             NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "After initialization in Wrapper of GetAsync.", "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 47, "GetAsyncInternal");
             DateTime curTime;
+            // The end event reports on the transaction and thread of the begin event, wherever
+            // the continuation after the await runs.
+            IntPtr tlsData = IntPtr.Zero;
+            ulong threadId = (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId;
             try
             {
                 // The int is widened to a 64-bit handle; negative values sign-extend.
@@ -55,7 +60,7 @@ namespace Callouts
                 // begin and end events are skipped.
                 callOut = NativeMethods.isCallOut(finfoPtr);
                 NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "Callout is " + callOut, "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 54, "GetAsyncInternal");
-                IntPtr tlsData = HelperThreadLocal.getTlsData();
+                tlsData = HelperThreadLocal.getTlsData();
                 NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "After getting tlsdata in Wrapper of GetAsync.", "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 56, "GetAsyncInternal");
                 if (callOut != 0)
                 {
@@ -83,11 +88,11 @@ namespace Callouts
 
             NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "Before target method call of GetAsync", "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 84, "GetAsyncInternal");
             HttpResponseMessage response = null;
+            ExceptionDispatchInfo failure = null;
             try
             {
-                // ConfigureAwait(false) lets the code after the await resume on any thread. So the
-                // thread id and TLS data read below may differ from those sent with the begin
-                // event.
+                // ConfigureAwait(false) lets the code after the await resume on any thread, so the
+                // end event uses the thread id and TLS data kept from the begin event.
                 response = await instance.GetAsync(requestHttp).ConfigureAwait(false);
             }
             catch (System.Exception exception)
@@ -103,6 +108,7 @@ namespace Callouts
                 {
                 NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "InnerException in target method for GetAsync: " + exception.InnerException.Message, "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 97, "GetAsyncInternal");
                 }
+                failure = ExceptionDispatchInfo.Capture(exception);
 
             }
             NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "After target method call of GetAsync", "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 102, "GetAsyncInternal");
@@ -112,16 +118,13 @@ namespace Callouts
                 // Duration in milliseconds. If the begin step threw before startTime was set,
                 // startTime is still 0 and this value equals the absolute epoch milliseconds.
                 long endTime = ((curTime.Ticks - baseTime.Ticks) / 10000) - startTime;
-                // This is read again rather than reused, because the continuation may run on
-                // another thread.
-                IntPtr tlsData = HelperThreadLocal.getTlsData();
                 if (callOut != 0)
                 {
                     int callOutEndMode = (int)cbHdrType.CALLOUT_END;
                     int dummy = 0;
                     // The begin event already sent 0 in this slot; the end event sends the
                     // CALLOUT_END mode.
-                    NativeMethods.SendToNDC_Bridge(tlsData, finfoPtr, (int)cbHdrType.CALLOUT_END, "httpClient", Constant.INVALID_RET_CODE, endTime, (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId, callOutEndMode, null, null, 0, null, ref dummy, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, finfoPtr, (int)cbHdrType.CALLOUT_END, "httpClient", Constant.INVALID_RET_CODE, endTime, threadId, callOutEndMode, null, null, 0, null, ref dummy, 0, 0);
                 }
             }
             catch (Exception exception)
@@ -129,6 +132,7 @@ namespace Callouts
                 int line = new StackTrace(exception, true).GetFrame(0).GetFileLineNumber();
                 NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "Exception in : " + exception.Message + "------line no=" + line, "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 125, "GetAsyncInternal");
             }
+            failure?.Throw();
             return response;
         }
 
@@ -144,7 +148,7 @@ namespace Callouts
 
         /// <summary>
         /// This follows the same begin, call and end pattern as GetAsyncInternal. Failures of the
-        /// real call are swallowed, leaving a null response.
+        /// real call fault the returned task after the end event.
         /// </summary>
         public static async Task<HttpResponseMessage> SendAsyncInternal(Object @this, Object request, Int32 completionOption, Object cancellationToken, Int32 opCode, Int32 mdToken, Int32 functionInfo)
         {
@@ -156,12 +160,16 @@ namespace Callouts
             Int64 startTime = 0;
             DateTime baseTime = new DateTime(1970, 1, 1, 0, 0, 0);
             DateTime curTime;
+            // The end event reports on the transaction and thread of the begin event, wherever
+            // the continuation after the await runs.
+            IntPtr tlsData = IntPtr.Zero;
+            ulong threadId = (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId;
             try
             {
                 finfoPtr = (UInt64)functionInfo;
                 callOut = NativeMethods.isCallOut(finfoPtr);
                 NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "Callout is " + callOut, "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 166, "SendAsyncInternal");
-                IntPtr tlsData = HelperThreadLocal.getTlsData();
+                tlsData = HelperThreadLocal.getTlsData();
                 if (callOut != 0)
                 {
                     curTime = DateTime.UtcNow;
@@ -180,11 +188,12 @@ namespace Callouts
 
             }
             HttpResponseMessage response = null;
+            ExceptionDispatchInfo failure = null;
             try
             {
                 // The unboxing cast throws InvalidCastException if the object is not a boxed
-                // CancellationToken. This throw happens inside the try, so it too yields a null
-                // response.
+                // CancellationToken. This throw happens inside the try, so it too faults the task
+                // after the end event.
                 response = await instance.SendAsync(instanceRequest, (HttpCompletionOption)completionOption, (CancellationToken) cancellationToken).ConfigureAwait(false);
                 
             }
@@ -192,6 +201,7 @@ namespace Callouts
             {
                 int line = new StackTrace(exception, true).GetFrame(0).GetFileLineNumber();
                 NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "Exception in target method for SendAsync: " + exception.Message + "------line no=" + line, "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 204, "SendAsyncInternal");
+                failure = ExceptionDispatchInfo.Capture(exception);
 
             }
             try
@@ -200,13 +210,12 @@ namespace Callouts
                 // Elapsed milliseconds since the begin event. Both timestamps come from
                 // DateTime.UtcNow, so the value can jump if the system clock changes.
                 long endTime = ((curTime.Ticks - baseTime.Ticks) / 10000) - startTime;
-                IntPtr tlsData = HelperThreadLocal.getTlsData();
                 NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "After getting tlsdata in Wrapper of SendAsync.", "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 215, "SendAsyncInternal");
                 if (callOut != 0)
                 {
                     int callOutEndMode = (int)cbHdrType.CALLOUT_END;
                     int dummy = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsData, finfoPtr, (int)cbHdrType.CALLOUT_END, "httpClient", Constant.INVALID_RET_CODE, endTime, (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId, callOutEndMode, null, null, 0, null, ref dummy, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, finfoPtr, (int)cbHdrType.CALLOUT_END, "httpClient", Constant.INVALID_RET_CODE, endTime, threadId, callOutEndMode, null, null, 0, null, ref dummy, 0, 0);
                 }
             }
             catch (Exception exception)
@@ -214,6 +223,7 @@ namespace Callouts
                 int line = new StackTrace(exception, true).GetFrame(0).GetFileLineNumber();
                 NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "Exception in : " + exception.Message + "------line no=" + line, "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 228, "SendAsyncInternal");
             }
+            failure?.Throw();
             return response;
         }
 
@@ -240,12 +250,16 @@ namespace Callouts
             DateTime baseTime = new DateTime(1970, 1, 1, 0, 0, 0);
             NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "After initialization in Wrapper of SendAsync.", "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 260, "SendAsyncInternal");
             DateTime curTime;
+            // The end event reports on the transaction and thread of the begin event, wherever
+            // the continuation after the await runs.
+            IntPtr tlsData = IntPtr.Zero;
+            ulong threadId = (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId;
             try
             {
                 finfoPtr = (UInt64)functionInfo;
                 callOut = NativeMethods.isCallOut(finfoPtr);
                 NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "Callout is " + callOut, "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 267, "SendAsyncInternal");
-                IntPtr tlsData = HelperThreadLocal.getTlsData();
+                tlsData = HelperThreadLocal.getTlsData();
                 NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "After getting tlsdata in Wrapper of SendAsync.", "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 272, "SendAsyncInternal");
                 if (callOut != 0)
                 {
@@ -266,6 +280,7 @@ namespace Callouts
 
             }
             HttpResponseMessage response = null;
+            ExceptionDispatchInfo failure = null;
             try
             {
                 // Uses the HttpClient defaults for completion option and token.
@@ -276,6 +291,7 @@ namespace Callouts
             {
                 int line = new StackTrace(exception, true).GetFrame(0).GetFileLineNumber();
                 NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "Exception in target method for SendAsync: " + exception.Message + "------line no=" + line, "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 309, "SendAsyncInternal");
+                failure = ExceptionDispatchInfo.Capture(exception);
 
             }
             try
@@ -284,13 +300,12 @@ namespace Callouts
                 // Even if the wrapped call failed, the end event is still sent with
                 // INVALID_RET_CODE, so a begin event is never left unmatched.
                 long endTime = ((curTime.Ticks - baseTime.Ticks) / 10000) - startTime;
-                IntPtr tlsData = HelperThreadLocal.getTlsData();
                 NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "After getting tlsdata in Wrapper of SendAsync.", "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 320, "SendAsyncInternal");
                 if (callOut != 0)
                 {
                     int callOutEndMode = (int)cbHdrType.CALLOUT_END;
                     int dummy = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsData, finfoPtr, (int)cbHdrType.CALLOUT_END, "httpClient", Constant.INVALID_RET_CODE, endTime, (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId, callOutEndMode, null, null, 0, null, ref dummy, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, finfoPtr, (int)cbHdrType.CALLOUT_END, "httpClient", Constant.INVALID_RET_CODE, endTime, threadId, callOutEndMode, null, null, 0, null, ref dummy, 0, 0);
                 }
             }
             catch (Exception exception)
@@ -298,6 +313,7 @@ namespace Callouts
                 int line = new StackTrace(exception, true).GetFrame(0).GetFileLineNumber();
                 NativeHelperBase.Log((int)DebugMsgLevel.DEBUG_MSG_INFO, "Exception in : " + exception.Message + "------line no=" + line, "C:\\Users\\devuser\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\HttpClientCallout.cs", 334, "SendAsyncInternal");
             }
+            failure?.Throw();
             return response;
         }
 

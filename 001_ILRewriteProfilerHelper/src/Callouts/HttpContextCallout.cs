@@ -33,10 +33,11 @@ namespace Callouts
             Int64 startTime = 0;
             DateTime baseTime = new DateTime(1970, 1, 1, 0, 0, 0);
             DateTime curTime;
+            long callOut = 0;
             try
             {
                 finfoPtr = (UInt64)functionInfo;
-                long callOut = NativeMethods.isCallOut(finfoPtr);
+                callOut = NativeMethods.isCallOut(finfoPtr);
                 IntPtr tlsData = HelperThreadLocal.getTlsData();
                 
                 if (callOut != 0)
@@ -131,9 +132,9 @@ namespace Callouts
                 curTime = DateTime.UtcNow;
                 long respTime = ((curTime.Ticks - baseTime.Ticks) / 10000) - startTime;
                 IntPtr tlsData = HelperThreadLocal.getTlsData();
-                // Without TLS data there is nothing to attach the end event to. The end event is
-                // still sent even when callOut was 0.
-                if (tlsData == IntPtr.Zero)
+                // Without TLS data there is nothing to attach the end event to, and without a
+                // begin event (callOut 0) there is nothing to end.
+                if (tlsData == IntPtr.Zero || callOut == 0)
                 {
                     return;
                 }

@@ -84,6 +84,7 @@ namespace Callouts
                 {
                     if (tlsData != IntPtr.Zero)
                     {
+                        startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
                         int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
                         ILRewriteProfilerHelper.NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, "", -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, out retEncFp, 0, 0);
                     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 
 namespace Callouts
 {
@@ -39,8 +40,18 @@ namespace Callouts
                 if (isCallout != 0)
                 {                    
                     int configBackend =ILRewriteProfilerHelper.ProfilerHelper.get_configBackendName();
-                    // backendName is not used at entry, and the entry event sends an empty name.
+                    // backendName names the callout for the correlation header; the entry event sends an empty name.
                     string backendName = ILRewriteProfilerHelper.ProfilerHelper.getBackendName(httpWebRequest,configBackend);// default it is null, NDC will generate a name
+                    // A request without a body never calls GetRequestStream, so the correlation
+                    // header is added here unless that call already added it.
+                    if (String.IsNullOrEmpty(httpWebRequest.Headers.Get(ILRewriteProfilerHelper.ProfilerHelper.NDFPINSTANCE_HEADER)))
+                    {
+                        string headerValueString = Marshal.PtrToStringAnsi(ILRewriteProfilerHelper.Native.NativeMethods.getCallOutInfoHeader(tlsData, backendName));
+                        if (!String.IsNullOrEmpty(headerValueString))
+                        {
+                            httpWebRequest.Headers.Add(ILRewriteProfilerHelper.ProfilerHelper.NDFPINSTANCE_HEADER, headerValueString);
+                        }
+                    }
 
                     // while writing - not taken care of forking model - fork should happen before these callouts
                     startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
@@ -62,12 +73,12 @@ namespace Callouts
             }
 
             WebResponse response = null;
+            ExceptionDispatchInfo failure = null;
 
             try
             {
-                // A failure in the real call is logged and swallowed, so the caller receives null
-                // instead of the exception. A WebException for an HTTP error status is handled the
-                // same way.
+                // A failure in the real call, such as a WebException for an HTTP error status, is
+                // logged and thrown again to the caller once the exit event is sent.
                 response = httpWebRequest.GetResponse();
             }
             catch (Exception exc)
@@ -75,6 +86,7 @@ namespace Callouts
                 Int32 line = new StackTrace(exc, true).GetFrame(0).GetFileLineNumber();
 
                 ILRewriteProfilerHelper.ProfilerHelper.Log(0, "Exception in target method for getResponse: " + exc.Message + "------line no=" + line);
+                failure = ExceptionDispatchInfo.Capture(exc);
             }
 
             try
@@ -86,7 +98,10 @@ namespace Callouts
                 // With no TLS data there is no transaction to attach to, so the exit event is
                 // skipped and only the response is returned.
                 if (tlsData1 == IntPtr.Zero)
+                {
+                    failure?.Throw();
                     return response;
+                }
                 if (isCallout != 0)
                 {
                     int configBackend =ILRewriteProfilerHelper.ProfilerHelper.get_configBackendName();
@@ -111,6 +126,7 @@ namespace Callouts
                 ILRewriteProfilerHelper.ProfilerHelper.Log(0, "Exception in : " + ex.Message + "------line no=" + line);
             }
 
+            failure?.Throw();
             return response;
 
 
@@ -179,10 +195,10 @@ namespace Callouts
 
             //do orig call
             object o = null;
+            ExceptionDispatchInfo failure = null;
             try
             {
-                // Failures here are logged and swallowed, and null is returned in place of the
-                // stream.
+                // Failures here are logged and thrown again after the exit event.
                 o = req.GetRequestStream();
             }
             catch (Exception exc)
@@ -190,6 +206,7 @@ namespace Callouts
                 Int32 line = new StackTrace(exc, true).GetFrame(0).GetFileLineNumber();
 
                 ILRewriteProfilerHelper.ProfilerHelper.Log(0, "Exception in target method for GetRequestStream: " + exc.Message + "------line no=" + line);
+                failure = ExceptionDispatchInfo.Capture(exc);
             }
 
             try
@@ -206,16 +223,17 @@ namespace Callouts
                     int configBackend =ILRewriteProfilerHelper.ProfilerHelper.get_configBackendName();
                     string backendName = ILRewriteProfilerHelper.ProfilerHelper.getBackendName(req,configBackend); // default it is null, NDC will generate a name
                     ILRewriteProfilerHelper.ProfilerHelper.Log(0, "After getting backendName in Wrapper of GetRequestStream.");
+                    int headerSentFlag = 0;
                     //add a header here.
                     if (String.IsNullOrEmpty(req.Headers.Get(ILRewriteProfilerHelper.ProfilerHelper.CALLOUTDONE_HEADER)))
                     {
-                        // This adds the header only. The exit event always sends a header flag of
-                        // 0, unlike GetResponse.
+                        // As in GetResponse, the exit event reports the header with flag 1.
+                        headerSentFlag = 1;
                         req.Headers.Add(ILRewriteProfilerHelper.ProfilerHelper.CALLOUTDONE_HEADER, "1");
                     }
 
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, "", -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
+                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, backendName, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex)
@@ -225,6 +243,7 @@ namespace Callouts
                 ILRewriteProfilerHelper.ProfilerHelper.Log(0, "Exception in : " + ex.Message + "------line no=" + line);
             }
 
+            failure?.Throw();
             return o;
 
         }

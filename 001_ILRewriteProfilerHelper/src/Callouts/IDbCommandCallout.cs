@@ -5,12 +5,13 @@ using ILRewriteProfilerHelper;
 using System.Reflection;
 using System.Diagnostics;
 using System.Data;
+using System.Runtime.ExceptionServices;
 
 namespace Callouts
 {
     /// <summary>
     /// Wrappers for IDbCommand execution. They report the SQL text at entry and the backend name at
-    /// exit, and any exception from the real command is left to propagate.
+    /// exit, and any exception from the real command reaches the caller after the exit event.
     /// </summary>
     public class IDbCommandCallout
     {
@@ -73,9 +74,16 @@ namespace Callouts
             NativeHelperBase.Log(0, "Before target method call of ExecuteReader");
 
             Object qresult = 0;
-            // This call is outside any try block, so a database error reaches the caller and no
-            // exit event is sent for the call.
-            qresult = ((IDbCommand)@this).ExecuteReader();
+            // A database error is kept and thrown again once the exit event is sent.
+            ExceptionDispatchInfo failure = null;
+            try
+            {
+                qresult = ((IDbCommand)@this).ExecuteReader();
+            }
+            catch (Exception ex)
+            {
+                failure = ExceptionDispatchInfo.Capture(ex);
+            }
 
             NativeHelperBase.Log(0, "After target method call of ExecuteReader");
             try
@@ -88,9 +96,9 @@ namespace Callouts
                 NativeHelperBase.Log(0, "After getting tlsdata in Wrapper of ExecuteReader.");
 
                 int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                // The exit event is sent whether or not this was a callout. When the entry was
-                // skipped, startTicks is 0 and the duration counts from 1970.
-                NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
+                // The exit event pairs the entry event, so it is sent only for a callout.
+                if (isCallout != 0)
+                    NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
             }
             catch (Exception ex)
             {
@@ -99,6 +107,7 @@ namespace Callouts
                 NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + line);
             }
 
+            failure?.Throw();
             return qresult;
         }
         /// <summary>
@@ -153,8 +162,16 @@ namespace Callouts
             }
             //allow execution of target method
             int retvalue = 0;
-            // Exceptions from the command propagate here, and the exit event is skipped.
-            retvalue = ((IDbCommand)@this).ExecuteNonQuery();
+            // Exceptions from the command are thrown again after the exit event.
+            ExceptionDispatchInfo failure = null;
+            try
+            {
+                retvalue = ((IDbCommand)@this).ExecuteNonQuery();
+            }
+            catch (Exception ex)
+            {
+                failure = ExceptionDispatchInfo.Capture(ex);
+            }
             //compute duration
             try
             {
@@ -166,9 +183,9 @@ namespace Callouts
                 NativeHelperBase.Log(0, "After getting tlsdata in Wrapper of ExecuteNonQuery.");
 
                 int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                // The exit event is sent unconditionally, even when isCallout is 0 and the entry
-                // event was never sent.
-                NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
+                // As in ExecuteReader, only a callout's entry event gets an exit event.
+                if (isCallout != 0)
+                    NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
             }
             catch (Exception ex)
             {
@@ -177,6 +194,7 @@ namespace Callouts
                 NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + line);
             }
 
+            failure?.Throw();
             return retvalue;
         }
 

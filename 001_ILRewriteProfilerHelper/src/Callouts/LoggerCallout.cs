@@ -25,6 +25,7 @@ namespace Callouts
             // the logger call nor any event happens.
             Type nLog = @this.GetType();
             ulong fiValue = 0;
+            long isCallOut = 0;
             long t1 = 0;
             // Epoch base for the millisecond timestamps. Timestamps are computed from UtcNow, so
             // this is treated as UTC even though its Kind is unspecified.
@@ -34,7 +35,7 @@ namespace Callouts
                 // functionInfo is sign-extended to ulong, so a negative int becomes a very large
                 // value rather than a small one.
                 fiValue = (ulong)functionInfo;
-                long isCallOut = NativeMethods.isCallOut(fiValue);
+                isCallOut = NativeMethods.isCallOut(fiValue);
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 string str = null;
@@ -43,13 +44,13 @@ namespace Callouts
                 // this function as a callout. Otherwise t1 stays 0.
                 if (isCallOut != 0)
                 {
-                    if (message.GetType() == typeof(String))
+                    if (message is String)
                     {
                         str = (String)message;
                     }
                     else
                     {
-                        str = ((Exception)message).Message;
+                        str = message is Exception ? ((Exception)message).Message : Convert.ToString(message);
                     }
 
                     NativeMethods.dumpLogMessage_Bridge(tlsDataPtr, str);
@@ -106,15 +107,13 @@ namespace Callouts
             try
             {
                 long t2 = (DateTime.UtcNow - dt1970).Ticks / TimeSpan.TicksPerMillisecond;
-                // If entry was skipped, t1 is 0 and this "service time" equals the whole epoch
-                // timestamp in milliseconds.
                 long serviceTime = t2 - t1;
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 int flags = 0;
-                // Event kind 1 marks exit. It is sent even when the entry event was not, and it
+                // Event kind 1 marks exit. It is sent only when the entry event was, and it
                 // carries t1 as the start time.
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
+                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
                                                         -1, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, t1, null, ref flags, 0, 0);
@@ -134,25 +133,26 @@ namespace Callouts
 
             Type nLog = @this.GetType();
             ulong fiValue = 0;
+            long isCallOut = 0;
             long t1 = 0;
             DateTime dt1970 = new DateTime(1970, 1, 1, 0, 0, 0);
             try
             {
                 fiValue = (ulong)functionInfo;
-                long isCallOut = NativeMethods.isCallOut(fiValue);
+                isCallOut = NativeMethods.isCallOut(fiValue);
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 string str = null;
 
                 if (isCallOut != 0)
                 {
-                    if (message.GetType() == typeof(String))
+                    if (message is String)
                     {
                         str = (String)message;
                     }
                     else
                     {
-                        str = ((Exception)message).Message;
+                        str = message is Exception ? ((Exception)message).Message : Convert.ToString(message);
                     }
 
                     NativeMethods.dumpLogMessage_Bridge(tlsDataPtr, str);
@@ -200,7 +200,7 @@ namespace Callouts
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 int flags = 0;
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
+                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
                                                         -1, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, t1, null, ref flags, 0, 0);
@@ -220,24 +220,25 @@ namespace Callouts
 
             Type nLog = @this.GetType();
             ulong fiValue = 0;
+            long isCallOut = 0;
             long t1 = 0;
             DateTime dt1970 = new DateTime(1970, 1, 1, 0, 0, 0);
             try
             {
                 fiValue = (ulong)functionInfo;
-                long isCallOut = NativeMethods.isCallOut(fiValue);
+                isCallOut = NativeMethods.isCallOut(fiValue);
 
                 string str = null;
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 if (isCallOut != 0)
                 {
-                    if (message.GetType() == typeof(String))
+                    if (message is String)
                     {
                         str = (String)message;
                     }
                     else
                     {
-                        str = ((Exception)message).Message;
+                        str = message is Exception ? ((Exception)message).Message : Convert.ToString(message);
                     }
 
                     NativeMethods.dumpLogMessage_Bridge(tlsDataPtr, str);
@@ -282,7 +283,7 @@ namespace Callouts
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 int flags = 0;
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
+                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
                                                         -1, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, t1, null, ref flags, 0, 0);
@@ -302,24 +303,25 @@ namespace Callouts
 
             Type nLog = @this.GetType();
             ulong fiValue = 0;
+            long isCallOut = 0;
             long t1 = 0;
             DateTime dt1970 = new DateTime(1970, 1, 1, 0, 0, 0);
             try
             {
                 fiValue = (ulong)functionInfo;
-                long isCallOut = NativeMethods.isCallOut(fiValue);
+                isCallOut = NativeMethods.isCallOut(fiValue);
 
                 string str = null;
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 if (isCallOut != 0)
                 {
-                    if (message.GetType() == typeof(String))
+                    if (message is String)
                     {
                         str = (String)message;
                     }
                     else
                     {
-                        str = ((Exception)message).Message;
+                        str = message is Exception ? ((Exception)message).Message : Convert.ToString(message);
                     }
 
                     NativeMethods.dumpLogMessage_Bridge(tlsDataPtr, str);
@@ -364,7 +366,7 @@ namespace Callouts
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 int flags = 0;
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
+                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
                                                         -1, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, t1, null, ref flags, 0, 0);
@@ -384,25 +386,26 @@ namespace Callouts
 
             Type nLog = @this.GetType();
             ulong fiValue = 0;
+            long isCallOut = 0;
             long t1 = 0;
             DateTime dt1970 = new DateTime(1970, 1, 1, 0, 0, 0);
             try
             {
                 fiValue = (ulong)functionInfo;
-                long isCallOut = NativeMethods.isCallOut(fiValue);
+                isCallOut = NativeMethods.isCallOut(fiValue);
 
                 string str = null;
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 if (isCallOut != 0)
                 {
-                    if (message.GetType() == typeof(String))
+                    if (message is String)
                     {
                         str = (String)message;
                     }
                     else
                     {
 
-                        str = ((Exception)message).Message;
+                        str = message is Exception ? ((Exception)message).Message : Convert.ToString(message);
                     }
 
                     NativeMethods.dumpLogMessage_Bridge(tlsDataPtr, str);
@@ -447,7 +450,7 @@ namespace Callouts
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 int flags = 0;
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
+                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
                                                         -1, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, t1, null, ref flags, 0, 0);
@@ -468,12 +471,13 @@ namespace Callouts
 
             Type nLog = @this.GetType();
             ulong fiValue = 0;
+            long isCallOut = 0;
             long t1 = 0;
             DateTime dt1970 = new DateTime(1970, 1, 1, 0, 0, 0);
             try
             {
                 fiValue = (ulong)functionInfo;
-                long isCallOut = NativeMethods.isCallOut(fiValue);
+                isCallOut = NativeMethods.isCallOut(fiValue);
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 if (isCallOut != 0)
@@ -496,9 +500,10 @@ namespace Callouts
                 }
             }
 
-            // If the method is missing or throws, the caller gets a boxed int 0 instead of a
-            // logger instance.
-            Object o = 0;
+            // If the method is missing, the caller gets null; if it throws, the exception reaches
+            // the caller after the exit event.
+            Object o = null;
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo failure = null;
             MethodInfo mi = null;
             try
             {
@@ -506,12 +511,13 @@ namespace Callouts
 
                 if (mi != null)
                 {
-                    o = mi.Invoke(@this, new Object[] { categoryName });
+                    o = mi.Invoke(@this, BindingFlags.DoNotWrapExceptions, null, new Object[] { categoryName }, null);
                 }
             }
             catch (Exception e)
             {
                 NativeHelperBase.Log(0, "Exception in Error : " + e.Message);
+                failure = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e);
             }
 
 
@@ -522,7 +528,7 @@ namespace Callouts
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 int flags = 0;
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
+                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
                                                         -1, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, t1, null, ref flags, 0, 0);
@@ -533,6 +539,7 @@ namespace Callouts
                 NativeHelperBase.Log(0, "Exception in : " + e.Message + "------line no=" + lineNo);
             }
 
+            failure?.Throw();
             return o;
         }
     }

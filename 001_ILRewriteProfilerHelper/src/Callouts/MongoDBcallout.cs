@@ -4,6 +4,7 @@ using ILRewriteProfilerHelper;
 using System;
 using System.Threading;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 namespace Callouts
 {
@@ -53,6 +54,7 @@ namespace Callouts
 
             NativeHelperBase.Log(2, "Before target method call of Execute");
             Object retObject = null;
+            ExceptionDispatchInfo failure = null;
 
             // The lookup is by name only. If the type has more than one public instance Execute,
             // GetMethod throws AmbiguousMatchException, which is not caught here.
@@ -60,9 +62,16 @@ namespace Callouts
             if (currMethod != null)
             {
                 NativeHelperBase.Log(0, "currMethod not null.");
-                // Invoke wraps an exception from the target in TargetInvocationException and lets
-                // it propagate. No end event is sent in that case.
-                retObject = currMethod.Invoke(This, new Object[] { connection, cancllToken });
+                // An exception from the target is kept, unwrapped, and thrown again after the end
+                // event.
+                try
+                {
+                    retObject = currMethod.Invoke(This, BindingFlags.DoNotWrapExceptions, null, new Object[] { connection, cancllToken }, null);
+                }
+                catch (Exception ex)
+                {
+                    failure = ExceptionDispatchInfo.Capture(ex);
+                }
             }
 
             else{
@@ -89,6 +98,7 @@ namespace Callouts
                 int lineNum = new System.Diagnostics.StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
                 NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + lineNum);
             }
+            failure?.Throw();
             return retObject;
         }
     }

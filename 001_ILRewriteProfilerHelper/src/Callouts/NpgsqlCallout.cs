@@ -4,6 +4,7 @@ using ILRewriteProfilerHelper;
 using System;
 using System.Threading;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 namespace Callouts
 {
@@ -55,6 +56,7 @@ namespace Callouts
 
             NativeHelperBase.Log(2, "Before target method call of ExecuteReader");
             Object retObject = null;
+            ExceptionDispatchInfo failure = null;
  
             MethodInfo currMethod = null;
             try
@@ -62,16 +64,16 @@ namespace Callouts
                 currMethod = t.GetMethod
                                             (
                                                 "ExecuteReader",
-                                                BindingFlags.Public | BindingFlags.DeclaredOnly | BindingFlags.Instance,
+                                                BindingFlags.Public | BindingFlags.Instance,
                                                 null,
                                                 new Type[] { },
                                                 null
                                             );
                 if (currMethod != null)
                 {
-                    // Any exception, including a wrapped one from the reader, is logged and
-                    // swallowed, and null is returned while the end event is still sent.
-                    retObject = currMethod.Invoke(This, new Object[] { });
+                    // Any exception from the reader is logged, the end event is still sent, and
+                    // then the exception is thrown again, unwrapped, to the caller.
+                    retObject = currMethod.Invoke(This, BindingFlags.DoNotWrapExceptions, null, new Object[] { }, null);
                 }
                 else
                 { 
@@ -82,6 +84,7 @@ namespace Callouts
             catch (Exception ex)
             {
                 NativeHelperBase.Log(0, "Exception in Npgsql : " + ex.Message);
+                failure = ExceptionDispatchInfo.Capture(ex);
             }
 
             try
@@ -104,6 +107,7 @@ namespace Callouts
                 NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + lineNum);
             }
 
+            failure?.Throw();
             return retObject;
         }
     }

@@ -5,6 +5,7 @@ using System;
 using System.Threading;
 using System.Reflection;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 
 namespace Callouts
 {
@@ -67,16 +68,24 @@ namespace Callouts
 
 		    NativeHelperBase.Log(0, "Before target method call of ExecuteReader");
          	Object retval = null;
+            ExceptionDispatchInfo failure = null;
 
-		    // Only a non-public instance overload named ExecuteReader is searched for; when none
-		    // is found the query is not run and null is returned.
-		    MethodInfo currMethod = type.GetMethod("ExecuteReader", BindingFlags.NonPublic | BindingFlags.Instance);
+		    // The parameterless ExecuteReader, public or not, is searched for; when none is found
+		    // the query is not run and null is returned.
+		    MethodInfo currMethod = type.GetMethod("ExecuteReader", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { }, null);
             if(currMethod != null)
             {
                 NativeHelperBase.Log(0, "currMethod not null.");
-                // Exceptions from the target come back wrapped in TargetInvocationException and
-                // are not caught here.
-                retval = currMethod.Invoke(@this, new Object[] { });
+                // Exceptions from the target are kept, unwrapped, and thrown again after the end
+                // event.
+                try
+                {
+                    retval = currMethod.Invoke(@this, BindingFlags.DoNotWrapExceptions, null, new Object[] { }, null);
+                }
+                catch (Exception e)
+                {
+                    failure = ExceptionDispatchInfo.Capture(e);
+                }
             }
             else
             {
@@ -97,10 +106,14 @@ namespace Callouts
 	            IntPtr currTlsData = HelperThreadLocal.getTlsData();
 		        NativeHelperBase.Log(0, "After getting tlsdata in Wrapper of ExecuteReader.");
               	Int32 iBciTime      = 0;
-                NativeMethods.SendToNDC_Bridge(currTlsData, ulafunctionInfo, 1,
-							NativeHelperBase.ND_BE_NAME, -1, _bmEndTime , (ulong)Thread.CurrentThread.ManagedThreadId, 0,
-		                	null, null, _bmStartTime, null,
-                	    	ref iBciTime, 0, 0);
+                // Only a callout's start event gets an end event.
+                if( _Callout != 0 )
+                {
+                    NativeMethods.SendToNDC_Bridge(currTlsData, ulafunctionInfo, 1,
+							    NativeHelperBase.ND_BE_NAME, -1, _bmEndTime , (ulong)Thread.CurrentThread.ManagedThreadId, 0,
+		                	    null, null, _bmStartTime, null,
+                	    	    ref iBciTime, 0, 0);
+                }
               }
             catch (Exception e)
             {
@@ -108,6 +121,7 @@ namespace Callouts
                 NativeHelperBase.Log(0, "Exception in : " + e.Message + "------line no=" + cur_lineNo.ToString());
             }
 
+            failure?.Throw();
         	return retval;
 		}
 

@@ -4,6 +4,7 @@ using ILRewriteProfilerHelper;
 using System;
 using System.Reflection;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 
 namespace Callouts
 {
@@ -46,6 +47,7 @@ namespace Callouts
 
 		    NativeHelperBase.Log(2, "Before method call of BasicGet.");
             Object retval = null;
+            ExceptionDispatchInfo failure = null;
             MethodInfo currMethod = null;
            
 			try
@@ -55,9 +57,9 @@ namespace Callouts
 
 			if(currMethod != null)
                 {
-					// Any exception thrown by the target is caught below and only logged, so the
-					// caller gets null rather than the exception.
-					retval = currMethod.Invoke(@this, new Object[]{ queue, autoAck});
+					// Any exception thrown by the target is caught below, logged and thrown again,
+					// unwrapped, to the caller.
+					retval = currMethod.Invoke(@this, BindingFlags.DoNotWrapExceptions, null, new Object[]{ queue, autoAck}, null);
                 }
                 else
                 {
@@ -67,6 +69,7 @@ namespace Callouts
             catch (Exception e)
             {
                 NativeHelperBase.Log(NativeHelperBase.LOG_ERROR, "Exception in BasicGet : " + e.Message);
+                failure = ExceptionDispatchInfo.Capture(e);
             }
 
 			try
@@ -84,6 +87,7 @@ namespace Callouts
 				NativeHelperBase.Log(0, "Exception in : " + e.Message + "------line no=" + cur_lineNo.ToString());
 	   		}
 	
+			failure?.Throw();
 			return retval;
 		}
 
@@ -120,20 +124,21 @@ namespace Callouts
 
 		    NativeHelperBase.Log(2, "Before method call of QueueDeclare.");
             Object retval = null;
+            ExceptionDispatchInfo failure = null;
             MethodInfo currMethod = null;
            
 			try
 			{
 				// This lookup names no parameter types, so if the type has more than one public
-				// QueueDeclare overload, GetMethod throws AmbiguousMatchException; that exception
-				// is caught below and the method returns null.
+				// QueueDeclare overload, GetMethod throws AmbiguousMatchException; that exception,
+				// like one from the target, is caught below and thrown again to the caller.
 				currMethod = type.GetMethod("QueueDeclare", BindingFlags.Instance | BindingFlags.Public);
                 
 				if(currMethod != null)
                 {
 					// The argument order must match the target's parameter order: queue, durable,
 					// exclusive, autoDelete, arguments.
-					retval = currMethod.Invoke(@this, new Object[]{ queue, durable, exclusive, autoDelete, arguments});
+					retval = currMethod.Invoke(@this, BindingFlags.DoNotWrapExceptions, null, new Object[]{ queue, durable, exclusive, autoDelete, arguments}, null);
                 }
                 else
                 {
@@ -143,6 +148,7 @@ namespace Callouts
             catch (Exception e)
             {
                 NativeHelperBase.Log(NativeHelperBase.LOG_ERROR, "Exception in Create : " + e.Message);
+                failure = ExceptionDispatchInfo.Capture(e);
             }
 
 	   	    try
@@ -158,6 +164,7 @@ namespace Callouts
 				NativeHelperBase.Log(0, "Exception in : " + e.Message + "------line no=" + cur_lineNo.ToString());
 	   		}
 	
+			failure?.Throw();
 			return retval;
 		}
 

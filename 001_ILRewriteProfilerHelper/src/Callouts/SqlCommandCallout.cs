@@ -8,6 +8,8 @@ using System.Threading;
 using System.Diagnostics;
 using ILRewriteProfilerHelper;
 using System.Reflection;
+using System.Linq;
+using System.Runtime.ExceptionServices;
 
 namespace Callouts
 {
@@ -99,12 +101,12 @@ namespace Callouts
             }
             NativeHelperBase.Log(0, "Before target method call of RunExecuteReader", "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 104, "RunExecuteReader");
             object ret = null;
+            ExceptionDispatchInfo failure = null;
 
 
-            // This lookup matches by name only. If the runtime type has more than one non-public
-            // instance overload with this name, reflection throws AmbiguousMatchException. Nothing
-            // here catches that exception.
-            MethodInfo currMethod = currCalloutInfo.GetMethod("RunExecuteReader", BindingFlags.NonPublic | BindingFlags.Instance);
+            // The runtime type has several non-public RunExecuteReader overloads, so the one
+            // taking the four forwarded arguments is picked by its parameter count.
+            MethodInfo currMethod = currCalloutInfo.GetMethods(BindingFlags.NonPublic | BindingFlags.Instance).FirstOrDefault(m => m.Name == "RunExecuteReader" && m.GetParameters().Length == 4);
 
             // When the method is not found, the command is not executed, null is returned, and an
             // exit event is still sent.
@@ -112,9 +114,16 @@ namespace Callouts
             {
                 NativeHelperBase.Log(0, "currMethod not null.", "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 124, "RunExecuteReader");
 
-                // An exception from the target arrives wrapped in TargetInvocationException. It is
-                // not caught here, so it leaves the wrapper before the exit event is sent.
-                ret = currMethod.Invoke(@this, new object[] { cmdBehavior, runBehavior, returnStream, method });
+                // An exception from the target is kept, unwrapped, and thrown again after the exit
+                // event.
+                try
+                {
+                    ret = currMethod.Invoke(@this, BindingFlags.DoNotWrapExceptions, null, new object[] { cmdBehavior, runBehavior, returnStream, method }, null);
+                }
+                catch (Exception ex)
+                {
+                    failure = ExceptionDispatchInfo.Capture(ex);
+                }
 
 
             }
@@ -126,8 +135,7 @@ namespace Callouts
 
             try
             {
-                // If the entry branch was skipped, beginTime is 0. In that case duration equals
-                // the whole millisecond count since 1970, not an elapsed time.
+                // The exit event is sent only when the entry branch ran and set beginTime.
                 long endTime = (DateTime.UtcNow - epochStartTs).Ticks / TimeSpan.TicksPerMillisecond;
                 long duration = endTime - beginTime;
                 // Thread-local data is fetched again, not reused from the entry step. The earlier
@@ -139,7 +147,8 @@ namespace Callouts
                 // The third argument 1 marks an exit event. The sixth argument now carries the
                 // duration, and beginTime moves to the eleventh argument. The name from ND_BE_NAME
                 // replaces the query text.
-                NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
+                if (res != 0)
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
             }
             catch (Exception ex)
             {
@@ -151,12 +160,13 @@ namespace Callouts
                 int lineNumber = stTop.GetFileLineNumber();
                 NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + lineNumber, "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 151, "RunExecuteReader");
             }
+            failure?.Throw();
             return ret;
 
         }
         /// <summary>
-        /// Stands in for ExecuteScalar. The call is forwarded to a non-public, parameterless
-        /// ExecuteScalar found by reflection. It returns null when no such method exists.
+        /// Stands in for ExecuteScalar. The call is forwarded to the parameterless ExecuteScalar,
+        /// public or not, found by reflection. It returns null when no such method exists.
         /// </summary>
         public static object ExecuteScalar(object @this, int opCode, int mdToken, int functionInfo)
         {
@@ -208,19 +218,25 @@ namespace Callouts
             }
             NativeHelperBase.Log(0, "Before target method call of ExecuteScalar", "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 237, "ExecuteScalar");
             object ret = null;
+            ExceptionDispatchInfo failure = null;
 
 
-            // Only non-public instance methods are searched. A type whose only ExecuteScalar is
-            // public gives null here, and the command is not run.
-            MethodInfo currMethod = currCalloutInfo.GetMethod("ExecuteScalar", BindingFlags.NonPublic | BindingFlags.Instance);
+            // Public and non-public instance methods are searched for the parameterless overload.
+            MethodInfo currMethod = currCalloutInfo.GetMethod("ExecuteScalar", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { }, null);
 
             if (currMethod != null)
             {
                 NativeHelperBase.Log(0, "currMethod not null.", "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 257, "ExecuteScalar");
 
-                // An empty argument array matches only a parameterless target. A target that takes
-                // parameters makes Invoke throw.
-                ret = currMethod.Invoke(@this, new object[] {  });
+                // A failure of the target is thrown again, unwrapped, after the exit event.
+                try
+                {
+                    ret = currMethod.Invoke(@this, BindingFlags.DoNotWrapExceptions, null, new object[] {  }, null);
+                }
+                catch (Exception ex)
+                {
+                    failure = ExceptionDispatchInfo.Capture(ex);
+                }
 
 
             }
@@ -239,7 +255,8 @@ namespace Callouts
                 NativeHelperBase.Log(0, "After getting tlsdata in Wrapper of ExecuteScalar.", "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 277, "ExecuteScalar");
 
                 int returnCode = 0;
-                NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
+                if (res != 0)
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
             }
             catch (Exception ex)
             {
@@ -249,6 +266,7 @@ namespace Callouts
                 int lineNumber = stTop.GetFileLineNumber();
                 NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + lineNumber, "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 284, "ExecuteScalar");
             }
+            failure?.Throw();
             return ret;
 
         }
@@ -261,6 +279,7 @@ namespace Callouts
         {
             NativeHelperBase.Log(2, "Inside wrapper for ExecuteReader.", "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 301, "ExecuteReader");
              Type currCalloutInfo = @this.GetType();
+            long res = 0;
 
             UInt64 functionInfoLong = 0;
 
@@ -273,7 +292,7 @@ namespace Callouts
             try
             {
                 functionInfoLong = (UInt64)functionInfo;
-                long res = NativeMethods.isCallOut(functionInfoLong);
+                res = NativeMethods.isCallOut(functionInfoLong);
 
                 IntPtr tlsData = HelperThreadLocal.getTlsData();
                 if (res != 0)
@@ -303,6 +322,7 @@ namespace Callouts
                 }
             }
             object ret = null;
+            ExceptionDispatchInfo failure = null;
             NativeHelperBase.Log(0, "Before method call", "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 368, "ExecuteReader");
             // The empty Type array selects the overload with no parameters. This avoids any
             // ambiguity with overloads that take a CommandBehavior.
@@ -310,9 +330,16 @@ namespace Callouts
             if (currMethod != null)
             {
                 NativeHelperBase.Log(0, "After GetMethod"+currMethod.Name, "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 379, "ExecuteReader");
-                // Exceptions from the reader call propagate wrapped in TargetInvocationException,
-                // and no exit event is sent for them.
-                ret = currMethod.Invoke(@this, new object[] { });
+                // Exceptions from the reader call are thrown again, unwrapped, after the exit
+                // event.
+                try
+                {
+                    ret = currMethod.Invoke(@this, BindingFlags.DoNotWrapExceptions, null, new object[] { }, null);
+                }
+                catch (Exception ex)
+                {
+                    failure = ExceptionDispatchInfo.Capture(ex);
+                }
             }
             else
             {
@@ -328,7 +355,8 @@ namespace Callouts
                 IntPtr tlsData = HelperThreadLocal.getTlsData();
              
                 int returnCode = 0;
-                NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
+                if (res != 0)
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
             }
             catch (Exception ex)
             {
@@ -338,6 +366,7 @@ namespace Callouts
                 int lineNumber = stTop.GetFileLineNumber();
                 NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + lineNumber, "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 402, "ExecuteReader");
             }
+            failure?.Throw();
             return ret;
         }
 
@@ -356,6 +385,7 @@ namespace Callouts
             // before any try block, so that exception reaches the caller and no events are sent.
             SqlCommand currCalloutInfo = (SqlCommand)@this;
 			Type cmdType=@this.GetType();
+            long res = 0;
 		
             UInt64 functionInfoLong = 0;
 
@@ -368,7 +398,7 @@ namespace Callouts
             try
             {
                 functionInfoLong = (UInt64)functionInfo;
-                long res = NativeMethods.isCallOut(functionInfoLong);
+                res = NativeMethods.isCallOut(functionInfoLong);
 
                 IntPtr tlsData = HelperThreadLocal.getTlsData();
                 if (res!= 0)
@@ -400,6 +430,7 @@ namespace Callouts
                 }
             }
             object ret = null;
+            ExceptionDispatchInfo failure = null;
           
             try
             {
@@ -412,6 +443,7 @@ namespace Callouts
                 StackFrame stTop = st.GetFrame(0);
                 int lineNumber = stTop.GetFileLineNumber();
                 NativeHelperBase.Log(0, "Exception in target method for getResponse: " + ex.Message + "------line no=" + lineNumber, "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 492, "ExecuteReaderWithBehavior");
+                failure = ExceptionDispatchInfo.Capture(ex);
 
             }
 
@@ -423,7 +455,8 @@ namespace Callouts
                 IntPtr tlsData = HelperThreadLocal.getTlsData();
                
                 int returnCode = 0; 
-                NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
+                if (res != 0)
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
             }
             catch (Exception ex)
             {
@@ -433,14 +466,15 @@ namespace Callouts
                 int lineNumber = stTop.GetFileLineNumber();
                 NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + lineNumber, "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 527, "ExecuteReaderWithBehavior");
             }
+            failure?.Throw();
             return ret;
         }
 
 
 
         /// <summary>
-        /// Stands in for ExecuteNonQuery. It returns the affected-row count from a non-public,
-        /// parameterless ExecuteNonQuery found by reflection.
+        /// Stands in for ExecuteNonQuery. It returns the affected-row count from the parameterless
+        /// ExecuteNonQuery, public or not, found by reflection.
         /// </summary>
         public static Int32 ExecuteNonQuery(Object @this, int opCode, int mdToken, int functionInfo)
         {
@@ -495,17 +529,25 @@ namespace Callouts
             // The wrapper returns 0 when no matching method is found. Callers cannot distinguish
             // this from a statement that affected no rows.
             Int32 ret = 0;
+            ExceptionDispatchInfo failure = null;
 
 
-            MethodInfo currMethod = currCalloutInfo.GetMethod("ExecuteNonQuery", BindingFlags.NonPublic | BindingFlags.Instance);
+            MethodInfo currMethod = currCalloutInfo.GetMethod("ExecuteNonQuery", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { }, null);
 
             if (currMethod != null)
             {
                 NativeHelperBase.Log(0, "currMethod not null.", "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 633, "ExecuteNonQuery");
 
-                // The boxed result is unboxed to Int32. A null or non-Int32 return value would
-                // throw here, before the exit event is sent.
-                ret = (Int32)currMethod.Invoke(@this,  new object[]{});
+                // The boxed result is unboxed to Int32. A failure of the target is thrown again,
+                // unwrapped, after the exit event.
+                try
+                {
+                    ret = (Int32)currMethod.Invoke(@this, BindingFlags.DoNotWrapExceptions, null, new object[]{}, null);
+                }
+                catch (Exception ex)
+                {
+                    failure = ExceptionDispatchInfo.Capture(ex);
+                }
 
 
             }
@@ -523,7 +565,8 @@ namespace Callouts
                 NativeHelperBase.Log(0, "After getting tlsdata in Wrapper of ExecuteNonQuery.", "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 653, "ExecuteNonQuery");
 
                 int returnCode = 0;
-                NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
+                if (res != 0)
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
             }
             catch (Exception ex)
             {
@@ -534,6 +577,7 @@ namespace Callouts
                 NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + lineNumber, "C:\\Users\\priteria\\Desktop\\core\\netdiagnosticsagent\\dotnetagent\\agent\\ProfilerHelperSrc\\SqlCommandCallout.cs", 660, "ExecuteNonQuery");
             }
 
+            failure?.Throw();
             return ret;
         }
 

@@ -4,6 +4,7 @@ using ILRewriteProfilerHelper;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Net;
@@ -88,16 +89,17 @@ namespace Callouts
             }
 
             Object retObject = null;
+            ExceptionDispatchInfo failure = null;
             try
             {
-                // An exception from the real call is logged and not rethrown, so the caller gets
-                // null in place of the exception.
+                // An exception from the real call is logged and thrown again after the end event.
                 retObject = webRequestObj.GetResponse();
             }
             catch (Exception ex)
             {
                 int lineNum = new System.Diagnostics.StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
                 NativeHelperBase.Log(0, "Exception in target method for getResponse: " + ex.Message + "------line no=" + lineNum);
+                failure = ExceptionDispatchInfo.Capture(ex);
             }
 
             try
@@ -133,6 +135,7 @@ namespace Callouts
                 int lineNum = new System.Diagnostics.StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
                 NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + lineNum);
             }
+            failure?.Throw();
             return retObject;
         } // GetResponse
 
@@ -186,6 +189,7 @@ namespace Callouts
             }
 
             Object retObject = null;
+            ExceptionDispatchInfo failure = null;
             try
             {
                 retObject = webRequestObj.GetRequestStream();
@@ -194,6 +198,7 @@ namespace Callouts
             {
                 int lineNum = new System.Diagnostics.StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
                 NativeHelperBase.Log(0, "Exception in target method for GetRequestStream: " + ex.Message + "------line no=" + lineNum);
+                failure = ExceptionDispatchInfo.Capture(ex);
             }
 
             try
@@ -205,25 +210,28 @@ namespace Callouts
                 int configBackendVal = NativeHelperBase.get_configBackendName();
                 String backendVal = NativeHelperBase.getBackendName((HttpWebRequest)webRequestObj, configBackendVal);
 
-                // The CallOutDone header is still set here, but the end event always sends 0 for
-                // isCallOutDone and an empty backend name, unlike GetResponse.
+                // As in GetResponse, the end event carries the backend name and reports the
+                // first completion with isCallOutDone 1.
+                int isCallOutDone = 0;
                 if (String.IsNullOrEmpty(webRequestObj.Headers.Get("CallOutDone")))
                 {
+                    isCallOutDone = 1;
                     webRequestObj.Headers.Add("CallOutDone", "1");
                     NativeHelperBase.Log(0, "isCallOutDone set for wrapper of GetRequestStream");
                 }
 
                 int retVal = 0;
                 NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, 1,
-                                               "",
+                                               backendVal,
                                                -1, duration,
-                                               (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retVal, retVal, 0);
+                                               (ulong)Thread.CurrentThread.ManagedThreadId, isCallOutDone, null, null, 0, null, ref retVal, retVal, 0);
             }
             catch (Exception ex)
             {
                 int lineNum = new System.Diagnostics.StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
                 NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + lineNum);
             }
+            failure?.Throw();
             return retObject;
         } // GetRequestStream
 
@@ -250,13 +258,16 @@ namespace Callouts
             ulong finfoPtr = 0;
             long startTime = 0;
             DateTime baseTime = new DateTime(1970, 1, 1, 0, 0, 0);
+            // The end event reports on the transaction and thread of the start event.
+            IntPtr tlsDataPtr = IntPtr.Zero;
+            ulong threadId = (ulong)Thread.CurrentThread.ManagedThreadId;
             try
             {
                 finfoPtr = (ulong)functionInfo;
                 isCallOutAsync = NativeMethods.isCallOut(finfoPtr);
                 NativeHelperBase.Log(0, "Callout is " + isCallOutAsync);
 
-                IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
+                tlsDataPtr = HelperThreadLocal.getTlsData();
                 NativeHelperBase.Log(0, "After getting tlsdata in Wrapper of GetResponseAsync.");
 
                 if (isCallOutAsync != 0)
@@ -298,17 +309,18 @@ namespace Callouts
             // Calling actual method
 
             WebResponse retObject = null;
+            ExceptionDispatchInfo failure = null;
             try
             {
-                // ConfigureAwait(false) lets the rest of the method run on a pool thread. That
-                // thread's TLS data and thread id are the ones read below, and they may differ
-                // from those at the start.
+                // ConfigureAwait(false) lets the rest of the method run on a pool thread, so the
+                // end event below uses the TLS data and thread id kept from the start.
                 retObject = await webRequestObj.GetResponseAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
                 int lineNum = new System.Diagnostics.StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
                 NativeHelperBase.Log(0, "Exception in target method for GetResponseAsync: " + ex.Message + "------line no=" + lineNum);
+                failure = ExceptionDispatchInfo.Capture(ex);
             }
 
 
@@ -320,9 +332,6 @@ namespace Callouts
                 DateTime h = DateTime.UtcNow;
                 long endTime = ((h - baseTime).Ticks / 10000);
                 long duration = endTime - startTime;
-                NativeHelperBase.Log(0, "Before getting tlsdata in Wrapper of GetResponseAsync.");
-                IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
-                NativeHelperBase.Log(0, "After getting tlsdata in Wrapper of GetResponseAsync.");
 
 
                 if (isCallOutAsync != 0)
@@ -344,7 +353,7 @@ namespace Callouts
                     NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, 1,
                                                    backendVal,
                                                    -1, duration,
-                                                   (ulong)Thread.CurrentThread.ManagedThreadId, isCallOutDone, null, null, 0, null, ref retVal, retVal, 0);
+                                                   threadId, isCallOutDone, null, null, 0, null, ref retVal, retVal, 0);
 
                     NativeHelperBase.Log(0, "After calling SendToNDC_Bridge in wrapper of GetResponseAsync");
                 }
@@ -354,6 +363,7 @@ namespace Callouts
                 int lineNum = new System.Diagnostics.StackTrace(ex, true).GetFrame(0).GetFileLineNumber();
                 NativeHelperBase.Log(0, "Exception in : " + ex.Message + "------line no=" + lineNum);
             }
+            failure?.Throw();
             return retObject;
         }
 

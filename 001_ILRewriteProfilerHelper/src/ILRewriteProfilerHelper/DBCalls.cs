@@ -384,9 +384,9 @@ namespace ILRewriteProfilerHelper
 						return;
 					}
 
-					// The result is not used. The call still needs args0 to expose a public
-					// parameterless GetString, and it throws if it does not.
-					string method = (string)args0.GetType().GetMethod("GetString").Invoke(args0, null);
+					// The result is not used. A cache without a public parameterless GetString
+					// gives null.
+					string method = (string)args0.GetType().GetMethod("GetString")?.Invoke(args0, null);
 
 
 					int numMatching = 0;
@@ -440,8 +440,8 @@ namespace ILRewriteProfilerHelper
 					threadLocalData.Value.responseObject = args0;
 					threadLocalData.Value.responseType = (int)responseType.SqlPreparedStatement;
 
-					// Here param is passed in both the parameter and the backend positions.
-					NativeHelperBase.NativeCallForMethods(ref tlsData, finfoPtr, 0, query, -1, startTime, 0, null, param, startTime, param,
+					// param goes in the parameter position and the backend name in the backend one.
+					NativeHelperBase.NativeCallForMethods(ref tlsData, finfoPtr, 0, query, -1, startTime, 0, null, param, startTime, NativeHelperBase.ND_BE_NAME,
 						ref numMatching, 1, (int)command);
 				}
 				//For Rabbit MQ Callout works with client version 5 and higher
@@ -1137,7 +1137,7 @@ namespace ILRewriteProfilerHelper
 						return;
 					}
 
-					string method = (string)args0.GetType().GetMethod("GetString").Invoke(args0, null);
+					string method = (string)args0.GetType().GetMethod("GetString")?.Invoke(args0, null);
 
 					int numMatching = 0;
 					NativeHelperBase.NativeCallForMethods(ref tlsData, finfoPtr, 1, NativeHelperBase.ND_BE_NAME, 200, dur, 0, null, null, starttime, NativeHelperBase.ND_BE_NAME, ref numMatching, 1, 0);
@@ -1369,10 +1369,6 @@ namespace ILRewriteProfilerHelper
 					// TryGetValue sets tlsData to zero when the key is missing. The zero check
 					// below then ends the handler.
 					NativeHelperBase.async_op_hashmap.TryGetValue(timerCallback, out tlsData);
-				}
-
-				lock (lockObject)
-				{
 					// The entry is removed once taken, so each queued item hands its TLS data over
 					// once.
 					NativeHelperBase.async_op_hashmap.Remove(timerCallback);
@@ -1427,10 +1423,6 @@ namespace ILRewriteProfilerHelper
 				lock (lockObject)
 				{
 					NativeHelperBase.async_op_hashmap.TryGetValue(timerCallback, out tlsData);
-				}
-
-				lock (lockObject)
-				{
 					NativeHelperBase.async_op_hashmap.Remove(timerCallback);
 				}
 
@@ -1534,10 +1526,11 @@ namespace ILRewriteProfilerHelper
 						// where it was thrown.
 						StackTrace st = new StackTrace(ex, true);
 						StackFrame frame = st.GetFrame(Convert.ToInt32(0));
-						int lstLineNo = frame.GetFileLineNumber();
-						string lstFilename = frame.GetFileName();
-						string LstMethod = frame.GetMethod().Name.ToString();
-						System.Type lstClass = frame.GetMethod().DeclaringType;
+						// An exception that was never thrown has no frames, so frame is null.
+						int lstLineNo = frame?.GetFileLineNumber() ?? 0;
+						string lstFilename = frame?.GetFileName();
+						string LstMethod = frame?.GetMethod().Name.ToString();
+						System.Type lstClass = frame?.GetMethod().DeclaringType;
 
 						string lstMethod = lstClass?.ToString() + "." + LstMethod;
 
@@ -1545,19 +1538,19 @@ namespace ILRewriteProfilerHelper
 						// sent as "ExceptionCause:-".
 						if (ex.InnerException == null && lstFilename == null)
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
 						}
 						else if (ex.InnerException == null)
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
 						}
 						else if (lstFilename == null)
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass.ToString(), ex.Message, lstMethod, lstLineNo, ex.InnerException.ToString());
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, ex.InnerException.ToString());
 						}
 						else
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass.ToString(), ex.Message, LstMethod.ToString(), lstLineNo, ex.InnerException.ToString());
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, ex.InnerException.ToString());
 						}
 					}
 				}
@@ -1590,28 +1583,29 @@ namespace ILRewriteProfilerHelper
 						StackFrame[] sf = st.GetFrames();
 						int count = st.FrameCount;
 						StackFrame frame = st.GetFrame(Convert.ToInt32(0));
-						int lstLineNo = frame.GetFileLineNumber();
-						string lstFilename = frame.GetFileName();
-						string LstMethod = frame.GetMethod().Name.ToString();
-						string lstClass = frame.GetMethod().DeclaringType.ToString();
+						// An exception that was never thrown has no frames, so frame is null.
+						int lstLineNo = frame?.GetFileLineNumber() ?? 0;
+						string lstFilename = frame?.GetFileName();
+						string LstMethod = frame?.GetMethod().Name.ToString();
+						string lstClass = frame?.GetMethod().DeclaringType.ToString();
 
 						string lstMethod = lstClass + "." + LstMethod;
 
 						if (ex.InnerException == null && lstFilename == null)
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
 						}
 						else if (ex.InnerException == null)
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
 						}
 						else if (lstFilename == null)
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass.ToString(), ex.Message, lstMethod, lstLineNo, ex.InnerException.ToString());
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, ex.InnerException.ToString());
 						}
 						else
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass.ToString(), ex.Message, LstMethod.ToString(), lstLineNo, ex.InnerException.ToString());
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, ex.InnerException.ToString());
 						}
 					}
 				}
@@ -1865,7 +1859,7 @@ namespace ILRewriteProfilerHelper
 
 					var command = (object)args1.GetHashCode();
 
-					string method = (string)args0.GetType().GetMethod("GetString").Invoke(args0, null);
+					string method = (string)args0.GetType().GetMethod("GetString")?.Invoke(args0, null);
 
 
 					int numMatching = 0;
@@ -1905,7 +1899,7 @@ namespace ILRewriteProfilerHelper
 
 					int numMatching = 0;
 					NativeHelperBase.NativeCallForMethods(ref tlsData, finfoPtr, 0, query, -1, startTime, 0, null, param, startTime, null,
-						ref numMatching, 0, 0);
+						ref numMatching, 0, args0.GetHashCode());
 
 				}
 			}
@@ -2028,10 +2022,6 @@ namespace ILRewriteProfilerHelper
 				lock (lockObject)
 				{
 					NativeHelperBase.async_op_hashmap.TryGetValue(timerCallback, out tlsData);
-				}
-
-				lock (lockObject)
-				{
 					NativeHelperBase.async_op_hashmap.Remove(timerCallback);
 				}
 
@@ -2082,10 +2072,6 @@ namespace ILRewriteProfilerHelper
 				lock (lockObject)
 				{
 					NativeHelperBase.async_op_hashmap.TryGetValue(timerCallback, out tlsData);
-				}
-
-				lock (lockObject)
-				{
 					NativeHelperBase.async_op_hashmap.Remove(timerCallback);
 				}
 
@@ -2173,28 +2159,29 @@ namespace ILRewriteProfilerHelper
 						Exception ex = (Exception)arg;
 						StackTrace st = new StackTrace(ex, true);
 						StackFrame frame = st.GetFrame(Convert.ToInt32(0));
-						int lstLineNo = frame.GetFileLineNumber();
-						string lstFilename = frame.GetFileName();
-						string LstMethod = frame.GetMethod().Name.ToString();
-						System.Type lstClass = frame.GetMethod().DeclaringType;
+						// An exception that was never thrown has no frames, so frame is null.
+						int lstLineNo = frame?.GetFileLineNumber() ?? 0;
+						string lstFilename = frame?.GetFileName();
+						string LstMethod = frame?.GetMethod().Name.ToString();
+						System.Type lstClass = frame?.GetMethod().DeclaringType;
 
 						string lstMethod = lstClass?.ToString() + "." + LstMethod;
 
 						if (ex.InnerException == null && lstFilename == null)
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
 						}
 						else if (ex.InnerException == null)
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
 						}
 						else if (lstFilename == null)
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass.ToString(), ex.Message, lstMethod, lstLineNo, ex.InnerException.ToString());
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, ex.InnerException.ToString());
 						}
 						else
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass.ToString(), ex.Message, LstMethod.ToString(), lstLineNo, ex.InnerException.ToString());
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, ex.InnerException.ToString());
 						}
 					}
 				}
@@ -2225,28 +2212,29 @@ namespace ILRewriteProfilerHelper
 						StackFrame[] sf = st.GetFrames();
 						int count = st.FrameCount;
 						StackFrame frame = st.GetFrame(Convert.ToInt32(0));
-						int lstLineNo = frame.GetFileLineNumber();
-						string lstFilename = frame.GetFileName();
-						string LstMethod = frame.GetMethod().Name.ToString();
-						string lstClass = frame.GetMethod().DeclaringType.ToString();
+						// An exception that was never thrown has no frames, so frame is null.
+						int lstLineNo = frame?.GetFileLineNumber() ?? 0;
+						string lstFilename = frame?.GetFileName();
+						string LstMethod = frame?.GetMethod().Name.ToString();
+						string lstClass = frame?.GetMethod().DeclaringType.ToString();
 
 						string lstMethod = lstClass + "." + LstMethod;
 
 						if (ex.InnerException == null && lstFilename == null)
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
 						}
 						else if (ex.InnerException == null)
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, "ExceptionCause:-");
 						}
 						else if (lstFilename == null)
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass.ToString(), ex.Message, lstMethod, lstLineNo, ex.InnerException.ToString());
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, "FileName", ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, ex.InnerException.ToString());
 						}
 						else
 						{
-							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass.ToString(), ex.Message, LstMethod.ToString(), lstLineNo, ex.InnerException.ToString());
+							NativeMethods.sendStackTraceDetails(tlsData, ex.StackTrace, lstFilename, ex.GetType().ToString(), lstClass?.ToString(), ex.Message, lstMethod, lstLineNo, ex.InnerException.ToString());
 						}
 					}
 				}
@@ -3340,7 +3328,7 @@ namespace ILRewriteProfilerHelper
 				else if (methodName.EndsWith("Microsoft.Data.SqlClient.SqlCommand.RunExecuteReader") || methodName.EndsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteReader") || methodName.EndsWith("System.Data.SqlClient.SqlCommand.InternalExecuteNonQuery"))
 				{
 					int dbcallType = 0;
-					var commandId = (object)args1.GetHashCode();
+					var commandId = (object)args0.GetHashCode();
 					NativeHelperBase.NativeCallForMethods(ref tlsData, finfoPtr, 1, NativeHelperBase.ND_BE_NAME, 200, dur, dbcallType, null, null, starttime, null,
 					ref numMatching, 0, (int)commandId);
 				}
@@ -3354,7 +3342,7 @@ namespace ILRewriteProfilerHelper
 
 					int dbcallType = 0;
 					string args2 = (string)args1;
-					string method = (string)args0.GetType().GetMethod("GetString").Invoke(args0, null);
+					string method = (string)args0.GetType().GetMethod("GetString")?.Invoke(args0, null);
 					NativeHelperBase.NativeCallForMethods(ref tlsData, finfoPtr, 1, NativeHelperBase.ND_BE_NAME, 200, dur, dbcallType, null, null, starttime, null,
 					ref numMatching, 0, 0);
 

@@ -320,9 +320,6 @@ namespace ILRewriteProfilerHelper
                                 lock (lockObject)
                                 {
                                     async_op_hashmap.TryGetValue(param0ObjId, out tlsData);
-                                }
-                                lock (lockObject)
-                                {
                                     bool isRemoved = async_op_hashmap.Remove(param0ObjId);
                                 }
 
@@ -593,44 +590,44 @@ tlsData,
                                     }
                                     // This is a name test, so a type whose name contains
                                     // "Exception" is cast. The first frame supplies the file,
-                                    // line, method and declaring type.
+                                    // line, method and declaring type; an exception that was never
+                                    // thrown has no frame, and these stay empty.
                                     if (excObject.GetType().ToString().Contains("Exception"))
                                     {
                                         Exception Ex = (Exception)excObject;
                                         StackFrame[] frames = new StackTrace(Ex, true).GetFrames();
                                         int frameCount = new StackTrace(Ex, true).FrameCount;
 
-                                        int lineNumber = new StackTrace(Ex, true).GetFrame(0).GetFileLineNumber();
+                                        int lineNumber = new StackTrace(Ex, true).GetFrame(0)?.GetFileLineNumber() ?? 0;
 
-                                        string fileName = new StackTrace(Ex, true).GetFrame(0).GetFileName();
+                                        string fileName = new StackTrace(Ex, true).GetFrame(0)?.GetFileName();
 
 
-                                        string funName = new StackTrace(Ex, true).GetFrame(0).GetMethod().Name.ToString();
+                                        string funName = new StackTrace(Ex, true).GetFrame(0)?.GetMethod().Name.ToString();
 
-                                        string className = new StackTrace(Ex, true).GetFrame(0).GetMethod().DeclaringType.ToString();
+                                        string className = new StackTrace(Ex, true).GetFrame(0)?.GetMethod().DeclaringType.ToString();
 
                                         string typeAndCallingmethod = className + "." + funName;
 
 
                                         // There are four cases. A missing file name is sent as
                                         // "FileName". A missing inner exception is sent as
-                                        // "ExceptionCause:-". The last case passes only the method
-                                        // name instead of "Class.Method".
+                                        // "ExceptionCause:-". Each case passes "Class.Method".
                                         if (Ex.InnerException == null && fileName == null)
                                         {
-                                            NativeMethodsWrapper.sendStackTraceDetails(tlsData, Ex.StackTrace, "FileName", Ex.GetType().ToString(), className.ToString(), Ex.Message, typeAndCallingmethod, lineNumber, "ExceptionCause:-");
+                                            NativeMethodsWrapper.sendStackTraceDetails(tlsData, Ex.StackTrace, "FileName", Ex.GetType().ToString(), className?.ToString(), Ex.Message, typeAndCallingmethod, lineNumber, "ExceptionCause:-");
                                         }
                                         else if (Ex.InnerException == null)
                                         {
-                                            NativeMethodsWrapper.sendStackTraceDetails(tlsData, Ex.StackTrace, fileName, Ex.GetType().ToString(), className.ToString(), Ex.Message, typeAndCallingmethod, lineNumber, "ExceptionCause:-");
+                                            NativeMethodsWrapper.sendStackTraceDetails(tlsData, Ex.StackTrace, fileName, Ex.GetType().ToString(), className?.ToString(), Ex.Message, typeAndCallingmethod, lineNumber, "ExceptionCause:-");
                                         }
                                         else if (fileName == null)
                                         {
-                                            NativeMethodsWrapper.sendStackTraceDetails(tlsData, Ex.StackTrace, "FileName", Ex.GetType().ToString(), className.ToString(), Ex.Message, typeAndCallingmethod, lineNumber, Ex.InnerException.ToString());
+                                            NativeMethodsWrapper.sendStackTraceDetails(tlsData, Ex.StackTrace, "FileName", Ex.GetType().ToString(), className?.ToString(), Ex.Message, typeAndCallingmethod, lineNumber, Ex.InnerException.ToString());
                                         }
                                         else
                                         {
-                                            NativeMethodsWrapper.sendStackTraceDetails(tlsData, Ex.StackTrace, fileName, Ex.GetType().ToString(), className.ToString(), Ex.Message, funName.ToString(), lineNumber, Ex.InnerException.ToString());
+                                            NativeMethodsWrapper.sendStackTraceDetails(tlsData, Ex.StackTrace, fileName, Ex.GetType().ToString(), className?.ToString(), Ex.Message, typeAndCallingmethod, lineNumber, Ex.InnerException.ToString());
                                         }
 
 
@@ -802,7 +799,8 @@ tlsData,
                                 );
 
                                     // The injected fault ends the flow with the real status code
-                                    // and frees the handle before throwing.
+                                    // and frees the handle before throwing a HavocException, the
+                                    // one exception the outer catch lets reach the application.
                                     IntPtr rcEndFp = NativeMethodsWrapper.endFP_Bridge(
             tlsData,
                                  functionId,
@@ -812,7 +810,7 @@ tlsData,
 
                                     NativeMethodsWrapper.freeTLSData(tlsData);
 
-                                    throw new Exception("503");
+                                    throw new HavocException("503");
 
                                 }
                                 IntPtr nd = rc;
@@ -1709,6 +1707,10 @@ tlsData,
                                                                  startTime,
                                                                  ref injectError
                                                                 );
+                                // The new flow's handle is fetched before the fault check, so the
+                                // error event and endFP refer to the flow just started. Zero means
+                                // the flow was not started and nothing more is reported.
+                                tlsData = NativeMethodsWrapper.getTlsData_Bridge();
                                 if (injectError != 0)
                                 {
                                     NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData,
@@ -1734,11 +1736,6 @@ tlsData,
 
                                     throw new HavocException("The outbound call was terminated by a deliberate fault introduced by the agent.");
                                 }
-
-                                // If a fault was not injected, the new flow's handle is fetched.
-                                // Zero means the flow was not started and nothing more is
-                                // reported.
-                                tlsData = NativeMethodsWrapper.getTlsData_Bridge();
 
                                 if (tlsData == (System.IntPtr)0)
                                 {

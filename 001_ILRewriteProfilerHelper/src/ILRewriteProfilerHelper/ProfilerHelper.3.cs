@@ -102,7 +102,7 @@ namespace ILRewriteProfilerHelper
                                     IntPtr currentNotification;
 
                                     // For AspCore the return codes are set on the Response rather than returned
-                                    var httpContext = (Microsoft.AspNetCore.Http.DefaultHttpContext)args1.GetType().GetProperty("HttpContext").GetValue(args1, null);
+                                    var httpContext = (Microsoft.AspNetCore.Http.HttpContext)args1.GetType().GetProperty("HttpContext").GetValue(args1, null);
                                     if (httpContext == null)
                                     {
                                         Log(1, "Leave:HttpContext is passed null for method: [" + fullname + "]", "/home/team/Develop/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperQualatra/ProfilerHelper.cs", 3642, "MgdExitedFunction64");

@@ -171,9 +171,6 @@ namespace ILRewriteProfilerHelper
                                         // into tlsData and overwrites the value fetched at entry.
                                         // That makes the check below stop this branch.
                                         async_op_hashmap.TryGetValue(hashcode, out tlsData);
-                                    }
-                                    lock (lockObject)
-                                    {
                                         bool removeStatus = async_op_hashmap.Remove(hashcode);
                                     }
                                     if (tlsData == IntPtr.Zero) { break; }
@@ -223,9 +220,6 @@ namespace ILRewriteProfilerHelper
                                     lock (lockObject)
                                     {
                                         async_op_hashmap.TryGetValue(hashcode, out tlsData);
-                                    }
-                                    lock (lockObject)
-                                    {
                                         bool removeStatus = async_op_hashmap.Remove(hashcode);
                                     }
 
@@ -307,32 +301,32 @@ namespace ILRewriteProfilerHelper
                                             // supplies the file, line, method and class.
                                             StackFrame[] s_frame = new StackTrace(newException, true).GetFrames();
                                             int frames = new StackTrace(newException, true).FrameCount;
-                                            int line = new StackTrace(newException, true).GetFrame(0).GetFileLineNumber();
-                                            string fileName = new StackTrace(newException, true).GetFrame(0).GetFileName();
-                                            string methodNames = new StackTrace(newException, true).GetFrame(0).GetMethod().Name.ToString();
-                                            string className = new StackTrace(newException, true).GetFrame(0).GetMethod().DeclaringType.ToString();
+                                            // An exception that was never thrown has no frame 0,
+                                            // and these stay empty.
+                                            int line = new StackTrace(newException, true).GetFrame(0)?.GetFileLineNumber() ?? 0;
+                                            string fileName = new StackTrace(newException, true).GetFrame(0)?.GetFileName();
+                                            string methodNames = new StackTrace(newException, true).GetFrame(0)?.GetMethod().Name.ToString();
+                                            string className = new StackTrace(newException, true).GetFrame(0)?.GetMethod().DeclaringType.ToString();
                                             string MethodName = className + "." + methodNames;
                                             // A null file name, meaning no symbols, is sent as the
                                             // literal "FileName". A missing inner exception is
                                             // sent as "ExceptionCause:-".
                                             if ((newException.InnerException == null) && (fileName == null))
                                             {
-                                                NativeMethodsWrapper.sendStackTraceDetails(tlsData, newException.StackTrace, "FileName", newException.GetType().ToString(), (className).ToString(), newException.Message, MethodName, line, "ExceptionCause:-");
+                                                NativeMethodsWrapper.sendStackTraceDetails(tlsData, newException.StackTrace, "FileName", newException.GetType().ToString(), className?.ToString(), newException.Message, MethodName, line, "ExceptionCause:-");
                                             }
                                             else if (newException.InnerException == null)
                                             {
-                                                NativeMethodsWrapper.sendStackTraceDetails(tlsData, newException.StackTrace, fileName, newException.GetType().ToString(), (className).ToString(), newException.Message, MethodName, line, "ExceptionCause:-");
+                                                NativeMethodsWrapper.sendStackTraceDetails(tlsData, newException.StackTrace, fileName, newException.GetType().ToString(), className?.ToString(), newException.Message, MethodName, line, "ExceptionCause:-");
 
                                             }
                                             else if (fileName == null)
                                             {
-                                                NativeMethodsWrapper.sendStackTraceDetails(tlsData, newException.StackTrace, "FileName", newException.GetType().ToString(), (className).ToString(), newException.Message, MethodName, line, newException.InnerException.ToString());
+                                                NativeMethodsWrapper.sendStackTraceDetails(tlsData, newException.StackTrace, "FileName", newException.GetType().ToString(), className?.ToString(), newException.Message, MethodName, line, newException.InnerException.ToString());
                                             }
                                             else
                                             {
-                                                // This branch sends the bare method name, while the
-                                                // other three send "Class.Method".
-                                                NativeMethodsWrapper.sendStackTraceDetails(tlsData, newException.StackTrace, fileName, newException.GetType().ToString(), (className).ToString(), newException.Message, methodNames.ToString(), line, newException.InnerException.ToString());
+                                                NativeMethodsWrapper.sendStackTraceDetails(tlsData, newException.StackTrace, fileName, newException.GetType().ToString(), className?.ToString(), newException.Message, MethodName, line, newException.InnerException.ToString());
                                             }
                                         }
                                     }
@@ -488,18 +482,18 @@ namespace ILRewriteProfilerHelper
                                     // HttpWebRequest branch.
                                     if (t1Name.EndsWith("System.Net.Http.HttpClient") || t1Name.EndsWith("System.Net.Http.HttpClientHandler") || t1Name.EndsWith("System.Net.Http.SocketsHttpHandler"))
                                     {
-                                        if (methodName.EndsWith("System.Net.Http.HttpClient.SendAsync") || methodName.EndsWith("System.Net.Http.HttpClientHandler.SendAsync") || methodName.EndsWith("System.Net.Http.HttpClient.GetAsync") || methodName.StartsWith("System.Net.Http.SocketsHttpHandler.SendAsync("))
+                                        if (methodName.EndsWith("System.Net.Http.HttpClient.SendAsync") || methodName.EndsWith("System.Net.Http.HttpClientHandler.SendAsync") || methodName.EndsWith("System.Net.Http.HttpClient.GetAsync") || methodName.EndsWith("System.Net.Http.SocketsHttpHandler.SendAsync"))
                                         {
                                             HttpRequestMessage request = (HttpRequestMessage)args1;
                                             if (request == null) { Log(0, "Enter:HttpRequestMessage passed null"); break; }
                                             int configCallOutBENameType = get_configBackendName();
                                             String backendName = null;
-                                            // The "(" in the prefix limits the HttpClient-based
-                                            // backend name to HttpClient.SendAsync overloads.
-                                            // HttpClient.GetAsync, HttpClientHandler and
-                                            // SocketsHttpHandler calls all take the handler-based
+                                            // Names here carry no parameter list. Only
+                                            // HttpClient.SendAsync takes the HttpClient-based
+                                            // backend name; HttpClient.GetAsync, HttpClientHandler
+                                            // and SocketsHttpHandler calls take the handler-based
                                             // name.
-                                            if (methodName.StartsWith("System.Net.Http.HttpClient.SendAsync("))
+                                            if (methodName.EndsWith("System.Net.Http.HttpClient.SendAsync"))
                                             {
                                                 backendName = getBackendNameForHttpClient((HttpClient)args0, request, configCallOutBENameType);
                                             }
@@ -646,9 +640,9 @@ namespace ILRewriteProfilerHelper
                                     Type type1 = args1.GetType();
                                     var args1Hash = args1.GetHashCode();
                                     string key = (string)args1;
-                                    // args0 must expose a parameterless GetString, or reflection
-                                    // fails into the outer catch.
-                                    string value = (string)args0.GetType().GetMethod("GetString").Invoke(args0, null);
+                                    // A cache without a public parameterless GetString gives
+                                    // null here.
+                                    string value = (string)args0.GetType().GetMethod("GetString")?.Invoke(args0, null);
                                     if (type1 == null) { Log(0, "Enter:RedisCache object is passed null "); break; }
                                     // The key's hash is sent truncated to Int32 in place of the
                                     // key text. The third argument is 1 here, unlike the 0 sent
@@ -855,10 +849,11 @@ namespace ILRewriteProfilerHelper
                                 {
                                     int lineNo = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
                                     Log(0, "Exception Occurred: For method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "] Exception: [" + e.Message + "---line no=" + lineNo);
+                                    // The flow event is sent here too when the steps above threw
+                                    // before sending it.
+                                    IntPtr customExceptionMessage = NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, uMethodId, 0, methodName, -1, startTime, (UInt64)(Thread.CurrentThread.ManagedThreadId), 0, null, null, startTime, 0, 0);
+                                    strspan = Marshal.PtrToStringAnsi(customExceptionMessage);
                                 }
-                                // Adding this again even for throwing exceptions
-                                IntPtr customExceptionMessage = NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, uMethodId, 0, methodName, -1, startTime, (UInt64)(Thread.CurrentThread.ManagedThreadId), 0, null, null, startTime, 0, 0);
-                                strspan = Marshal.PtrToStringAnsi(customExceptionMessage);
 
                                 break;
                             }

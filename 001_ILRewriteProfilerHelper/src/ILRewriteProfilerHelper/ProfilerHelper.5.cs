@@ -16,6 +16,8 @@ namespace ILRewriteProfilerHelper
     // Define a FileLogger class to handle logging
     public class FileLogger
     {
+        // Appends from several threads take turns, since the file is opened for one writer.
+        private static readonly object fileLock = new object();
         private string logFilePath;
 
         public FileLogger(string logFilePath)
@@ -32,7 +34,10 @@ namespace ILRewriteProfilerHelper
             try
             {
                 // Append the log entry to the file
-                File.AppendAllText(logFilePath, log);
+                lock (fileLock)
+                {
+                    File.AppendAllText(logFilePath, log);
+                }
             }
             catch (Exception ex)
             {
@@ -42,7 +47,7 @@ namespace ILRewriteProfilerHelper
         }
         private string GetCallerInfo()
         {
-            var stackTrace = new StackTrace();
+            var stackTrace = new StackTrace(true);
             // Frame 0 is this method and frame 1 is Log, so index 2 is Log's caller, as long as
             // neither method is inlined.
             var frame = stackTrace.GetFrame(2); // 2 frames up the stack is the caller of Log

@@ -368,8 +368,8 @@ namespace ILRewriteProfilerHelper
                     $"{scheme}|{host}|{(port == -1 ? "NA" : port.ToString())}|{fullUri.ToString()}";
                 if (configure_backend_name > 0)
                 {
-                    // The segments come from the request URI as given, not from the resolved one.
-                    var segments = hreq.RequestUri.Segments;
+                    // The segments come from the resolved URI, so a relative request URI works too.
+                    var segments = fullUri.Segments;
                     if (segments.Length == 0) return ND_BE_NAME;
 
                     int segmentsToTake = Math.Min(configure_backend_name, segments.Length);
@@ -613,6 +613,8 @@ namespace ILRewriteProfilerHelper
                             host = str.Substring(k + 1);
                             protocol = str.Substring(0, k);
                         }
+                        else
+                            host = str;
                     }
                     else if ((idx = server.IndexOf('\\')) > -1 && idx < server.Length - 1 && server[idx + 1] == '\\')
                     {
@@ -678,9 +680,9 @@ namespace ILRewriteProfilerHelper
                 else if (value_arr[i].ToUpper().Contains("DATABASE") || value_arr[i].ToUpper().Contains("DATA SOURCE") || value_arr[i].ToUpper().Contains("INITIAL CATALOG"))
                 {
                     database = value_arr[i].Substring(value_arr[i].IndexOf("=") + 1);
-                    // A database value that holds a dot is taken as a local host marker and sets
-                    // the host to the machine name.
-                    if (value_arr[i].Substring(value_arr[i].IndexOf("=") + 1).Contains("."))
+                    // A database value that starts with a dot, such as "." or ".\\SQLEXPRESS", is
+                    // taken as a local host marker and sets the host to the machine name.
+                    if (value_arr[i].Substring(value_arr[i].IndexOf("=") + 1).Trim().StartsWith("."))
                     {
                         host = System.Environment.MachineName;
                     }

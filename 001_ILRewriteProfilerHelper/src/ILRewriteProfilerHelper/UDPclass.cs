@@ -194,10 +194,10 @@ namespace ILRewriteProfilerHelper
                         {
                             // Each DataItem is sent as one datagram of item.IntValue bytes. With
                             // the 53248-byte threshold, that is at most one buffer of 55296 bytes.
+                            // SendChunk returns the byte array to the pool once the send is
+                            // complete.
                             SendChunk(s, ep, item.ByteArray, 0, item.IntValue);
                             ProfilerHelper.Log(LogLevel.DEBUG, "Message sent to UDP server: " + item.IntValue);
-                            // Return the byte array to the pool
-                            bytearray55kb.Release(item.ByteArray);
                         }
                         // Clear the list after sending all data
                         PrintList.Clear();
@@ -221,6 +221,11 @@ namespace ILRewriteProfilerHelper
                     catch (Exception ex)
                     {
                         ProfilerHelper.Log(LogLevel.ERROR, "Error: " + ex.Message);
+                    }
+                    finally
+                    {
+                        // Return the byte array to the pool
+                        bytearray55kb.Release(data);
                     }
                 }, null);
         }
@@ -1145,6 +1150,18 @@ namespace ILRewriteProfilerHelper
                     // we send same header pwrap header
                     int WhLen = preparewrapheader();
                     int Reqrespheadermsglen = Reqrespheaderlen + Msglen + Typelen + Bufferlen + OTLtraceIDlen + OTLparentIDlen + OTLtracestatelen + 3;
+                    // A record that does not fit behind the batched ones would overrun the
+                    // buffer, so the batch is queued first and the record starts a fresh buffer.
+                    if (len > 0 && len + WhLen + Reqrespheadermsglen > globalbyte1.Length)
+                    {
+                        lock (global_lockObject)
+                        {
+                            PrintList.Add(new DataItem(len, ref globalbyte1));
+                            Monitor.Pulse(global_lockObject); // Notify the thread
+                        }
+                        globalbyte1 = bytearray55kb.Acquire();
+                        len = 0;
+                    }
                     populatewrapheader(tlsData, WhLen, 0);
                     int direction = 6;
 

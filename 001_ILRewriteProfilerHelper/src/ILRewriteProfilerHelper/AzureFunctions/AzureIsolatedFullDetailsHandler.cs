@@ -134,7 +134,7 @@ namespace ILRewriteProfilerHelper.AzureFunctions
                     "http" => "http",
                     "timer" => "timer",
                     "servicebus" => "pubsub",
-                    "queuetrigger" => "pubsub",
+                    "queue" => "pubsub",
                     _ => "other"
                 };
 

@@ -137,6 +137,7 @@ namespace ILRewriteProfilerHelper.Transport
             int th = 0;
             try { th = Thread.CurrentThread.ManagedThreadId; } catch { }
             long b = (t << 1) ^ (c << 3) ^ th;
+            if (IntPtr.Size == 4) b = (int)b; // a 32-bit IntPtr holds only the low 32 bits
             if (b == 0) b = 1; // never return a NULL (0) identity
             return new IntPtr(b);
         }

@@ -496,12 +496,10 @@ namespace ILRewriteProfilerHelper
                         TimeSpan TS = stopTime.Subtract(startTime);
                         long tStamp = TS.Ticks / TimeSpan.TicksPerMillisecond;
 
-                        // Here tcStamp is milliseconds since the Unix epoch, while the integrated
-                        // path sends microseconds since baseTime. The native side receives
-                        // different units depending on the pipeline.
+                        // Microseconds since the Unix epoch, the same unit the integrated path sends.
                         DateTime baseTime = new DateTime(1970, 1, 1, 0, 0, 0);
                         TimeSpan TS2 = DateTime.UtcNow - baseTime;
-                        long tcStamp = TS2.Ticks / TimeSpan.TicksPerMillisecond;
+                        long tcStamp = TS2.Ticks / 10; // to microseconds
 
                         int inandout = 0;
                         NativeMethods.startFP_Bridge(hdrStr, url, hdrData, vUserIdentityBase64, vUserIdentityQuery, vCorrelationId, tStamp, tcStamp, url, ref inandout);
