@@ -97,8 +97,7 @@ public class CalloutWrapperTests
         Assert.Contains("QualatraNDFPInstance: " + header, headers);
         Assert.Contains(events, e => e.StartsWith("SendToNDC ") && e.Contains("WebRequest.GetResponse()") && e.Contains("event=1"));
         // The end event names the thread of the begin event, wherever the continuation ran.
-        string Thread(int kind) => events.Single(e => e.StartsWith("SendToNDC ") && e.Contains($"SendAsync(System.Net.Http.HttpRequestMessage) event={kind}")).Split(" thread=")[1].Split(' ')[0];
-        Assert.Equal(Thread(0), Thread(1));
+        Assert.Equal(ThreadOf(events, "HttpClient.SendAsync(System.Net.Http.HttpRequestMessage)", 0), ThreadOf(events, "HttpClient.SendAsync(System.Net.Http.HttpRequestMessage)", 1));
     }
 
     [Fact]
@@ -134,8 +133,7 @@ public class CalloutWrapperTests
         Assert.Contains("QualatraNDFPInstance: " + header, headers);
         Assert.Contains(events, e => e.StartsWith("SendToNDC ") && e.Contains("HttpWebRequest.GetResponse() event=1"));
         Assert.Equal(2, events.Count(e => e.StartsWith("SendToNDC ") && e.Contains("method=System.Net.WebRequest.GetResponse() event=1")));
-        string Thread(int kind) => events.First(e => e.StartsWith("SendToNDC ") && e.Contains($"method=System.Net.WebRequest.GetResponse() event={kind}")).Split(" thread=")[1].Split(' ')[0];
-        Assert.Equal(Thread(0), Thread(1));
+        Assert.Equal(ThreadOf(events, "method=System.Net.WebRequest.GetResponse()", 0), ThreadOf(events, "method=System.Net.WebRequest.GetResponse()", 1));
         Assert.Contains(events, e => e.StartsWith("SendToNDC ") && e.Contains("GetRequestStream() event=1") && e.Contains($"url=http|127.0.0.1|NA|127.0.0.1:{bodyPort}/orders ") && e.Contains("calloutDone=1"));
     }
 
@@ -239,6 +237,12 @@ public class CalloutWrapperTests
         Stub.EndFlow(flow);
 
         Assert.Contains(Stub.Events(), e => e.StartsWith("SendToNDC ") && e.Contains("CommandWireProtocol`1.ExecuteAsync") && e.Contains("event=1"));
+    }
+
+    // The thread id of the first report of the method with the given event kind.
+    private static string ThreadOf(System.Collections.Generic.List<string> events, string method, int kind)
+    {
+        return events.First(e => e.StartsWith("SendToNDC ") && e.Contains($"{method} event={kind}")).Split(" thread=")[1].Split(' ')[0];
     }
 
     // Same shape as the client classes whose methods the wrappers call through reflection.

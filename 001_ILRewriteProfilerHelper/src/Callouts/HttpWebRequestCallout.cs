@@ -40,7 +40,8 @@ namespace Callouts
                 if (isCallout != 0)
                 {                    
                     int configBackend =ILRewriteProfilerHelper.ProfilerHelper.get_configBackendName();
-                    // backendName names the callout for the correlation header; the entry event sends an empty name.
+                    // backendName names the callout for the correlation header; the entry event
+                    // sends an empty name.
                     string backendName = ILRewriteProfilerHelper.ProfilerHelper.getBackendName(httpWebRequest,configBackend);// default it is null, NDC will generate a name
                     // A request without a body never calls GetRequestStream, so the correlation
                     // header is added here unless that call already added it.

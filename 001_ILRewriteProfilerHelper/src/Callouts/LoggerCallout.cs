@@ -4,6 +4,7 @@ using ILRewriteProfilerHelper;
 using System;
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 namespace Callouts
 {
@@ -503,7 +504,7 @@ namespace Callouts
             // If the method is missing, the caller gets null; if it throws, the exception reaches
             // the caller after the exit event.
             Object o = null;
-            System.Runtime.ExceptionServices.ExceptionDispatchInfo failure = null;
+            ExceptionDispatchInfo failure = null;
             MethodInfo mi = null;
             try
             {
@@ -517,7 +518,7 @@ namespace Callouts
             catch (Exception e)
             {
                 NativeHelperBase.Log(0, "Exception in Error : " + e.Message);
-                failure = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e);
+                failure = ExceptionDispatchInfo.Capture(e);
             }
 
 
