@@ -4,7 +4,7 @@
 // the helper's hooks; here a middleware and two wrappers make those calls where the rewritten IL
 // would. The native side is the stand-in in stubs/ILRewriteProfiler, which records every report.
 //
-//   dotnet run --project 001_ILRewriteProfilerHelper/example [port]
+//   dotnet run --project ILRewriteProfilerHelper/example [port]
 using System.Runtime.InteropServices;
 using ILRewriteProfilerHelper;
 using Hooks = ILRewriteProfilerHelper.ProfilerHelper;
