@@ -42,8 +42,8 @@ namespace Callouts
                 t1 = (DateTime.UtcNow - dt1970).Ticks / TimeSpan.TicksPerMillisecond;
 
                 int flags = 0;
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 0, "",
-                                                   -1, t1,
+                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_BEGIN, "",
+                                                   Constant.INVALID_RET_CODE, t1,
                                                     (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                     0, null, null, 0, null, ref flags, 0, 0);
             }
@@ -71,8 +71,8 @@ namespace Callouts
                 int flags = 0;
                 // The exit event carries an empty backend name and a start time of 0, unlike the
                 // other wrappers.
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, "",
-                                        -1, serviceTime,
+                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_END, "",
+                                        Constant.INVALID_RET_CODE, serviceTime,
                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                         ec, null, null, 0, null, ref flags, 0, 0);
 
@@ -121,8 +121,8 @@ namespace Callouts
                    
                     t1 = (DateTime.UtcNow - dt1970).Ticks / TimeSpan.TicksPerMillisecond;
                     int flags = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 0, queryText,
-                           -1, t1,
+                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_BEGIN, queryText,
+                           Constant.INVALID_RET_CODE, t1,
                             (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                             0, null, null, 0, null, ref flags, 0, 0);
                 }
@@ -148,8 +148,8 @@ namespace Callouts
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 int flags = 0;
                 // The start-time argument is 0 here, not t1 as in the logger callouts.
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
-                                                       -1, serviceTime,
+                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME,
+                                                       Constant.INVALID_RET_CODE, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, 0, null, ref flags, 0, 0);
             }
@@ -189,8 +189,8 @@ namespace Callouts
                     }
                     t1 = (DateTime.UtcNow - dt1970).Ticks / TimeSpan.TicksPerMillisecond;
                     int flags = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 0, queryText,
-                           -1, t1,
+                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_BEGIN, queryText,
+                           Constant.INVALID_RET_CODE, t1,
                             (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                             0, null, null, 0, null, ref flags, 0, 0);
                 }
@@ -213,8 +213,8 @@ namespace Callouts
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 int flags = 0;
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
-                                                       -1, serviceTime,
+                NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME,
+                                                       Constant.INVALID_RET_CODE, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, 0, null, ref flags, 0, 0);
             }

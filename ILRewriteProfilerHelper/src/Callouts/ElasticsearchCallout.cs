@@ -47,7 +47,7 @@ namespace Callouts
                     stimestamp = (DateTime.UtcNow - startTime).Ticks / TimeSpan.TicksPerMillisecond;
                     int rtType = 0;
 
-                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, 0, "", -1, stimestamp, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref rtType, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, (int)cbHdrType.CALLOUT_BEGIN, "", Constant.INVALID_RET_CODE, stimestamp, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref rtType, 0, 0);
                     
                 }
             }
@@ -102,7 +102,7 @@ namespace Callouts
                 int rtType = 0;
                 // The finish event carries the start time and the duration in milliseconds.
                 if (ndEnabled != 0)
-                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, stimestamp, null, ref rtType, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, stimestamp, null, ref rtType, 0, 0);
             }
             catch (Exception e)
             {

@@ -125,7 +125,7 @@ namespace Callouts
                     stimestamp = (DateTime.UtcNow - startTime).Ticks / TimeSpan.TicksPerMillisecond;
                     int rtType = 0;
                     // The start event is sent only when the bridge enables this function.
-                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, 0, name, -1, stimestamp, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref rtType, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, (int)cbHdrType.CALLOUT_BEGIN, name, Constant.INVALID_RET_CODE, stimestamp, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref rtType, 0, 0);
 
                 }
             }
@@ -202,7 +202,7 @@ namespace Callouts
                 var threadLocalData = HelperThreadLocal.getTlsData();
                 int rtType = 0;
                 if (ndEnabled != 0)
-                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, stimestamp, null, ref rtType, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, stimestamp, null, ref rtType, 0, 0);
 
                 NativeHelperBase.Log((int)NativeHelperBase.LogLevelEnum.ND_LOG_ERROR, "Before return");
 

@@ -58,7 +58,7 @@ namespace Callouts
                     startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
                     
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, "", -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
+                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData, functionId, (int)cbHdrType.CALLOUT_BEGIN, "", Constant.INVALID_RET_CODE, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex )
@@ -117,7 +117,7 @@ namespace Callouts
                     }
 
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, backendName, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, ref retEncFp, 0, 0);
+                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, (int)cbHdrType.CALLOUT_END, backendName, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex)
@@ -179,7 +179,7 @@ namespace Callouts
                     startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
 
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, "", -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
+                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData, functionId, (int)cbHdrType.CALLOUT_BEGIN, "", Constant.INVALID_RET_CODE, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex)
@@ -234,7 +234,7 @@ namespace Callouts
                     }
 
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, backendName, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, ref retEncFp, 0, 0);
+                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, (int)cbHdrType.CALLOUT_END, backendName, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex)

@@ -56,7 +56,7 @@ namespace Callouts
                     startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
                     
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, stmt, -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionId, (int)cbHdrType.CALLOUT_BEGIN, stmt, Constant.INVALID_RET_CODE, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex)
@@ -98,7 +98,7 @@ namespace Callouts
                 int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
                 // The exit event pairs the entry event, so it is sent only for a callout.
                 if (isCallout != 0)
-                    NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData1, functionId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
             }
             catch (Exception ex)
             {
@@ -146,7 +146,7 @@ namespace Callouts
                     startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
 
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionId, 0, stmt, -1, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionId, (int)cbHdrType.CALLOUT_BEGIN, stmt, Constant.INVALID_RET_CODE, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex)
@@ -185,7 +185,7 @@ namespace Callouts
                 int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
                 // As in ExecuteReader, only a callout's entry event gets an exit event.
                 if (isCallout != 0)
-                    NativeMethods.SendToNDC_Bridge(tlsData1, functionId, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData1, functionId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
             }
             catch (Exception ex)
             {

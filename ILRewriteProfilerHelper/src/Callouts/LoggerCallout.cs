@@ -62,8 +62,8 @@ namespace Callouts
                     int flags = 0;
                     // Event kind 0 marks entry. The timestamp t1 goes in the same position that
                     // the exit event uses for its service time.
-                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 0, "",
-                                                            -1, t1,
+                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_BEGIN, "",
+                                                            Constant.INVALID_RET_CODE, t1,
                                                             (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                             0, null, null, 0, null, ref flags, 0, 0);
                 }
@@ -114,8 +114,8 @@ namespace Callouts
                 int flags = 0;
                 // Event kind 1 marks exit. It is sent only when the entry event was, and it
                 // carries t1 as the start time.
-                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
-                                                        -1, serviceTime,
+                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME,
+                                                        Constant.INVALID_RET_CODE, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, t1, null, ref flags, 0, 0);
             }
@@ -160,8 +160,8 @@ namespace Callouts
                     t1 = (DateTime.UtcNow - dt1970).Ticks / TimeSpan.TicksPerMillisecond;
 
                     int flags = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 0, "",
-                                                            -1, t1,
+                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_BEGIN, "",
+                                                            Constant.INVALID_RET_CODE, t1,
                                                             (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                             0, null, null, 0, null, ref flags, 0, 0);
                 }
@@ -201,8 +201,8 @@ namespace Callouts
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 int flags = 0;
-                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
-                                                        -1, serviceTime,
+                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME,
+                                                        Constant.INVALID_RET_CODE, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, t1, null, ref flags, 0, 0);
             }
@@ -246,8 +246,8 @@ namespace Callouts
                     t1 = (DateTime.UtcNow - dt1970).Ticks / TimeSpan.TicksPerMillisecond;
 
                     int flags = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 0, "",
-                                                            -1, t1,
+                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_BEGIN, "",
+                                                            Constant.INVALID_RET_CODE, t1,
                                                             (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                             0, null, null, 0, null, ref flags, 0, 0);
                 }
@@ -284,8 +284,8 @@ namespace Callouts
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 int flags = 0;
-                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
-                                                        -1, serviceTime,
+                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME,
+                                                        Constant.INVALID_RET_CODE, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, t1, null, ref flags, 0, 0);
             }
@@ -329,8 +329,8 @@ namespace Callouts
                     t1 = (DateTime.UtcNow - dt1970).Ticks / TimeSpan.TicksPerMillisecond;
 
                     int flags = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 0, "",
-                                                            -1, t1,
+                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_BEGIN, "",
+                                                            Constant.INVALID_RET_CODE, t1,
                                                             (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                             0, null, null, 0, null, ref flags, 0, 0);
                 }
@@ -367,8 +367,8 @@ namespace Callouts
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 int flags = 0;
-                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
-                                                        -1, serviceTime,
+                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME,
+                                                        Constant.INVALID_RET_CODE, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, t1, null, ref flags, 0, 0);
             }
@@ -413,8 +413,8 @@ namespace Callouts
                     t1 = (DateTime.UtcNow - dt1970).Ticks / TimeSpan.TicksPerMillisecond;
 
                     int flags = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 0, "",
-                                                            -1, t1,
+                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_BEGIN, "",
+                                                            Constant.INVALID_RET_CODE, t1,
                                                             (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                             0, null, null, 0, null, ref flags, 0, 0);
                 }
@@ -451,8 +451,8 @@ namespace Callouts
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 int flags = 0;
-                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
-                                                        -1, serviceTime,
+                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME,
+                                                        Constant.INVALID_RET_CODE, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, t1, null, ref flags, 0, 0);
             }
@@ -486,8 +486,8 @@ namespace Callouts
                     t1 = (DateTime.UtcNow - dt1970).Ticks / TimeSpan.TicksPerMillisecond;
 
                     int flags = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 0, "",
-                                                            -1, t1,
+                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_BEGIN, "",
+                                                            Constant.INVALID_RET_CODE, t1,
                                                             (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                             0, null, null, 0, null, ref flags, 0, 0);
                 }
@@ -529,8 +529,8 @@ namespace Callouts
 
                 IntPtr tlsDataPtr = HelperThreadLocal.getTlsData();
                 int flags = 0;
-                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, 1, NativeHelperBase.ND_BE_NAME,
-                                                        -1, serviceTime,
+                if (isCallOut != 0) NativeMethods.SendToNDC_Bridge(tlsDataPtr, fiValue, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME,
+                                                        Constant.INVALID_RET_CODE, serviceTime,
                                                         (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,
                                                         0, null, null, t1, null, ref flags, 0, 0);
             }

@@ -38,9 +38,9 @@ namespace Callouts
                 startTime = ((DateTime.UtcNow - baseTime).Ticks / 10000);
                 NativeHelperBase.Log(2, "Before SendToNDC_Bridge");
                 int retVal = 0;
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, 0,
+                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, (int)cbHdrType.CALLOUT_BEGIN,
                                                "",
-                                               -1, startTime ,
+                                               Constant.INVALID_RET_CODE, startTime ,
                                                (ulong)Thread.CurrentThread.ManagedThreadId , 0, null, null, 0 , null, ref retVal,retVal,0);           
             }
             catch (Exception ex)
@@ -87,9 +87,9 @@ namespace Callouts
                 int retVals = 0;
                 // The end event uses the shared ND_BE_NAME and also passes the absolute start
                 // time, which the start call leaves as 0.
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, 1,
+                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, (int)cbHdrType.CALLOUT_END,
                                                 NativeHelperBase.ND_BE_NAME,
-                                                -1, duration,
+                                                Constant.INVALID_RET_CODE, duration,
                                                 (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, startTime, null,ref retVals,retVals,0);
                 NativeHelperBase.Log(2, "After calling SendToNDC_Bridge in wrapper of Execute");
             }

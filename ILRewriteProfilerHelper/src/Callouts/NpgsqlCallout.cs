@@ -40,9 +40,9 @@ namespace Callouts
                 NativeHelperBase.Log(2, "Before SendToNDC_Bridge");
 
                 int retVal = 0;
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, 0,
+                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, (int)cbHdrType.CALLOUT_BEGIN,
                                                 "",
-                                                -1, startTime,
+                                                Constant.INVALID_RET_CODE, startTime,
                                                 (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null,ref retVal,retVal, 0);
             }
             catch (Exception ex)
@@ -95,9 +95,9 @@ namespace Callouts
                 int retVals = 0;
                 // The end event carries both the duration and the absolute start time, together
                 // with the shared backend name.
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, 1,
+                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, (int)cbHdrType.CALLOUT_END,
                                                NativeHelperBase.ND_BE_NAME,
-                                               -1, duration,
+                                               Constant.INVALID_RET_CODE, duration,
                                                (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, startTime, null,ref retVals , retVals ,0);
                 NativeHelperBase.Log(2, "After calling SendToNDC_Bridge in wrapper of ExecuteReader");
             }

@@ -51,8 +51,8 @@ namespace Callouts
 					
                     Int32 iBciTime = 0;
 
-                    NativeMethods.SendToNDC_Bridge(tlsData, ulafunctionInfo, 0, cmdText, 
-								-1, _bmStartTime, (ulong)Thread.CurrentThread.ManagedThreadId, 
+                    NativeMethods.SendToNDC_Bridge(tlsData, ulafunctionInfo, (int)cbHdrType.CALLOUT_BEGIN, cmdText, 
+								Constant.INVALID_RET_CODE, _bmStartTime, (ulong)Thread.CurrentThread.ManagedThreadId, 
 								0, null, null, 0, null, ref iBciTime, 
 								0, 0);
 				}
@@ -109,8 +109,8 @@ namespace Callouts
                 // Only a callout's start event gets an end event.
                 if( _Callout != 0 )
                 {
-                    NativeMethods.SendToNDC_Bridge(currTlsData, ulafunctionInfo, 1,
-							    NativeHelperBase.ND_BE_NAME, -1, _bmEndTime , (ulong)Thread.CurrentThread.ManagedThreadId, 0,
+                    NativeMethods.SendToNDC_Bridge(currTlsData, ulafunctionInfo, (int)cbHdrType.CALLOUT_END,
+							    NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, _bmEndTime , (ulong)Thread.CurrentThread.ManagedThreadId, 0,
 		                	    null, null, _bmStartTime, null,
                 	    	    ref iBciTime, 0, 0);
                 }

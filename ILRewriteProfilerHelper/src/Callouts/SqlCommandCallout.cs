@@ -82,7 +82,7 @@ namespace Callouts
                     // The third argument 0 marks an entry event, and the sixth carries the start
                     // time. The managed thread id lets the bridge pair this event with the exit
                     // event sent from the same thread.
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 0, queryString, -1, beginTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref returnCode, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, (int)cbHdrType.CALLOUT_BEGIN, queryString, Constant.INVALID_RET_CODE, beginTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref returnCode, 0, 0);
                 }
             }
             catch (Exception ex)
@@ -148,7 +148,7 @@ namespace Callouts
                 // duration, and beginTime moves to the eleventh argument. The name from ND_BE_NAME
                 // replaces the query text.
                 if (res != 0)
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
             }
             catch (Exception ex)
             {
@@ -203,7 +203,7 @@ namespace Callouts
 
                     beginTime = (DateTime.UtcNow - epochStartTs).Ticks / TimeSpan.TicksPerMillisecond;
                     int returnCode = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 0, queryString, -1, beginTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref returnCode, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, (int)cbHdrType.CALLOUT_BEGIN, queryString, Constant.INVALID_RET_CODE, beginTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref returnCode, 0, 0);
                 }
             }
             catch (Exception ex)
@@ -256,7 +256,7 @@ namespace Callouts
 
                 int returnCode = 0;
                 if (res != 0)
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
             }
             catch (Exception ex)
             {
@@ -308,7 +308,7 @@ namespace Callouts
 
                     beginTime = (DateTime.UtcNow - epochStartTs).Ticks / TimeSpan.TicksPerMillisecond;
                     int returnCode = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 0, queryString, -1, beginTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref returnCode, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, (int)cbHdrType.CALLOUT_BEGIN, queryString, Constant.INVALID_RET_CODE, beginTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref returnCode, 0, 0);
                 }
             }
             catch (Exception ex)
@@ -356,7 +356,7 @@ namespace Callouts
              
                 int returnCode = 0;
                 if (res != 0)
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
             }
             catch (Exception ex)
             {
@@ -417,7 +417,7 @@ namespace Callouts
 
                     beginTime = (DateTime.UtcNow - epochStartTs).Ticks / TimeSpan.TicksPerMillisecond;
                     int returnCode = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 0, queryString, -1, beginTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref returnCode, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, (int)cbHdrType.CALLOUT_BEGIN, queryString, Constant.INVALID_RET_CODE, beginTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref returnCode, 0, 0);
                 }
             }catch(Exception ex)
             {
@@ -456,7 +456,7 @@ namespace Callouts
                
                 int returnCode = 0; 
                 if (res != 0)
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
             }
             catch (Exception ex)
             {
@@ -512,7 +512,7 @@ namespace Callouts
 
                     beginTime = (DateTime.UtcNow - epochStartTs).Ticks / TimeSpan.TicksPerMillisecond;
                     int returnCode = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 0, queryString, -1, beginTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref returnCode, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, (int)cbHdrType.CALLOUT_BEGIN, queryString, Constant.INVALID_RET_CODE, beginTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref returnCode, 0, 0);
                 }
             }
             catch (Exception ex)
@@ -566,7 +566,7 @@ namespace Callouts
 
                 int returnCode = 0;
                 if (res != 0)
-                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, 1, NativeHelperBase.ND_BE_NAME, -1, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionInfoLong, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, beginTime, null, ref returnCode, 0, 0);
             }
             catch (Exception ex)
             {

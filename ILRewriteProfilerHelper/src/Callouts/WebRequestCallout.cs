@@ -70,9 +70,9 @@ namespace Callouts
                 int retVal = 0;
                 // Event kind 0 marks the start. It carries no backend name and passes the absolute
                 // start time in the duration slot.
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, 0,
+                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, (int)cbHdrType.CALLOUT_BEGIN,
                                                "",
-                                               -1, startTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retVal, retVal, 0);
+                                               Constant.INVALID_RET_CODE, startTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retVal, retVal, 0);
 
             }
             catch (Exception ex)
@@ -125,9 +125,9 @@ namespace Callouts
                 int retVal = 0;
                 // Event kind 1 marks the end and carries the backend name, the elapsed
                 // milliseconds and the first-completion flag.
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, 1,
+                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, (int)cbHdrType.CALLOUT_END,
                                                backendVal,
-                                               -1, duration,
+                                               Constant.INVALID_RET_CODE, duration,
                                                (ulong)Thread.CurrentThread.ManagedThreadId, isCallOutDone, null, null, 0, null, ref retVal, retVal, 0);
             }
             catch (Exception ex)
@@ -175,9 +175,9 @@ namespace Callouts
 
                 startTime = ((DateTime.UtcNow - baseTime).Ticks / 10000);
                 int retVal = 0;
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, 0,
+                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, (int)cbHdrType.CALLOUT_BEGIN,
                                                "",
-                                               -1, startTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retVal, retVal, 0);
+                                               Constant.INVALID_RET_CODE, startTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retVal, retVal, 0);
             }
             catch (Exception ex)
             {
@@ -221,9 +221,9 @@ namespace Callouts
                 }
 
                 int retVal = 0;
-                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, 1,
+                NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, (int)cbHdrType.CALLOUT_END,
                                                backendVal,
-                                               -1, duration,
+                                               Constant.INVALID_RET_CODE, duration,
                                                (ulong)Thread.CurrentThread.ManagedThreadId, isCallOutDone, null, null, 0, null, ref retVal, retVal, 0);
             }
             catch (Exception ex)
@@ -291,9 +291,9 @@ namespace Callouts
                     DateTime h = DateTime.UtcNow;
                     startTime = ((h - baseTime).Ticks / 10000);
                     int retVal = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, 0,
+                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, (int)cbHdrType.CALLOUT_BEGIN,
                                                    "",
-                                                   -1, startTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retVal, retVal, 0);
+                                                   Constant.INVALID_RET_CODE, startTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retVal, retVal, 0);
                     NativeHelperBase.Log(0, "After calling SendToNDC_Bridge in wrapper of GetResponseAsync.");
                 }
             }
@@ -350,9 +350,9 @@ namespace Callouts
 
                     NativeHelperBase.Log(0, "Before calling SendToNDC_Bridge in wrapper of GetResponseAsync");
                     int retVal = 0;
-                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, 1,
+                    NativeMethods.SendToNDC_Bridge(tlsDataPtr, finfoPtr, (int)cbHdrType.CALLOUT_END,
                                                    backendVal,
-                                                   -1, duration,
+                                                   Constant.INVALID_RET_CODE, duration,
                                                    threadId, isCallOutDone, null, null, 0, null, ref retVal, retVal, 0);
 
                     NativeHelperBase.Log(0, "After calling SendToNDC_Bridge in wrapper of GetResponseAsync");
