@@ -647,7 +647,7 @@ namespace ILRewriteProfilerHelper
                                     // The key's hash is sent truncated to Int32 in place of the
                                     // key text. The third argument is 1 here, unlike the 0 sent
                                     // everywhere else.
-                                    IntPtr redisGetObject = NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, uMethodId, 1, ND_BE_NAME, -1, startTime, (UInt64)(Thread.CurrentThread.ManagedThreadId), 0, null, null, startTime, (Int32)(args1Hash), 0);
+                                    IntPtr redisGetObject = NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, uMethodId, 1, ND_BE_NAME, -1, startTime, (UInt64)(Thread.CurrentThread.ManagedThreadId), 0, null, null, startTime, args1Hash, 0);
                                     strspan = Marshal.PtrToStringAnsi(redisGetObject);
                                 }
                                 else if (methodName.EndsWith("Microsoft.Data.SqlClient.SqlCommand.RunExecuteReader") || methodName.EndsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteReader") ||

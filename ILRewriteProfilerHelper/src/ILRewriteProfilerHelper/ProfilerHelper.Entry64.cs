@@ -120,7 +120,7 @@ namespace ILRewriteProfilerHelper
                                 // it.
                                 tlsData = HelperThreadLocal.getTlsData(context, customHeaders, url, args1);
 
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     break;
                                 }
@@ -157,8 +157,8 @@ namespace ILRewriteProfilerHelper
                                         functionId,
                                         (int)StageInfo.STAGE_ERROR,         // Stage error for recording
                                         "",                                // No specific URL
-                                        (int)StatusCodes.Status503ServiceUnavailable,   // 503 Service Unavailable status
-                                        (long)0,                          // No start time
+                                        StatusCodes.Status503ServiceUnavailable,   // 503 Service Unavailable status
+                                        0,                          // No start time
                                         (ulong)Thread.CurrentThread.ManagedThreadId,
                                         EXCLUDE_BT,
                                         null,
@@ -171,9 +171,9 @@ namespace ILRewriteProfilerHelper
                                     // End flow properly to avoid leaks
                                     NativeMethodsWrapper.endFP_Bridge(
                                         tlsData,
-                                        (ulong)0,
-                                        (int)StatusCodes.Status503ServiceUnavailable,
-                                        (long)startTime
+                                        0,
+                                        StatusCodes.Status503ServiceUnavailable,
+                                        startTime
                                    );
 
                                     // Free resources
@@ -225,8 +225,8 @@ namespace ILRewriteProfilerHelper
                                         functionId,
                                         (int)StageInfo.STAGE_ERROR,         // Stage error for recording
                                         "",                                // No specific URL
-                                        (int)StatusCodes.Status503ServiceUnavailable,   // 503 Service Unavailable status
-                                        (long)0,                          // No start time
+                                        StatusCodes.Status503ServiceUnavailable,   // 503 Service Unavailable status
+                                        0,                          // No start time
                                         (ulong)Thread.CurrentThread.ManagedThreadId,
                                         EXCLUDE_BT,
                                         null,
@@ -252,7 +252,7 @@ namespace ILRewriteProfilerHelper
                             // side allows data transfer for this helper.
                             if (methodName.StartsWith("Logger.logfile("))
                             {
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     break;
                                 }
@@ -273,7 +273,7 @@ namespace ILRewriteProfilerHelper
                             // links it to the queuing thread's flow handle.
                             if (methodName.StartsWith("System.Threading.ThreadPool.QueueUserWorkItemHelper(") == true)
                             {
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     break;
                                 }
@@ -325,7 +325,7 @@ namespace ILRewriteProfilerHelper
 
                                 // No entry means the work item was queued outside any tracked
                                 // flow, so nothing is bound to this thread.
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     break;
                                 }
@@ -337,7 +337,7 @@ namespace ILRewriteProfilerHelper
                             }
                             else if (methodName.StartsWith("System.Runtime.IOThreadScheduler.ScheduleCallbackLowPriNoFlow("))
                             {
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     break;
                                 }
@@ -383,10 +383,10 @@ namespace ILRewriteProfilerHelper
                                     bool isRemoved = async_op_hashmap.Remove(param0ObjId);
                                 }
 
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     tlsData = getTlsData_from_Bridge_Context_Items(methodName);
-                                    if (tlsData == (System.IntPtr)0)
+                                    if (tlsData == IntPtr.Zero)
                                     {
                                         break;
                                     }
@@ -423,8 +423,8 @@ tlsData,
                                             functionId,
                                         (int)StageInfo.STAGE_ERROR,
                                         "",
-                                        (int)StatusCodes.Status503ServiceUnavailable,
-                                         (long)0,
+                                        StatusCodes.Status503ServiceUnavailable,
+                                         0,
                                         (ulong)Thread.CurrentThread.ManagedThreadId,
                                         EXCLUDE_BT,
                                         null,
@@ -449,7 +449,7 @@ tlsData,
                                     methodName.StartsWith("System.Net.HttpWebRequest.BeginGetRequestStream("))
                             {
 
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     break;
                                 }
@@ -470,7 +470,7 @@ tlsData,
                                 // The header is added only when absent, so repeated calls on the
                                 // same request never stack trace headers. An existing header is
                                 // removed first because Add would otherwise append a second value.
-                                if (string.IsNullOrEmpty((string)request.Headers.Get("QualatraNDFPInstance")))
+                                if (string.IsNullOrEmpty(request.Headers.Get("QualatraNDFPInstance")))
                                 {
                                     // sequence_number is updated by the native side and returned
                                     // to the caller through ref.
@@ -508,8 +508,8 @@ tlsData,
                                                                          functionId,
                                                                          (int)StageInfo.STAGE_ERROR,
                                                                          "",
-                                                                         (int)StatusCodes.Status503ServiceUnavailable,
-                                                                         (long)0,
+                                                                         StatusCodes.Status503ServiceUnavailable,
+                                                                         0,
                                                                          (ulong)Thread.CurrentThread.ManagedThreadId,
                                                                          EXCLUDE_BT,
                                                                          null,
@@ -527,7 +527,7 @@ tlsData,
                             }
                             else if (methodName.StartsWith("log4net.ILog.Error("))
                             {
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     break;
                                 }
@@ -553,8 +553,8 @@ tlsData,
                                                        functionId,
                                                        (int)StageInfo.STAGE_ERROR,
                                                        "",
-                                                       (int)StatusCodes.Status503ServiceUnavailable,
-                                                       (long)0,
+                                                       StatusCodes.Status503ServiceUnavailable,
+                                                       0,
                                                        (ulong)Thread.CurrentThread.ManagedThreadId,
                                                        EXCLUDE_BT,
                                                        null,
@@ -572,7 +572,7 @@ tlsData,
                             }
                             else if (methodName.StartsWith("Microsoft.Practices.EnterpriseLibrary.ExceptionHandling.ExceptionManager.HandleException("))
                             {
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     break;
                                 }
@@ -660,8 +660,8 @@ tlsData,
                                                                          functionId,
                                                                          (int)StageInfo.STAGE_ERROR,
                                                                          "",
-                                                                         (int)StatusCodes.Status503ServiceUnavailable,
-                                                                         (long)0,
+                                                                         StatusCodes.Status503ServiceUnavailable,
+                                                                         0,
                                                                          (ulong)Thread.CurrentThread.ManagedThreadId,
                                                                          EXCLUDE_BT,
                                                                          null,
@@ -681,7 +681,7 @@ tlsData,
                         // Kind 4 marks request completion. The flow for the thread is closed with
                         // the final status code.
                         case 4:
-                            if (tlsData == (System.IntPtr)0)
+                            if (tlsData == IntPtr.Zero)
                             {
                                 Log(MSG_ERROR, "Break as tlsData is null from Bridge, CallContext and ND_TX_DATA for method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "]", CURRENT_FILE, GetCurrLine(), "MgdEnteredFunction64");
                                 break;
@@ -708,14 +708,14 @@ tlsData,
                                     statusCode = context1.Response.StatusCode;
                                 }
 
-                                HttpResponse Response = (HttpResponse)context1.Response;
+                                HttpResponse Response = context1.Response;
                                 StringBuilder httpHeaders = new StringBuilder();
                                 foreach (KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues> header in Response.Headers)
                                 {
                                     // '=' inside values is escaped as %3d so each key=value pair
                                     // splits on its first '='. Pairs are joined with '&' and the
                                     // trailing one is trimmed.
-                                    String sbString = new StringBuilder((string)header.Value.ToString()).Replace("=", "%3d").ToString();
+                                    String sbString = new StringBuilder(header.Value.ToString()).Replace("=", "%3d").ToString();
                                     httpHeaders.Append(header.Key + "=" + sbString + "&");
                                 }
                                 String HttpReqdata = httpHeaders.ToString().TrimEnd('&', ' ');
@@ -786,8 +786,8 @@ tlsData,
                                             functionId,
                                         (int)StageInfo.STAGE_ERROR,
                                         "",
-                                        (int)StatusCodes.Status503ServiceUnavailable,
-                                         (long)0,
+                                        StatusCodes.Status503ServiceUnavailable,
+                                         0,
                                         (ulong)Thread.CurrentThread.ManagedThreadId,
                                         EXCLUDE_BT,
                                         null,
@@ -804,8 +804,8 @@ tlsData,
                                     IntPtr rcEndFp = NativeMethodsWrapper.endFP_Bridge(
             tlsData,
                                  functionId,
-                                  (int)statusCode,
-                                  (long)startTime
+                                  statusCode,
+                                  startTime
                                  );
 
                                     NativeMethodsWrapper.freeTLSData(tlsData);
@@ -824,8 +824,8 @@ tlsData,
                                     IntPtr rcEndFp = NativeMethodsWrapper.endFP_Bridge(
 tlsData,
                                      functionId,
-                                      (int)statusCode,
-                                      (long)startTime
+                                      statusCode,
+                                      startTime
                                      );
                                     strspan = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(rcEndFp);
                                 }
@@ -888,8 +888,8 @@ tlsData,
                                             functionId,
                                         (int)StageInfo.STAGE_ERROR,
                                         "",
-                                        (int)StatusCodes.Status503ServiceUnavailable,
-                                         (long)0,
+                                        StatusCodes.Status503ServiceUnavailable,
+                                         0,
                                         (ulong)Thread.CurrentThread.ManagedThreadId,
                                         EXCLUDE_BT,
                                         null,
@@ -903,8 +903,8 @@ tlsData,
                                     IntPtr rcEndFp = NativeMethodsWrapper.endFP_Bridge(
             tlsData,
                                  functionId,
-                                  (int)statusCode,
-                                  (long)startTime
+                                  statusCode,
+                                  startTime
                                  );
 
                                     NativeMethodsWrapper.freeTLSData(tlsData);
@@ -923,8 +923,8 @@ tlsData,
                                 IntPtr ndEndFp = NativeMethodsWrapper.endFP_Bridge(
             tlsData,
                                  functionId,
-                                  (int)statusCode,
-                                  (long)startTime
+                                  statusCode,
+                                  startTime
                                  );
                                 strspan = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(ndEndFp);
 
@@ -938,7 +938,7 @@ tlsData,
                         // Kind 3 covers outbound HTTP. Without a flow, only a stack trace is sent
                         // to help find the untracked caller.
                         case 3:
-                            if (tlsData == (System.IntPtr)0)
+                            if (tlsData == IntPtr.Zero)
                             {
                                 string stacktrace = Environment.StackTrace;
                                 if (NativeMethodsWrapper.SendStackTraceData(stacktrace))
@@ -1026,7 +1026,7 @@ tlsData,
                                                                               functionId,
                                                                               (int)StageInfo.STAGE_INBOUND_PROCESS,
                                                                               "",
-                                                                              (int)StatusCodes.Status200OK, // (HTTP_STATUS_OK)
+                                                                              StatusCodes.Status200OK, // (HTTP_STATUS_OK)
                                                                               startTime,
                                                                               (ulong)Thread.CurrentThread.ManagedThreadId,
                                                                               EXCLUDE_BT,
@@ -1049,8 +1049,8 @@ tlsData,
                                                 functionId,
                                                 (int)StageInfo.STAGE_ERROR,         // Stage error for recording
                                                 backendName,                    // Backend name for reporting
-                                                (int)StatusCodes.Status503ServiceUnavailable,   // 503 Service Unavailable status
-                                                (long)0,                          // No start time
+                                                StatusCodes.Status503ServiceUnavailable,   // 503 Service Unavailable status
+                                                0,                          // No start time
                                                 (ulong)Thread.CurrentThread.ManagedThreadId,
                                                 FLOW_IS_INSTRUMENTED,
                                                 null,
@@ -1074,7 +1074,7 @@ tlsData,
                                        methodName.StartsWith("System.Net.HttpWebRequest.BeginGetResponse("))
                                     {
 
-                                        if (tlsData == (System.IntPtr)0)
+                                        if (tlsData == IntPtr.Zero)
                                         {
                                             break;
                                         }
@@ -1092,7 +1092,7 @@ tlsData,
 
 
 
-                                        if (string.IsNullOrEmpty((string)request.Headers.Get("QualatraNDFPInstance")))
+                                        if (string.IsNullOrEmpty(request.Headers.Get("QualatraNDFPInstance")))
                                         {
                                             IntPtr intPtrHeader = NativeMethodsWrapper.getCallOutInfoHeader(tlsData, backendName, ref sequence_number);
                                             if (intPtrHeader == IntPtr.Zero)
@@ -1114,7 +1114,7 @@ tlsData,
                                                                               functionId,
                                                                               (int)StageInfo.STAGE_INBOUND_PROCESS,
                                                                               "",
-                                                                              (int)StatusCodes.Status200OK, // (HTTP_STATUS_OK)
+                                                                              StatusCodes.Status200OK, // (HTTP_STATUS_OK)
                                                                               startTime,
                                                                               (ulong)Thread.CurrentThread.ManagedThreadId,
                                                                               EXCLUDE_BT,
@@ -1137,8 +1137,8 @@ tlsData,
                                                                  functionId,
                                                                  (int)StageInfo.STAGE_ERROR,
                                                                  backendName,
-                                                                 (int)StatusCodes.Status503ServiceUnavailable,
-                                                                 (long)0,
+                                                                 StatusCodes.Status503ServiceUnavailable,
+                                                                 0,
                                                                  (ulong)Thread.CurrentThread.ManagedThreadId,
                                                                  FLOW_IS_INSTRUMENTED,
                                                                  null,
@@ -1215,7 +1215,7 @@ tlsData,
                                                                                        backendName,
                                                                                        ref injectError,
                                                                                        FLOW_IS_INSTRUMENTED,
-                                                                                       (int)cmdObject
+                                                                                       cmdObject
                                                                                        );
 
                                 if (injectError != 0)
@@ -1224,14 +1224,14 @@ tlsData,
                                                                          functionId,
                                                                          (int)StageInfo.STAGE_ERROR,
                                                                          backendName,
-                                                                         (int)StatusCodes.Status503ServiceUnavailable,
-                                                                         (long)0,
+                                                                         StatusCodes.Status503ServiceUnavailable,
+                                                                         0,
                                                                          (ulong)Thread.CurrentThread.ManagedThreadId,
                                                                          FLOW_IS_INSTRUMENTED,
                                                                          null,
                                                                          null,
                                                                          startTime,
-                                                                         (int)cmdObject,
+                                                                         cmdObject,
                                                                          0);
 
                                     throw new HavocException("The outbound call was terminated by a deliberate fault introduced by the agent.");
@@ -1245,7 +1245,7 @@ tlsData,
                         case 10:
                             {
 
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     string stacktrace = Environment.StackTrace;
                                     if (NativeMethodsWrapper.SendStackTraceData(stacktrace))
@@ -1312,7 +1312,7 @@ tlsData,
                                                                                              backendName,
                                                                                              ref injectError,
                                                                                              FLOW_IS_INSTRUMENTED,
-                                                                                             (int)dbObject
+                                                                                             dbObject
                                                                                              );
 
                                     if (injectError != 0)
@@ -1321,14 +1321,14 @@ tlsData,
                                                                              functionId,
                                                                              (int)StageInfo.STAGE_ERROR,
                                                                              backendName,
-                                                                             (int)StatusCodes.Status503ServiceUnavailable,
-                                                                             (long)0,
+                                                                             StatusCodes.Status503ServiceUnavailable,
+                                                                             0,
                                                                              (ulong)Thread.CurrentThread.ManagedThreadId,
                                                                              FLOW_IS_INSTRUMENTED,
                                                                              null,
                                                                              null,
                                                                              startTime,
-                                                                             (int)dbObject,
+                                                                             dbObject,
                                                                              0);
 
                                         throw new HavocException("The outbound call was terminated by a deliberate fault introduced by the agent.");
@@ -1343,7 +1343,7 @@ tlsData,
                         // from the thread-local fields set below.
                         case 29:
                             {
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     string stacktrace = Environment.StackTrace;
                                     if (NativeMethodsWrapper.SendStackTraceData(stacktrace))
@@ -1408,7 +1408,7 @@ tlsData,
                                                      backendName,
                                                      ref injectError,
                                                      FLOW_IS_INSTRUMENTED,
-                                                     (int)dbObject
+                                                     dbObject
                                                      );
 
 
@@ -1419,14 +1419,14 @@ tlsData,
                                                                             functionId,
                                                                             (int)StageInfo.STAGE_ERROR,
                                                                             backendName,
-                                                                            (int)StatusCodes.Status503ServiceUnavailable,
-                                                                            (long)0,
+                                                                            StatusCodes.Status503ServiceUnavailable,
+                                                                            0,
                                                                             (ulong)Thread.CurrentThread.ManagedThreadId,
                                                                             FLOW_IS_INSTRUMENTED,
                                                                             null,
                                                                             null,
                                                                             startTime,
-                                                                            (int)dbObject,
+                                                                            dbObject,
                                                                             0);
 
                                         throw new HavocException("The outbound call was terminated by a deliberate fault introduced by the agent.");
@@ -1492,7 +1492,7 @@ tlsData,
                                                      backendName,
                                                      ref injectError,
                                                      FLOW_IS_INSTRUMENTED,
-                                                     (int)dbObject
+                                                     dbObject
                                                      );
 
 
@@ -1503,14 +1503,14 @@ tlsData,
                                                                             functionId,
                                                                             (int)StageInfo.STAGE_ERROR,
                                                                             backendName,
-                                                                            (int)StatusCodes.Status503ServiceUnavailable,
-                                                                            (long)0,
+                                                                            StatusCodes.Status503ServiceUnavailable,
+                                                                            0,
                                                                             (ulong)Thread.CurrentThread.ManagedThreadId,
                                                                             FLOW_IS_INSTRUMENTED,
                                                                             null,
                                                                             null,
                                                                             startTime,
-                                                                            (int)dbObject,
+                                                                            dbObject,
                                                                             0);
 
                                         throw new HavocException("The outbound call was terminated by a deliberate fault introduced by the agent.");
@@ -1562,7 +1562,7 @@ tlsData,
                         case 28:
                             {
 
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     string stacktrace = Environment.StackTrace;
                                     if (NativeMethodsWrapper.SendStackTraceData(stacktrace))
@@ -1666,14 +1666,14 @@ tlsData,
                                                                              functionId,
                                                                              (int)StageInfo.STAGE_ERROR,
                                                                              backendName,
-                                                                             (int)StatusCodes.Status503ServiceUnavailable,
-                                                                             (long)0,
+                                                                             StatusCodes.Status503ServiceUnavailable,
+                                                                             0,
                                                                              (ulong)Thread.CurrentThread.ManagedThreadId,
                                                                              FLOW_IS_INSTRUMENTED,
                                                                              null,
                                                                              null,
                                                                              startTime,
-                                                                             (int)args0.GetHashCode(),
+                                                                             args0.GetHashCode(),
                                                                              0);
 
                                         throw new HavocException("The outbound call was terminated by a deliberate fault introduced by the agent.");
@@ -1737,7 +1737,7 @@ tlsData,
                                     throw new HavocException("The outbound call was terminated by a deliberate fault introduced by the agent.");
                                 }
 
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     break;
                                 }
@@ -1765,8 +1765,8 @@ tlsData,
                                                                          functionId,
                                                                          (int)StageInfo.STAGE_ERROR,
                                                                          "",
-                                                                         (int)StatusCodes.Status503ServiceUnavailable,
-                                                                         (long)0,
+                                                                         StatusCodes.Status503ServiceUnavailable,
+                                                                         0,
                                                                          (ulong)Thread.CurrentThread.ManagedThreadId,
                                                                          FLOW_IS_INSTRUMENTED,
                                                                          null,
@@ -1864,7 +1864,7 @@ tlsData,
                                 }
 
 
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     break;
                                 }
@@ -1891,8 +1891,8 @@ tlsData,
                                                                          functionId,
                                                                          (int)StageInfo.STAGE_ERROR,
                                                                          "",
-                                                                         (int)StatusCodes.Status503ServiceUnavailable,
-                                                                         (long)0,
+                                                                         StatusCodes.Status503ServiceUnavailable,
+                                                                         0,
                                                                          (ulong)Thread.CurrentThread.ManagedThreadId,
                                                                          FLOW_IS_INSTRUMENTED,
                                                                          null,
@@ -1945,10 +1945,10 @@ tlsData,
                                                                              functionId,
                                                                              (int)StageInfo.STAGE_ERROR,
                                                                              backendName,
-                                                                             (int)StatusCodes.Status503ServiceUnavailable,
-                                                                             (long)0,
+                                                                             StatusCodes.Status503ServiceUnavailable,
+                                                                             0,
                                                                              (ulong)Thread.CurrentThread.ManagedThreadId,
-                                                                             (int)FLOW_IS_INSTRUMENTED,
+                                                                             FLOW_IS_INSTRUMENTED,
                                                                              null,
                                                                              null,
                                                                              startTime,
@@ -1991,10 +1991,10 @@ tlsData,
                                                                            functionId,
                                                                            (int)StageInfo.STAGE_ERROR,
                                                                            backendName,
-                                                                           (int)StatusCodes.Status503ServiceUnavailable,
-                                                                           (long)0,
+                                                                           StatusCodes.Status503ServiceUnavailable,
+                                                                           0,
                                                                            (ulong)Thread.CurrentThread.ManagedThreadId,
-                                                                           (int)FLOW_IS_INSTRUMENTED,
+                                                                           FLOW_IS_INSTRUMENTED,
                                                                            null,
                                                                            null,
                                                                            startTime,
@@ -2013,7 +2013,7 @@ tlsData,
                         // calls on this thread then find it.
                         case 100:
                             {
-                                if (tlsData == (System.IntPtr)0)
+                                if (tlsData == IntPtr.Zero)
                                 {
                                     break;
                                 }
@@ -2045,7 +2045,7 @@ tlsData,
                         // Any other callout kind gets a plain entry event on the current flow,
                         // with a fault check.
                         default:
-                            if (tlsData == (System.IntPtr)0)
+                            if (tlsData == IntPtr.Zero)
                             {
                                 break;
                             }
@@ -2074,8 +2074,8 @@ tlsData,
                                          functionId,
                                      (int)StageInfo.STAGE_ERROR,
                                      "",
-                                     (int)StatusCodes.Status503ServiceUnavailable,
-                                      (long)0,
+                                     StatusCodes.Status503ServiceUnavailable,
+                                      0,
                                      (ulong)Thread.CurrentThread.ManagedThreadId,
                                      EXCLUDE_BT,
                                      null,
@@ -2099,7 +2099,7 @@ tlsData,
                 {
                     // Non-callout methods: with no flow, only socket initialisation dumps a stack
                     // trace, for finding untracked network setup.
-                    if (tlsData == (System.IntPtr)0)
+                    if (tlsData == IntPtr.Zero)
                     {
                         if (methodName.StartsWith("System.Net.Sockets.Socket.InitializeSockets("))
                         {
@@ -2134,8 +2134,8 @@ tlsData,
                                     functionId,
                                 (int)StageInfo.STAGE_ERROR,
                                 "",
-                                (int)StatusCodes.Status503ServiceUnavailable,
-                                 (long)0,
+                                StatusCodes.Status503ServiceUnavailable,
+                                 0,
                                 (ulong)Thread.CurrentThread.ManagedThreadId,
                                 EXCLUDE_BT,
                                 null,

@@ -144,7 +144,7 @@ namespace ILRewriteProfilerHelper
         {
             // The exception parameter is not read here; the exit is reported the same way whether
             // or not the method threw.
-            MgdExitedFunction64(0, (long)state._finfo, (long)state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, null, state._query, (long)state._sequence_number);
+            MgdExitedFunction64(0, state._finfo, state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, null, state._query, state._sequence_number);
             return CallTargetReturn.GetDefault();
         }
 
@@ -159,11 +159,11 @@ namespace ILRewriteProfilerHelper
             // back to the caller is the original in both cases.
             if (!(returnValue is System.Threading.Tasks.Task) && !(returnValue is System.Threading.Tasks.ValueTask))
             {
-                MgdExitedFunction64(0, (long)state._finfo, (long)state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, null, state._query, (long)state._sequence_number);
+                MgdExitedFunction64(0, state._finfo, state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, null, state._query, state._sequence_number);
             }
             else
             {
-                MgdExitedFunction64(0, (long)state._finfo, (long)state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, returnValue, state._query, (long)state._sequence_number);
+                MgdExitedFunction64(0, state._finfo, state._starttime, state._arg0, state._arg1, state._arg2, state._arg3, state._arg4, state._backendName, returnValue, state._query, state._sequence_number);
             }
             return new CallTargetReturn<TReturn>(returnValue);
         }

@@ -400,7 +400,7 @@ namespace ILRewriteProfilerHelper
             GetBytesshort(msgType, len); // msg_type
             len += 2;
 
-            GetByteslong((long)tlsData, len); // parent_txid
+            GetByteslong(tlsData, len); // parent_txid
             len += 8;
 
             // The status code in the wrap header is always -1. Per-message status values travel in
@@ -529,7 +529,7 @@ namespace ILRewriteProfilerHelper
                         GetBytesint(mid, len);  // mid
                         len += 4;
 
-                        GetByteslong((long)tlsData, len);  // txid
+                        GetByteslong(tlsData, len);  // txid
                         len += 8;
 
                         // ManagedThreadId is an int widened to 64 bits for the 8-byte tid slot.
@@ -704,7 +704,7 @@ namespace ILRewriteProfilerHelper
                         GetByteslong(ts, len);  // ts
                         len += 8;
 
-                        GetByteslong((long)tlsData, len);  // txid
+                        GetByteslong(tlsData, len);  // txid
                         len += 8;
 
                         GetByteslong(port, len);  // parent_tx
@@ -889,7 +889,7 @@ namespace ILRewriteProfilerHelper
                     GetBytesint(Corllen, len);
                     len += 4;
 
-                    GetByteslong((long)tlsData, len);
+                    GetByteslong(tlsData, len);
                     len += 8;
 
                     // MethodCallStartTime and ts are always zero; only startTime carries a time.
@@ -1042,7 +1042,7 @@ namespace ILRewriteProfilerHelper
                     GetBytesint(statusCode, len);
                     len += 4;
 
-                    GetByteslong((long)tlsData, len);
+                    GetByteslong(tlsData, len);
                     len += 8;
 
                     GetByteslong(fpEndTime, len);
@@ -1206,7 +1206,7 @@ namespace ILRewriteProfilerHelper
                     GetBytesint(OTLtracestatelen, len);  // OTLtracestatelen
                     len += 4;
 
-                    GetByteslong((long)tlsData, len);  // txid
+                    GetByteslong(tlsData, len);  // txid
                     len += 8;
 
                     if (Bufferlen > 0)
