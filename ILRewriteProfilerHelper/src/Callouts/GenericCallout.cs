@@ -97,7 +97,7 @@ namespace Callouts
         }
 
         private delegate int helperDelegateOne(Object p0);
-        public delegate Object helperDelegateToo(Object p0 /*SqlConnection*/, CommandBehavior commandbehavior);
+        public delegate Object helperDelegateTwo(Object p0 /*SqlConnection*/, CommandBehavior commandbehavior);
 
         /// <summary>
         /// Reports start and finish events for the wrapped reader call and returns its result.
@@ -167,7 +167,7 @@ namespace Callouts
 
                         DynamicMethod dm1 = GenerateWrapper(methodInfo[i], type, objectToCall, opCode);
                         NativeHelperBase.Log((int)NativeHelperBase.LogLevelEnum.ND_LOG_ERROR, "paramLen matched");
-                        deleg = (helperDelegateToo)dm1.CreateDelegate(typeof(helperDelegateToo));
+                        deleg = (helperDelegateTwo)dm1.CreateDelegate(typeof(helperDelegateTwo));
 
 
                         // Cached so later calls skip the reflection scan.

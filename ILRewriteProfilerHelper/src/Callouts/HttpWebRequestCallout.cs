@@ -57,7 +57,7 @@ namespace Callouts
                     // while writing - not taken care of forking model - fork should happen before these callouts
                     startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
                     
-                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
+                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerprint
                     ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData, functionId, (int)cbHdrType.CALLOUT_BEGIN, "", Constant.INVALID_RET_CODE, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
@@ -116,7 +116,7 @@ namespace Callouts
                         httpWebRequest.Headers.Add(ILRewriteProfilerHelper.ProfilerHelper.CALLOUTDONE_HEADER, "1");
                     }
 
-                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
+                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerprint
                     ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, (int)cbHdrType.CALLOUT_END, backendName, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
@@ -178,7 +178,7 @@ namespace Callouts
                     // while writing - not taken care of forking model - fork should happen before these callouts
                     startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
 
-                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
+                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerprint
                     ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData, functionId, (int)cbHdrType.CALLOUT_BEGIN, "", Constant.INVALID_RET_CODE, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
@@ -233,7 +233,7 @@ namespace Callouts
                         req.Headers.Add(ILRewriteProfilerHelper.ProfilerHelper.CALLOUTDONE_HEADER, "1");
                     }
 
-                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
+                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerprint
                     ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, (int)cbHdrType.CALLOUT_END, backendName, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }

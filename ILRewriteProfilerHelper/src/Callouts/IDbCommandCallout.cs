@@ -55,7 +55,7 @@ namespace Callouts
 
                     startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
                     
-                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
+                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerprint
                     NativeMethods.SendToNDC_Bridge(tlsData, functionId, (int)cbHdrType.CALLOUT_BEGIN, stmt, Constant.INVALID_RET_CODE, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
@@ -95,7 +95,7 @@ namespace Callouts
 
                 NativeHelperBase.Log(0, "After getting tlsdata in Wrapper of ExecuteReader.");
 
-                int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
+                int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerprint
                 // The exit event pairs the entry event, so it is sent only for a callout.
                 if (isCallout != 0)
                     NativeMethods.SendToNDC_Bridge(tlsData1, functionId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
@@ -145,7 +145,7 @@ namespace Callouts
 
                     startTicks = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond;
 
-                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
+                    int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerprint
                     NativeMethods.SendToNDC_Bridge(tlsData, functionId, (int)cbHdrType.CALLOUT_BEGIN, stmt, Constant.INVALID_RET_CODE, startTicks, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
@@ -182,7 +182,7 @@ namespace Callouts
 
                 NativeHelperBase.Log(0, "After getting tlsdata in Wrapper of ExecuteNonQuery.");
 
-                int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerpint
+                int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerprint
                 // As in ExecuteReader, only a callout's entry event gets an exit event.
                 if (isCallout != 0)
                     NativeMethods.SendToNDC_Bridge(tlsData1, functionId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);

@@ -41,7 +41,7 @@ namespace ILRewriteProfilerHelper
             // The native side identifies functions by an unsigned 64-bit id, so the signed value
             // is reinterpreted bit for bit and used as the cache key.
             ulong functionId = (ulong)functionInfo;
-            IntPtr thrPtr = System.IntPtr.Zero;
+            IntPtr methodNamePtr = System.IntPtr.Zero;
             // Names are fetched from native code only on the first entry for a given id. After
             // that the cached string is reused, so a method pays the marshalling cost once.
             if (methodNameMap.ContainsKey(functionId))
@@ -50,11 +50,11 @@ namespace ILRewriteProfilerHelper
             }
             else
             {
-                thrPtr = NativeMethodsWrapper.getName(functionId);
+                methodNamePtr = NativeMethodsWrapper.getName(functionId);
                 // The native name is an ANSI C string. All later dispatch is done by StartsWith on
                 // this text, so every prefix below must match the exact full name, including the
                 // opening parenthesis.
-                methodName = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(thrPtr);
+                methodName = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(methodNamePtr);
                 methodNameMap[functionId] = methodName;
             }
             try
@@ -2049,8 +2049,8 @@ tlsData,
                             {
                                 break;
                             }
-                            int injectErrorUNKOWN = 0;
-                            IntPtr SendToNDC_BridgeUNKOWN = NativeMethodsWrapper.SendToNDC_Bridge(
+                            int injectErrorUnknown = 0;
+                            IntPtr rcUnknown = NativeMethodsWrapper.SendToNDC_Bridge(
                                                              tlsData,
                                                               functionId,
                                                               (int)StageInfo.STAGE_INBOUND_PROCESS,
@@ -2063,11 +2063,11 @@ tlsData,
                                                               null,
                                                               startTime,
                                                               backendName,
-                                                               ref injectErrorUNKOWN,
+                                                               ref injectErrorUnknown,
                                                                0,
                                                                0);
 
-                            if (injectErrorUNKOWN != 0)
+                            if (injectErrorUnknown != 0)
                             {
                                 NativeMethodsWrapper.SendToNDC_BridgeCore(
  tlsData,
@@ -2089,9 +2089,7 @@ tlsData,
                                 throw new HavocException("The outbound call was terminated by a deliberate fault introduced by the agent.");
 
                             }
-                            IntPtr nd1 = SendToNDC_BridgeUNKOWN;
-
-                            strspan = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(nd1);
+                            strspan = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(rcUnknown);
                             break;
                     }
                 }

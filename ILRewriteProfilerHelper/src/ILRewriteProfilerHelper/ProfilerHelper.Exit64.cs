@@ -45,7 +45,7 @@ namespace ILRewriteProfilerHelper
 
             UInt64 functionID = ((UInt64)functionInfo);
 
-            IntPtr returedName = IntPtr.Zero;
+            IntPtr methodNamePtr = IntPtr.Zero;
 
             // Names are cached by function id, so the native name lookup happens only on the first
             // exit of each method. The check and the store are separate steps, so two threads that
@@ -56,11 +56,11 @@ namespace ILRewriteProfilerHelper
             }
             else
             {
-                returedName = NativeMethodsWrapper.getName(functionID);
+                methodNamePtr = NativeMethodsWrapper.getName(functionID);
                 // This sits outside the try. If the native lookup or the marshalling throws, the
                 // exception reaches the caller instead of being logged. A null pointer gives a
                 // null name, which is then cached, and later StartsWith calls on that name throw.
-                fullname = Marshal.PtrToStringAnsi(returedName);
+                fullname = Marshal.PtrToStringAnsi(methodNamePtr);
                 methodNameMap[functionID] = fullname;
             }
             try
@@ -418,8 +418,7 @@ namespace ILRewriteProfilerHelper
 
                         case 6: // File IO
                             // Qualatra Callouts for File IO
-                            IntPtr currentNotification1 = NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, fullname, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0, isErrored);
-                            strspan = Marshal.PtrToStringAnsi(currentNotification1);
+                            strspan = Marshal.PtrToStringAnsi(NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, fullname, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0, isErrored));
                             IntPtr spanCurrentNotification = NativeMethodsWrapper.endFP_Bridge(tlsData, functionID, 0, starttime);
                             strspan = Marshal.PtrToStringAnsi(spanCurrentNotification);
                             break;
@@ -429,11 +428,10 @@ namespace ILRewriteProfilerHelper
                             {
                                 isErrored = 1;
                                 Task returnedTaskVal = (Task)returnValue;
-                                // Transaction end uses Handle1 instead of Handle for its Task.
-                                TaskCompletionHandler.Handle1(returnedTaskVal, tlsData, functionID, backendName, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, null, starttime, args0.GetHashCode(), query, 0);
+                                // The flow ends when the returned task completes.
+                                TaskCompletionHandler.HandleTransactionEnd(returnedTaskVal, tlsData, functionID, backendName, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, null, starttime, args0.GetHashCode(), query, 0);
                             }
-                            IntPtr currentNotification4 = NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, fullname, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0, isErrored);
-                            strspan = Marshal.PtrToStringAnsi(currentNotification4);
+                            strspan = Marshal.PtrToStringAnsi(NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, fullname, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0, isErrored));
                             break;
 
                         case 13: // RabbitMQModelBase
@@ -443,14 +441,12 @@ namespace ILRewriteProfilerHelper
                                 // argument throws, and the exception is caught by the outer
                                 // handler.
                                 string destination = args1.ToString();
-                                IntPtr currentNotification5 = NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, backendName, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0, isErrored);
-                                strspan = Marshal.PtrToStringAnsi(currentNotification5);
+                                strspan = Marshal.PtrToStringAnsi(NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, backendName, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0, isErrored));
                             }
                             else if (fullname.StartsWith("RabbitMQ.Client.Impl.ModelBase.BasicPublish("))
                             {
                                 string destination = args2.ToString();
-                                IntPtr currentNotification5 = NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, backendName, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0, isErrored);
-                                strspan = Marshal.PtrToStringAnsi(currentNotification5);
+                                strspan = Marshal.PtrToStringAnsi(NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, backendName, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0, isErrored));
                             }
                             break;
 
@@ -468,15 +464,13 @@ namespace ILRewriteProfilerHelper
                             {
                                 break;
                             }
-                            IntPtr currentNotification2 = NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, "", -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, starttime, 0, isErrored);
-                            strspan = Marshal.PtrToStringAnsi(currentNotification2);
+                            strspan = Marshal.PtrToStringAnsi(NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, "", -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, starttime, 0, isErrored));
                             HelperThreadLocal.reduceHelperDepth();
                             break;
                         default:
                             // Known callout kinds without a dedicated case are reported like plain
                             // methods, with no backend name and a status code of -1.
-                            IntPtr currentNotification3 = NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, "", -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, starttime, 0, isErrored);
-                            strspan = Marshal.PtrToStringAnsi(currentNotification3);
+                            strspan = Marshal.PtrToStringAnsi(NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, "", -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, starttime, 0, isErrored));
                             break;
                     }
                 }

@@ -67,7 +67,7 @@ namespace ILRewriteProfilerHelper
         /// Transaction end: when the task completes the exit is sent and the flow is ended with the
         /// status of the function context (or of the result) and freed.
         /// </summary>
-        public static void Handle1(Task task, IntPtr tlsData, ulong finfo, string backendName, ulong threadId, string requestNotificationPhase, long starttime, int hashCode, string query, long sequence_number)
+        public static void HandleTransactionEnd(Task task, IntPtr tlsData, ulong finfo, string backendName, ulong threadId, string requestNotificationPhase, long starttime, int hashCode, string query, long sequence_number)
         {
             AzureFunctionContextData context = AzureContextStore.Get();
             Handle(task, null, null, () =>

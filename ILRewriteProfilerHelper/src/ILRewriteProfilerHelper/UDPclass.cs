@@ -415,21 +415,21 @@ namespace ILRewriteProfilerHelper
             if (apiReqIdlen > 0)
             {
 
-                GetBytes2(apiReqId, apiReqIdlen, len);
+                GetBytesstring(apiReqId, apiReqIdlen, len);
                 len += apiReqIdlen;
             }
 
             if (awsReqIdlen > 0)
             {
 
-                GetBytes2(awsReqId, awsReqIdlen, len);
+                GetBytesstring(awsReqId, awsReqIdlen, len);
                 len += awsReqIdlen;
             }
 
             if (azurefunctionlen > 0)
             {
 
-                GetBytes2(azurefunction, azurefunctionlen, len);
+                GetBytesstring(azurefunction, azurefunctionlen, len);
                 len += azurefunctionlen;
             }
 
@@ -437,7 +437,7 @@ namespace ILRewriteProfilerHelper
             if (tagslen > 0)
             {
 
-                GetBytes2(tagsString, tagslen, len);
+                GetBytesstring(tagsString, tagslen, len);
                 len += tagslen;
             }
         }
@@ -559,25 +559,25 @@ namespace ILRewriteProfilerHelper
 
                         if (MethodNamelen > 0)
                         {
-                            GetBytes2(methodName, MethodNamelen, len);
+                            GetBytesstring(methodName, MethodNamelen, len);
                             len += MethodNamelen;
                         }
 
                         if (Urllen > 0)
                         {
-                            GetBytes2(urlStr, Urllen, len);
+                            GetBytesstring(urlStr, Urllen, len);
                             len += Urllen;
                         }
 
                         if (OldUrllen > 0)
                         {
-                            GetBytes2(OldUrlStr, OldUrllen, len);
+                            GetBytesstring(OldUrlStr, OldUrllen, len);
                             len += OldUrllen;
                         }
 
                         if (DBQueryParamLen > 0)
                         {
-                            GetBytes2(DBQueryParam, DBQueryParamLen, len);
+                            GetBytesstring(DBQueryParam, DBQueryParamLen, len);
                             len += DBQueryParamLen;
                         }
 
@@ -735,21 +735,21 @@ namespace ILRewriteProfilerHelper
                         if (MethodNamelen > 0)
                         {
 
-                            GetBytes2(methodName, MethodNamelen, len);
+                            GetBytesstring(methodName, MethodNamelen, len);
                             len += MethodNamelen;
                         }
 
                         if (Urllen > 0)
                         {
 
-                            GetBytes2(urlStr, Urllen, len);
+                            GetBytesstring(urlStr, Urllen, len);
                             len += Urllen;
                         }
 
                         if (RequestNotificationlen > 0)
                         {
 
-                            GetBytes2(RequestNotificationPhase, RequestNotificationlen, len);
+                            GetBytesstring(RequestNotificationPhase, RequestNotificationlen, len);
                             len += RequestNotificationlen;
                         }
 
@@ -904,38 +904,38 @@ namespace ILRewriteProfilerHelper
 
                     if (Fplen > 0)
                     {
-                        GetBytes2(fpStr, Fplen, len);
+                        GetBytesstring(fpStr, Fplen, len);
                         len += Fplen;
                     }
 
                     if (Urllen > 0)
                     {
                         //URL
-                        GetBytes2(urlStr, Urllen, len);
+                        GetBytesstring(urlStr, Urllen, len);
                         len += Urllen;
                     }
 
                     if (Btlen > 0)
                     {
-                        GetBytes2(btStr, Btlen, len);
+                        GetBytesstring(btStr, Btlen, len);
                         len += Btlen;
                     }
 
                     if (NDlen > 0)
                     {
-                        GetBytes2(NDCookie, NDlen, len);
+                        GetBytesstring(NDCookie, NDlen, len);
                         len += NDlen;
                     }
 
                     if (NVlen > 0)
                     {
-                        GetBytes2(NVCookie, NVlen, len);
+                        GetBytesstring(NVCookie, NVlen, len);
                         len += NVlen;
                     }
 
                     if (Corllen > 0)
                     {
-                        GetBytes2(corrId, Corllen, len);
+                        GetBytesstring(corrId, Corllen, len);
                         len += Corllen;
                     }
 
@@ -1211,31 +1211,31 @@ namespace ILRewriteProfilerHelper
 
                     if (Bufferlen > 0)
                     {
-                        GetBytes2(buffer, Bufferlen, len);
+                        GetBytesstring(buffer, Bufferlen, len);
                         len += Bufferlen;
                     }
 
                     if (Typelen > 0)
                     {
-                        GetBytes2(type, Typelen, len);
+                        GetBytesstring(type, Typelen, len);
                         len += Typelen;
                     }
 
                     if (OTLtraceIDlen > 0)
                     {
-                        GetBytes2(otl_traceid, OTLtraceIDlen, len);
+                        GetBytesstring(otl_traceid, OTLtraceIDlen, len);
                         len += OTLtraceIDlen;
                     }
 
                     if (OTLparentIDlen > 0)
                     {
-                        GetBytes2(otl_parentid, OTLparentIDlen, len);
+                        GetBytesstring(otl_parentid, OTLparentIDlen, len);
                         len += OTLparentIDlen;
                     }
 
                     if (OTLtracestatelen > 0)
                     {
-                        GetBytes2(otl_tracestate, OTLtracestatelen, len);
+                        GetBytesstring(otl_tracestate, OTLtracestatelen, len);
                         len += OTLtracestatelen;
                     }
 
@@ -1292,7 +1292,7 @@ namespace ILRewriteProfilerHelper
         /// '?'. In both early-return cases nothing is copied, but the callers still advance len by
         /// the full length.
         /// </summary>
-        public void GetBytes2(string inputString, int len, int offset)
+        public void GetBytesstring(string inputString, int len, int offset)
         {
             // Ensure that the input string is at least as long as the specified length
             if (inputString.Length < len)
