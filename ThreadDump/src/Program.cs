@@ -9,8 +9,7 @@ class Program
         if (args.Length < 1 || !int.TryParse(args[0], out var pid))
             return;
 
-        var output = CaptureThreadDump(pid);
-        Console.Out.Write(output);
+        Console.Out.Write(CaptureThreadDump(pid));
     }
 
     static string CaptureThreadDump(int pid)

@@ -268,7 +268,7 @@ namespace ILRewriteProfilerHelper
                         // Kind 5 covers async hand-offs and a few fixed outbound or error hooks. A
                         // work item's flow handle is stored when it is queued and restored on the
                         // thread that runs it.
-                        case 5:
+                        case (int)callouts.ASYNC_CALL:
                             // On enqueue, the callback object's hash code becomes the key that
                             // links it to the queuing thread's flow handle.
                             if (methodName.StartsWith("System.Threading.ThreadPool.QueueUserWorkItemHelper(") == true)
@@ -680,7 +680,7 @@ tlsData,
                             break;
                         // Kind 4 marks request completion. The flow for the thread is closed with
                         // the final status code.
-                        case 4:
+                        case (int)callouts.TX_EXIT:
                             if (tlsData == IntPtr.Zero)
                             {
                                 Log(MSG_ERROR, "Break as tlsData is null from Bridge, CallContext and ND_TX_DATA for method: [" + methodName + "] for thread id: [" + Thread.CurrentThread.ManagedThreadId + "]", CURRENT_FILE, GetCurrLine(), "MgdEnteredFunction64");
@@ -937,7 +937,7 @@ tlsData,
 
                         // Kind 3 covers outbound HTTP. Without a flow, only a stack trace is sent
                         // to help find the untracked caller.
-                        case 3:
+                        case (int)callouts.HTTP_CALLOUT:
                             if (tlsData == IntPtr.Zero)
                             {
                                 string stacktrace = Environment.StackTrace;
@@ -1163,7 +1163,7 @@ tlsData,
                             break;
                         // Redis (StackExchange.Redis): args0 is the multiplexer-like instance and
                         // args1 the message whose Command property names the operation.
-                        case 16:
+                        case (int)callouts.REDIS:
                             {
                                 if (args0 == null)
                                 {
@@ -1242,7 +1242,7 @@ tlsData,
 
                         // SQL Server commands: query text and parameters are read by reflection
                         // from the command object in args0.
-                        case 10:
+                        case (int)callouts.MSSQL_CALLOUT:
                             {
 
                                 if (tlsData == IntPtr.Zero)
@@ -1341,7 +1341,7 @@ tlsData,
                             }
                         // MySQL (MySqlConnector and MySql.Data), handled like SQL Server apart
                         // from the thread-local fields set below.
-                        case 29:
+                        case (int)callouts.MYSQL_CALLOUT:
                             {
                                 if (tlsData == IntPtr.Zero)
                                 {
@@ -1437,7 +1437,7 @@ tlsData,
                             }
                         // PostgreSQL (Npgsql) follows the same steps as MySQL, including the
                         // thread-local command and type code 8.
-                        case 20:
+                        case (int)callouts.PG:
                             {
 
                                 if (methodName.StartsWith("Npgsql.NpgsqlCommand.ExecuteReader(") ||
@@ -1521,7 +1521,7 @@ tlsData,
                             }
                         // MongoDB is handled by a shared singleton. Init resets its per-call state
                         // before each callout, so no values carry over from the previous call.
-                        case 15:
+                        case (int)callouts.MONGO_DB:
                             {
                                 QualatraCalloutMongo qualatraCalloutMongo = QualatraCalloutMongo.Instance;
                                 // reset the state
@@ -1540,7 +1540,7 @@ tlsData,
                             }
                         // Cosmos follows the same shared-singleton pattern as MongoDB: reset
                         // first, then begin the callout.
-                        case 36:
+                        case (int)callouts.COSMOS_DB:
                             {
                                 QualatraCalloutCosmos qualatraCalloutCosmos = QualatraCalloutCosmos.Instance;
                                 // reset the state
@@ -1559,7 +1559,7 @@ tlsData,
                             }
                         // Oracle: the legacy System.Data.OracleClient path goes straight to the
                         // core sender. It has no parameter capture and no fault check.
-                        case 28:
+                        case (int)callouts.ORACLE:
                             {
 
                                 if (tlsData == IntPtr.Zero)
@@ -1686,14 +1686,14 @@ tlsData,
                                 }
                                 break;
                             }
-                        case 83:
+                        case (int)callouts.CUSTOM_LOG:
                             // Custom logger hooks are passed on whole with all five arguments.
                             HandleCustomLog.HandleLogger(tlsData, methodName, args0, args1, args2, args3, args4);
                             break;
                         // Kind 6 starts a new flow on entry. The handle is read back from the
                         // bridge afterwards, because startFP binds it natively rather than
                         // returning it.
-                        case 6:
+                        case (int)callouts.CUSTOM_ENTRY:
                             {
                                 int injectError = 0;
                                 NativeMethodsWrapper.startFP_BridgeCore(
@@ -1785,7 +1785,7 @@ tlsData,
 
                         // Serverless function runs: isolated-worker and in-process hosts each fill
                         // the shared context store. The flow is named after the function.
-                        case 111:
+                        case (int)callouts.AZURE_FUNCTION:
                             {
                                 AzureFunctionContextData extractedFunctionData = null;
                                 int injectError = 0;
@@ -1911,7 +1911,7 @@ tlsData,
 
                         // RabbitMQ: the channel's string form is parsed into a backend name for
                         // both consume and publish.
-                        case 13:
+                        case (int)callouts.RABBITMQ_CALLOUT:
                             {
                                 if (methodName.StartsWith("RabbitMQ.Client.Impl.ModelBase.BasicConsume("))
                                 {
@@ -2011,7 +2011,7 @@ tlsData,
                         // Kind 100: when no helper frame is active on this thread (depth at or
                         // below 0), the flow handle is pushed to the bridge first. Later native
                         // calls on this thread then find it.
-                        case 100:
+                        case (int)callouts.MOVENEXT_METHOD:
                             {
                                 if (tlsData == IntPtr.Zero)
                                 {

@@ -89,7 +89,7 @@ namespace ILRewriteProfilerHelper
                 {
                     switch (calloutType)
                     {
-                        case 35: // HostingApplication::ProcessRequest
+                        case (int)MethodArgIndex.NDF_API_ASPNET_PROCESSREQUEST: // HostingApplication::ProcessRequest
                             // One callout kind covers two hosting entry points, told apart by name
                             // prefix. A method that matches neither prefix is not reported at all,
                             // and its helper depth is not reduced.
@@ -176,7 +176,7 @@ namespace ILRewriteProfilerHelper
                                 }
                             }
                             break;
-                        case 5: // HttpWebRequest
+                        case (int)callouts.ASYNC_CALL: // HttpWebRequest
                             if (fullname.StartsWith("System.Net.HttpWebRequest.GetRequestStream(") || fullname.StartsWith("System.Net.HttpWebRequest.BeginGetRequestStream("))
                             {
                                 // Outgoing request kinds report a status code of -1.
@@ -216,7 +216,7 @@ namespace ILRewriteProfilerHelper
                                 strspan = Marshal.PtrToStringAnsi(currentNotification);
                             }
                             break;
-                        case 3: // HttpClient (from .NET 4.5)
+                        case (int)callouts.HTTP_CALLOUT: // HttpClient (from .NET 4.5)
                             // If args0 is null, GetType throws, and the exception is caught and
                             // logged by the outer handler. The null check that follows can never
                             // be true, because GetType never returns null.
@@ -288,7 +288,7 @@ namespace ILRewriteProfilerHelper
                             }
                             break;
 
-                        case 16: // Task
+                        case (int)callouts.REDIS: // Task
                             // The Task's completion is reported asynchronously, and its id is the
                             // hash of args0. The same hash goes into the synchronous report just
                             // below, so the native side can pair the two. A null args0 throws at
@@ -304,7 +304,7 @@ namespace ILRewriteProfilerHelper
                             // lossless because GetHashCode already returns int.
                             NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, backendName, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, starttime, (Int32)query_id, isErrored);
                             break;
-                        case 10: // SqlCommand
+                        case (int)callouts.MSSQL_CALLOUT: // SqlCommand
                             if (fullname.StartsWith("Microsoft.Data.SqlClient.SqlCommand.RunExecuteReader(") || fullname.StartsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteReader(") || fullname.StartsWith("System.Data.SqlClient.SqlCommand.InternalExecuteNonQuery("))
                             {
                                 object query_hash = args0.GetHashCode();
@@ -329,7 +329,7 @@ namespace ILRewriteProfilerHelper
                                 strspan = Marshal.PtrToStringAnsi(currentNotification);
                             }
                             break;
-                        case 29: // MySqlConnector
+                        case (int)callouts.MYSQL_CALLOUT: // MySqlConnector
                             // System.Data.Common.DbDataReader has no args[0] so just list SqlCommand
                             if (fullname.StartsWith("MySqlConnector.MySqlCommand.ExecuteReader("))
                             {
@@ -349,7 +349,7 @@ namespace ILRewriteProfilerHelper
                             }
                             break;
 
-                        case 20: // Npgsql
+                        case (int)callouts.PG: // Npgsql
                             // System.Data.Common.DbDataReader has no args[0] so just list SqlCommand
                             if (fullname.StartsWith("Npgsql.NpgsqlCommand.ExecuteReader("))
                             {
@@ -369,7 +369,7 @@ namespace ILRewriteProfilerHelper
                             }
                             break;
 
-                        case 15: // QualatraCalloutMongo
+                        case (int)callouts.MONGO_DB: // QualatraCalloutMongo
                             // Mongo and Cosmos exits go through shared singleton instances. Init
                             // stores per-call state on the instance before endCallout reads it, so
                             // concurrent exits on different threads can overwrite each other's
@@ -379,14 +379,14 @@ namespace ILRewriteProfilerHelper
                             qualatraCalloutMongo.endCallout(args0, args1, args2, args3, args4, fullname, returnValue, query);
                             break;
 
-                        case 36: // QualatraCalloutCosmos
+                        case (int)callouts.COSMOS_DB: // QualatraCalloutCosmos
 
                             QualatraCalloutCosmos qualatraCalloutCosmos = QualatraCalloutCosmos.Instance;
                             qualatraCalloutCosmos.Init(tlsData, functionID, 1, backendName, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, starttime, 0);
                             qualatraCalloutCosmos.endCallout(args0, args1, args2, args3, args4, fullname, returnValue, query);
                             break;
 
-                        case 28: // OracleCommand
+                        case (int)callouts.ORACLE: // OracleCommand
 
                             if (fullname.StartsWith("System.Data.OracleClient.OracleCommand.ExecuteReader(") || fullname.StartsWith("System.Data.OracleClient.OracleCommand.ExecuteNonQueryInternal("))
                             {
@@ -413,17 +413,17 @@ namespace ILRewriteProfilerHelper
 
                         // This kind is matched only so that it takes no report. Without this case
                         // it would fall to the default send.
-                        case 83: // Rabbit MQ
+                        case (int)callouts.CUSTOM_LOG:
                             break;
 
-                        case 6: // File IO
+                        case (int)callouts.CUSTOM_ENTRY: // File IO
                             // Qualatra Callouts for File IO
                             strspan = Marshal.PtrToStringAnsi(NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, fullname, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0, isErrored));
                             IntPtr spanCurrentNotification = NativeMethodsWrapper.endFP_Bridge(tlsData, functionID, 0, starttime);
                             strspan = Marshal.PtrToStringAnsi(spanCurrentNotification);
                             break;
 
-                        case 111: // TransactionEnd
+                        case (int)callouts.AZURE_FUNCTION: // TransactionEnd
                             if (returnValue != null)
                             {
                                 isErrored = 1;
@@ -434,7 +434,7 @@ namespace ILRewriteProfilerHelper
                             strspan = Marshal.PtrToStringAnsi(NativeMethodsWrapper.SendToNDC_BridgeCore(tlsData, functionID, 1, fullname, -1, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 1, null, null, starttime, 0, isErrored));
                             break;
 
-                        case 13: // RabbitMQModelBase
+                        case (int)callouts.RABBITMQ_CALLOUT: // RabbitMQModelBase
                             if (fullname.StartsWith("RabbitMQ.Client.Impl.ModelBase.BasicConsume("))
                             {
                                 // The queue or exchange argument is read with ToString. A null
@@ -450,14 +450,14 @@ namespace ILRewriteProfilerHelper
                             }
                             break;
 
-                        case 4: // HttpModule Dispose method
+                        case (int)callouts.TX_EXIT: // HttpModule Dispose method
                             // The native thread-local block is freed unconditionally here, without
                             // checking depth. Later exits on this thread depend on the native side
                             // returning zero from getTlsData.
                             NativeMethodsWrapper.freeTLSData(tlsData);
                             break;
 
-                        case 100: // HttpHandler
+                        case (int)callouts.MOVENEXT_METHOD: // HttpHandler
                             // This is always false here, because a zero block already returned at
                             // the top of the method.
                             if (tlsData == IntPtr.Zero)
