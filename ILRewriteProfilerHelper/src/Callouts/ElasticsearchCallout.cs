@@ -39,7 +39,7 @@ namespace Callouts
                 // event.
                 qualatraFunId = (ulong)functionInfo;
                 ndEnabled = NativeMethods.isCallOut(qualatraFunId);
-                var threadLocalData = HelperThreadLocal.getTlsData();
+                var tlsData = HelperThreadLocal.getTlsData();
                 // The start event is sent only when the bridge enables this function. If not,
                 // stimestamp stays 0.
                 if (ndEnabled != 0)
@@ -47,7 +47,7 @@ namespace Callouts
                     stimestamp = (DateTime.UtcNow - startTime).Ticks / TimeSpan.TicksPerMillisecond;
                     int rtType = 0;
 
-                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, (int)cbHdrType.CALLOUT_BEGIN, "", Constant.INVALID_RET_CODE, stimestamp, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref rtType, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, qualatraFunId, (int)cbHdrType.CALLOUT_BEGIN, "", Constant.INVALID_RET_CODE, stimestamp, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref rtType, 0, 0);
                     
                 }
             }
@@ -98,11 +98,11 @@ namespace Callouts
                 // The finish event is sent when the start event was, even if the call failed.
                 long etimestamp = (DateTime.UtcNow - startTime).Ticks / TimeSpan.TicksPerMillisecond;
                 long duration = etimestamp - stimestamp;
-                var threadLocalData = HelperThreadLocal.getTlsData();
+                var tlsData = HelperThreadLocal.getTlsData();
                 int rtType = 0;
                 // The finish event carries the start time and the duration in milliseconds.
                 if (ndEnabled != 0)
-                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, stimestamp, null, ref rtType, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, qualatraFunId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, stimestamp, null, ref rtType, 0, 0);
             }
             catch (Exception e)
             {

@@ -115,7 +115,7 @@ namespace Callouts
             {
                 qualatraFunId = (ulong)functionInfo;
                 ndEnabled = NativeMethods.isCallOut(qualatraFunId);
-                var threadLocalData = HelperThreadLocal.getTlsData();
+                var tlsData = HelperThreadLocal.getTlsData();
                 if (ndEnabled != 0)
                 {
                     var name = "";
@@ -125,7 +125,7 @@ namespace Callouts
                     stimestamp = (DateTime.UtcNow - startTime).Ticks / TimeSpan.TicksPerMillisecond;
                     int rtType = 0;
                     // The start event is sent only when the bridge enables this function.
-                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, (int)cbHdrType.CALLOUT_BEGIN, name, Constant.INVALID_RET_CODE, stimestamp, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref rtType, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, qualatraFunId, (int)cbHdrType.CALLOUT_BEGIN, name, Constant.INVALID_RET_CODE, stimestamp, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref rtType, 0, 0);
 
                 }
             }
@@ -199,10 +199,10 @@ namespace Callouts
                 // milliseconds.
                 long etimestamp = (DateTime.UtcNow - startTime).Ticks / TimeSpan.TicksPerMillisecond;
                 long duration = etimestamp - stimestamp;
-                var threadLocalData = HelperThreadLocal.getTlsData();
+                var tlsData = HelperThreadLocal.getTlsData();
                 int rtType = 0;
                 if (ndEnabled != 0)
-                    NativeMethods.SendToNDC_Bridge(threadLocalData, qualatraFunId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, stimestamp, null, ref rtType, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, qualatraFunId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, stimestamp, null, ref rtType, 0, 0);
 
                 NativeHelperBase.Log((int)NativeHelperBase.LogLevelEnum.ND_LOG_ERROR, "Before return");
 
