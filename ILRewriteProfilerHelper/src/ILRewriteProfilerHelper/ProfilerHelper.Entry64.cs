@@ -271,7 +271,7 @@ namespace ILRewriteProfilerHelper
                         case (int)callouts.ASYNC_CALL:
                             // On enqueue, the callback object's hash code becomes the key that
                             // links it to the queuing thread's flow handle.
-                            if (methodName.StartsWith("System.Threading.ThreadPool.QueueUserWorkItemHelper(") == true)
+                            if (methodName.StartsWith("System.Threading.ThreadPool.QueueUserWorkItemHelper("))
                             {
                                 if (tlsData == IntPtr.Zero)
                                 {
@@ -301,7 +301,7 @@ namespace ILRewriteProfilerHelper
 
                                 }
                             }
-                            else if (methodName.StartsWith("System.Threading.IThreadPoolWorkItem.ExecuteWorkItem(") == true)
+                            else if (methodName.StartsWith("System.Threading.IThreadPoolWorkItem.ExecuteWorkItem("))
                             {
                                 // On execution, the same hash-code key finds the handle saved at
                                 // enqueue time. The entry is removed so the map does not grow with
@@ -961,19 +961,19 @@ tlsData,
                                 // An ordinal suffix match on the full type name picks HttpClient
                                 // and its handlers. Any other type goes to the HttpWebRequest
                                 // path.
-                                if (type.FullName.EndsWith("System.Net.Http.HttpClient", StringComparison.Ordinal) == true ||
-                                    type.FullName.EndsWith("System.Net.Http.HttpClientHandler", StringComparison.Ordinal) == true ||
-                                     type.FullName.EndsWith("System.Net.Http.SocketsHttpHandler", StringComparison.Ordinal) == true)
+                                if (type.FullName.EndsWith("System.Net.Http.HttpClient", StringComparison.Ordinal) ||
+                                    type.FullName.EndsWith("System.Net.Http.HttpClientHandler", StringComparison.Ordinal) ||
+                                     type.FullName.EndsWith("System.Net.Http.SocketsHttpHandler", StringComparison.Ordinal))
                                 {
                                     isHttpClient = true;
                                 }
 
                                 if (isHttpClient)
                                 {
-                                    if (methodName.StartsWith("System.Net.Http.HttpClient.SendAsync(") == true ||
-                                    methodName.StartsWith("System.Net.Http.HttpClientHandler.SendAsync(") == true ||
-                                    methodName.StartsWith("System.Net.Http.HttpClient.GetAsync(") == true ||
-                                    methodName.StartsWith("System.Net.Http.SocketsHttpHandler.SendAsync(") == true
+                                    if (methodName.StartsWith("System.Net.Http.HttpClient.SendAsync(") ||
+                                    methodName.StartsWith("System.Net.Http.HttpClientHandler.SendAsync(") ||
+                                    methodName.StartsWith("System.Net.Http.HttpClient.GetAsync(") ||
+                                    methodName.StartsWith("System.Net.Http.SocketsHttpHandler.SendAsync(")
                                     )
                                     {
 
