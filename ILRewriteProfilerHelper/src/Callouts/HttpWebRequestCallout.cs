@@ -95,10 +95,10 @@ namespace Callouts
 
                 long duration = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond - startTicks;
 
-                IntPtr tlsData1 = ILRewriteProfilerHelper.HelperThreadLocal.getTlsData();
+                IntPtr tlsData = ILRewriteProfilerHelper.HelperThreadLocal.getTlsData();
                 // With no TLS data there is no transaction to attach to, so the exit event is
                 // skipped and only the response is returned.
-                if (tlsData1 == IntPtr.Zero)
+                if (tlsData == IntPtr.Zero)
                 {
                     failure?.Throw();
                     return response;
@@ -117,7 +117,7 @@ namespace Callouts
                     }
 
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerprint
-                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, (int)cbHdrType.CALLOUT_END, backendName, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, ref retEncFp, 0, 0);
+                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData, functionId, (int)cbHdrType.CALLOUT_END, backendName, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex)
@@ -217,7 +217,7 @@ namespace Callouts
                 // of from the call.
                 long duration = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond - startTicks;
 
-                IntPtr tlsData1 = ILRewriteProfilerHelper.HelperThreadLocal.getTlsData();
+                IntPtr tlsData = ILRewriteProfilerHelper.HelperThreadLocal.getTlsData();
                 if (isCallout != 0)
                 {
 
@@ -234,7 +234,7 @@ namespace Callouts
                     }
 
                     int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerprint
-                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData1, functionId, (int)cbHdrType.CALLOUT_END, backendName, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, ref retEncFp, 0, 0);
+                    ILRewriteProfilerHelper.Native.NativeMethods.SendToNDC_Bridge(tlsData, functionId, (int)cbHdrType.CALLOUT_END, backendName, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, headerSentFlag, null, null, 0, null, ref retEncFp, 0, 0);
                 }
             }
             catch (Exception ex)

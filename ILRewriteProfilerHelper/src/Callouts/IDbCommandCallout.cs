@@ -91,14 +91,14 @@ namespace Callouts
 
 
                 long duration = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond - startTicks;
-                IntPtr tlsData1 = HelperThreadLocal.getTlsData(); // tlsData should not be null here, as it is a backend network call
+                IntPtr tlsData = HelperThreadLocal.getTlsData(); // tlsData should not be null here, as it is a backend network call
 
                 NativeHelperBase.Log(0, "After getting tlsdata in Wrapper of ExecuteReader.");
 
                 int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerprint
                 // The exit event pairs the entry event, so it is sent only for a callout.
                 if (isCallout != 0)
-                    NativeMethods.SendToNDC_Bridge(tlsData1, functionId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
             }
             catch (Exception ex)
             {
@@ -178,14 +178,14 @@ namespace Callouts
 
 
                 long duration = (DateTime.UtcNow - utStartTime).Ticks / TimeSpan.TicksPerMillisecond - startTicks;
-                IntPtr tlsData1 = HelperThreadLocal.getTlsData(); // tlsData should not be null here, as it is a backend network call
+                IntPtr tlsData = HelperThreadLocal.getTlsData(); // tlsData should not be null here, as it is a backend network call
 
                 NativeHelperBase.Log(0, "After getting tlsdata in Wrapper of ExecuteNonQuery.");
 
                 int retEncFp = 0; // retEncFP - NDC return encfp flag for encrypted fingerprint
                 // As in ExecuteReader, only a callout's entry event gets an exit event.
                 if (isCallout != 0)
-                    NativeMethods.SendToNDC_Bridge(tlsData1, functionId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
+                    NativeMethods.SendToNDC_Bridge(tlsData, functionId, (int)cbHdrType.CALLOUT_END, NativeHelperBase.ND_BE_NAME, Constant.INVALID_RET_CODE, duration, (UInt64)System.Threading.Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, null, ref retEncFp, 0, 0);
             }
             catch (Exception ex)
             {
